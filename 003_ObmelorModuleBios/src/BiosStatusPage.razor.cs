@@ -1,0 +1,10 @@
+using Obmelor.Module.Bios.Services.Interfaces;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
+
+namespace Obmelor.Module.Bios;
+
+public partial class BiosStatusPage
+{
+}

@@ -1,0 +1,11 @@
+using Obmelor.Audit.Abstractions;
+using Obmelor.Server.Services;
+using Obmelor.Shared.Restart;
+using Obmelor.UI.Shared.Components;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using System.ComponentModel.DataAnnotations;
+using System.Security.Claims;
+using Obmelor.Module.Restart;
