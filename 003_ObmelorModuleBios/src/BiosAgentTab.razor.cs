@@ -1292,7 +1292,7 @@ public class BiosAgentTab : ComponentBase, IAsyncDisposable
             // Every outcome other than Delivered is shown as an error; the toast text is looked up
             // by the enum name, so each BiosSendOutcome value needs a "Bios.Send.{outcome}"
             // resource.
-            if (outcome == BiosSendOutcome.Delivered)
+            if (outcome == BiosSendOutcome.Sent)
                 Toasts.ShowSuccess(message);
             else
                 Toasts.ShowError(message);

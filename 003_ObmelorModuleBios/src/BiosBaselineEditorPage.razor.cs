@@ -821,7 +821,7 @@ public class BiosBaselineEditorPage : ComponentBase
     /// matches. The subtitle and the hint both count this list.
     /// </summary>
     private List<BiosAgentSummary> MatchedAgents() => _agents
-        .Where(a => a.Status == BiosAgentStatus.Active
+        .Where(a => a.Status == BiosReportStatus.Supported
                     && string.Equals(a.Vendor, _vendor, StringComparison.OrdinalIgnoreCase)
                     && BiosModelMatch.Matches(_match, a.Model))
         .ToList();

@@ -5,6 +5,19 @@ namespace Obmelor.Module.Bios;
 /// </summary>
 public static class BiosBaselineProblems
 {
+    public const string NameRequired = "NameRequired";
+    public const string NameTooLong = "NameTooLong";
+    public const string DescriptionTooLong = "DescriptionTooLong";
+    public const string VendorRequired = "VendorRequired";
+    public const string ModelMatchRequired = "ModelMatchRequired";
+    public const string ModelMatchInvalid = "ModelMatchInvalid";
+    public const string NoSettings = "NoSettings";
+    public const string NoCatalogModel = "NoCatalogModel";
+    public const string UnknownAttribute = "UnknownAttribute";
+    public const string NotManageable = "NotManageable";
+    public const string IllegalValue = "IllegalValue";
+    public const string NameTaken = "NameTaken";
+
     /// <summary>
     /// The codes matched here must stay identical to the ones the save service emits, and
     /// "NameTaken" also to the check in the controller's Answer, or a refusal falls through to the

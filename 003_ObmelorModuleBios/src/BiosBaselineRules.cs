@@ -117,9 +117,9 @@ public static class BiosBaselineRules
 				return new BiosBaselineProblem(BiosBaselineProblems.UnknownAttribute, name);
 			}
 
-			// One read-only, File or Undefined entry anywhere in the reach makes the setting
-			// unmanageable for the whole pattern.
-			if (withheld.Contains(name) || machines.Any(e => e.IsReadOnly || e.Type is BiosSettingType.File or BiosSettingType.Undefined))
+			// One read-only entry, or one not of a simple type, anywhere in the reach makes the
+			// setting unmanageable for the whole pattern.
+			if (withheld.Contains(name) || machines.Any(e => e.IsReadOnly || e.Type is not (BiosSettingType.Enumeration or BiosSettingType.Integer or BiosSettingType.String)))
 			{
 				return new BiosBaselineProblem(BiosBaselineProblems.NotManageable, name);
 			}

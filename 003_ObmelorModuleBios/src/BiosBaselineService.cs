@@ -33,7 +33,7 @@ public sealed class BiosBaselineService
 	/// <param name="request">The boards the editor sent.</param>
 	/// <param name="user">Who asked - stamped on the row as creator on a create, as updater on a change.</param>
 	/// <param name="ct">For the task.</param>
-	public async Task<BiosBaselineSaveResult> SaveAsync(Guid? id, BiosBaselineRequest request, string user, CancellationToken ct)
+	public async Task<BiosBaselineSaveResult> SaveAsync(Guid? id, BiosBaselineRequest request, string user, CancellationToken ct = default)
 	{
 		// The vendor's catalog - every setting's name is checked against it, and every setting's value against the
 		// machine it names. The vendor's list of what it won't change rides along: an attribute on that list is never
@@ -90,7 +90,7 @@ public sealed class BiosBaselineService
 	/// Deletes a baseline, as the editor said.
 	/// </summary>
 	/// <returns><c>true</c> when there was one to delete; <c>false</c> when it wasn't there to begin with.</returns>
-	public async Task<bool> DeleteAsync(Guid id, string user, CancellationToken ct)
+	public async Task<bool> DeleteAsync(Guid id, string user, CancellationToken ct = default)
 	{
 		BiosBaseline? baseline = await _baselines.GetAsync(id, ct);
 		// Loaded first so the audit row can describe what was deleted. The short-circuit skips the

@@ -16,4 +16,4 @@ public sealed record BiosBaselineSaveResult(BiosBaseline? Baseline, BiosBaseline
 /// <c>Setting</c> names the row a problem is about (an attribute the catalog doesn't list, a value a machine won't
 /// accept).
 /// </summary>
-public sealed record BiosBaselineProblem(string Code, string? Setting = null);
+public sealed record BiosBaselineProblem(string Error, string? Setting = null);

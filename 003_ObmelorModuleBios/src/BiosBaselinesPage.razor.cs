@@ -1,7 +1,4 @@
 using System.Text.Json;
-using Obmelor.Module.Bios.Services.Interfaces;
-using Obmelor.Module.Bios.Models;
-using Obmelor.Module.Bios.Validation;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components.Authorization;

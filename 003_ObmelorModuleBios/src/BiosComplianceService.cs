@@ -11,12 +11,12 @@ public sealed class BiosComplianceService(IBiosStore store, IBiosBaselineStore b
     private readonly IBiosBaselineStore _baselines = baselines;
 
     /// <summary>One agent's standing.</summary>
-    public async Task<BiosAgentCompliance> GetAgentAsync(Guid agentId, CancellationToken ct)
+    public async Task<BiosAgentCompliance?> GetAgentAsync(Guid agentId, CancellationToken ct = default)
         => (await GetManyAsync([agentId], ct)).GetValueOrDefault(agentId);
 
     /// <summary>Every agent's standing, keyed by agent.</summary>
     public async Task<IReadOnlyDictionary<Guid, BiosAgentCompliance>> GetManyAsync(
-        IReadOnlyCollection<Guid> agentIds, CancellationToken ct)
+        IReadOnlyCollection<Guid> agentIds, CancellationToken ct = default)
     {
         var result = new Dictionary<Guid, BiosAgentCompliance>();
         if (agentIds.Count == 0)
@@ -45,7 +45,7 @@ public sealed class BiosComplianceService(IBiosStore store, IBiosBaselineStore b
     }
 
     /// <summary>The whole fleet, grouped by hardware model.</summary>
-    public async Task<BiosFleetCompliance> GetFleetAsync(CancellationToken ct)
+    public async Task<BiosFleetCompliance> GetFleetAsync(CancellationToken ct = default)
     {
         var states = await store.GetAgentSummariesAsync(null, ct);
         var baselines = await _baselines.GetAllAsync(ct);
@@ -85,7 +85,7 @@ public sealed class BiosComplianceService(IBiosStore store, IBiosBaselineStore b
     }
 
     /// <summary>Every baseline, with its agent count and how those agents stand against it.</summary>
-    public async Task<IReadOnlyList<BiosBaselineSummary>> GetBaselineSummariesAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<BiosBaselineSummary>> GetBaselineSummariesAsync(CancellationToken ct = default)
     {
         var fleet = await GetFleetAsync(ct);
 
@@ -97,7 +97,7 @@ public sealed class BiosComplianceService(IBiosStore store, IBiosBaselineStore b
     /// needs both does not evaluate every agent twice.
     /// </summary>
     public async Task<IReadOnlyList<BiosBaselineSummary>> GetBaselineSummariesAsync(BiosFleetCompliance fleet,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Agents with no baseline are left out, so a baseline's counts cover only agents matched
         // to it; a baseline matched by no agent gets an empty group and zero counts.

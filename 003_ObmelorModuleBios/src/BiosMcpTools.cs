@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Obmelor.Module.Abstractions;
-using Obmelor.Module.Bios.Models;
-using Obmelor.Module.Bios.Services.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Obmelor.Module.Bios;

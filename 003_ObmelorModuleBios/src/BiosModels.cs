@@ -12,7 +12,7 @@ public static class BiosAgentViews
 
     /// <summary>Null when the host does not know the agent.</summary>
     public static async Task<BiosAgentView?> GetAsync(IModuleHost host, IBiosStore store, Guid agentId,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Only the first agent the host returns for this id is used; none means the agent is
         // unknown.

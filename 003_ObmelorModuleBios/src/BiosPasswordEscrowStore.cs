@@ -20,22 +20,6 @@ namespace Obmelor.Module.Bios
         public bool ConfirmedNone => ConfirmedAt.HasValue && !CredentialId.HasValue;
     }
 
-    /// <summary>Persistence for the password-escrow entries - the console's record of which vault pointer holds each agent's password.
-    /// One entry per agent, keyed on the agent's id.</summary>
-    public interface IBiosPasswordEscrowStore
-    {
-        /// <summary>Returns the password escrow entry for the agent, or null when the agent has none.</summary>
-        Task<BiosPasswordEscrow?> GetAsync(Guid agentId, CancellationToken ct);
-
-        /// <summary>Records that a password change has been issued - the pending reconciliation state - creating the escrow entry when the
-        /// agent has none. The live credential on the entry is left alone until CompleteAsync confirms it.</summary>
-        Task BeginAsync(Guid agentId, BiosPasswordMode mode, Guid? credentialId, string? credentialName, string correlationId,
-            string requestedBy, DateTime at, CancellationToken ct);
-
-        /// <summary>Applies an agent's password-change result. Null when no pending escrow entry matches the agent and correlation id.</summary>
-        Task<BiosPasswordEscrow?> CompleteAsync(Guid agentId, string correlationId, BiosPasswordResult result, DateTime at, CancellationToken ct);
-    }
-
     /// <summary>The console's BIOS-password escrow-state store, over the module's own database.</summary>
     public sealed class BiosPasswordEscrowStore(IModuleDb db) : IBiosPasswordEscrowStore
     {
@@ -53,7 +37,7 @@ namespace Obmelor.Module.Bios
             "FROM Mod_bios_PasswordEscrow WHERE AgentId = @AgentId", new { AgentId = agentId.ToString() }, ct)).Select(Map).FirstOrDefault();
 
         public Task BeginAsync(Guid agentId, BiosPasswordMode mode, Guid? credentialId, string? credentialName, string correlationId,
-            string requestedBy, DateTime at, CancellationToken ct)
+            string? requestedBy, DateTime at, CancellationToken ct)
         {
             // GUIDs and enums are stored as their text forms, matching what Map parses back.
             var args = new
@@ -63,7 +47,7 @@ namespace Obmelor.Module.Bios
                 CredentialId = credentialId?.ToString(),
                 CredentialName = credentialName,
                 CorrelationId = correlationId,
-                RequestedBy = requestedBy,
+                RequestedBy = requestedBy ?? "unknown",
                 RequestedAt = at.ToString(DateFormat, CultureInfo.InvariantCulture)
             };
 

@@ -13,7 +13,7 @@ public sealed class BiosRemediationStore : IBiosRemediationStore
     public BiosRemediationStore(IModuleDb db) => _db = db;
 
     public Task StartAsync(Guid agentId, string? baselineName, IReadOnlyList<BiosApplySetting> settings,
-        string requestedBy, DateTime at, CancellationToken ct)
+        string? requestedBy, DateTime at, CancellationToken ct)
     {
         // One set of rows per agent: starting a new apply deletes every earlier row for the agent,
         // whatever its outcome, inside the same transaction as the inserts, so history is only the
@@ -26,7 +26,7 @@ public sealed class BiosRemediationStore : IBiosRemediationStore
         commands.AddRange(settings.Select(s => new ModuleDbCommand(
             "INSERT INTO Mod_bios_Remediations (AgentId, SettingName, DesiredValue, Outcome, BaselineName, RequestedBy, RequestedAt)\r\n"
             + "VALUES (@AgentId, @SettingName, @DesiredValue, 'Sent', @BaselineName, @RequestedBy, @RequestedAt)",
-            new { AgentId = agent, SettingName = s.Name, DesiredValue = s.Value, BaselineName = baselineName, RequestedBy = requestedBy,
+            new { AgentId = agent, SettingName = s.Name, DesiredValue = s.Value, BaselineName = baselineName, RequestedBy = requestedBy ?? "unknown",
                   RequestedAt = at.ToString(DateFormat, CultureInfo.InvariantCulture) })));
         return _db.ExecuteInTransactionAsync(commands, ct);
     }

@@ -227,7 +227,7 @@ internal static class BiosRemediationAudit
     {
         Username = user, Success = true,
         EventType = "bios.remediation-requested",
-        Severity = AuditSeverity.Notice,
+        Severity = AuditSeverity.Warning,
         AgentId = agent.AgentId, AgentHostname = agent.Hostname,
         Action = "Remediate", ResourceType = "Agent", ResourceId = agent.AgentId.ToString(),
         Description = $"Sent {settings.Count} drifted BIOS attribute(s) of baseline '{BiosReportHandler.Sanitize(agent.Baseline?.Name)}' "
@@ -258,7 +258,7 @@ internal static class BiosRemediationAudit
         {
             Username = "system", Success = success,
             EventType = "bios.remediation-result",
-            Severity = success ? AuditSeverity.Info : AuditSeverity.Notice,
+            Severity = success ? AuditSeverity.Information : AuditSeverity.Warning,
             AgentId = agentId, AgentHostname = hostname,
             Action = "RemediateResult", ResourceType = "Agent", ResourceId = agentId.ToString(),
             ErrorMessage = success ? null : result.Error ?? $"{failed} attribute(s) failed.",

@@ -137,7 +137,7 @@ public sealed class BiosStore : IBiosStore {
   /// A null, empty or whitespace vendor or model drops that filter, so GetCatalogAsync(null, null)
   /// returns the whole catalog. Matching ignores case through LOWER on both sides.
   /// </summary>
-  public async Task<IReadOnlyList<BiosCatalogEntry>> GetCatalogAsync(string vendor, string model, CancellationToken ct) {
+  public async Task<IReadOnlyList<BiosCatalogEntry>> GetCatalogAsync(string? vendor, string? model, CancellationToken ct) {
     vendor = Clean(vendor)!;
     model = Clean(model)!;
     var sql =

@@ -189,5 +189,6 @@ public enum BiosEscrowState
     Pending,
     Confirmed,
     Failed,
-    Unverified
+    Unverified,
+    Unknown
 }

@@ -1,4 +1,4 @@
-namespace Obmelor.Module.Bios.Models;
+namespace Obmelor.Module.Bios;
 
 /// <summary>A stored baseline, with its settings.</summary>
 /// <param name="Settings">vendor attribute name -> desired value.</param>
@@ -24,7 +24,3 @@ public sealed record BiosBaselineRequest(
     string ModelMatch,
     bool Enabled,
     IReadOnlyDictionary<string, string> Settings);
-
-/// <summary>One reason a baseline will not save.</summary>
-/// <param name="Setting">The offending vendor attribute, null for whole-record problems.</param>
-public sealed record BiosBaselineProblem(string Error, string? Setting = null);

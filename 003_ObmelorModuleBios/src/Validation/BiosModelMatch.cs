@@ -1,4 +1,4 @@
-namespace Obmelor.Module.Bios.Validation;
+namespace Obmelor.Module.Bios;
 
 /// <summary>
 /// How a baseline picks the models it applies to.
