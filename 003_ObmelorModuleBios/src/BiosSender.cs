@@ -27,7 +27,7 @@ public sealed class BiosSender : IBiosSender
             return BiosSendOutcome.NotSupported;
 
         return await _messages.SendToAgentAsync(agentId,
-            new ModuleMessage("bios", BiosMessages.Collect, Guid.NewGuid().ToString("N"), null), ct)
+            new ModuleMessage("bios", BiosMessages.Collect, Guid.NewGuid().ToString("N"), "{}"), ct)
             ? BiosSendOutcome.Sent
             : BiosSendOutcome.NotConnected;
     }
