@@ -510,8 +510,12 @@ public class AuditEvent
         // gives "was disable by".
         return new AuditEvent
         {
-            // The event type is composed from the resource and the action performed.
-            EventType = AuditEventTypes.Compose("ScheduledJob", action),
+            // The event type is the family with the action's past-tense verb, as AuditEventTypes names them.
+            EventType = AuditEventTypes.Compose(AuditEventTypes.Families.ScheduledJob, action switch
+            {
+                "Create" => "Created", "Update" => "Updated", "Delete" => "Deleted",
+                "Enable" => "Resumed", "Disable" => "Paused", _ => action
+            }),
             Severity = AuditSeverity.Information,
             Username = username,
             IpAddress = ipAddress,

@@ -132,10 +132,10 @@ public class FileAuditProvider : AuditProviderBase
         // All matching events from the range are held in memory. Sorting by Timestamp happens
         // before Skip and Take, so paging is stable across calls.
         var results = new List<AuditEvent>();
-        // With no FromDate the range defaults to the last seven days up to today, using local
-        // time. Only whole-day files in that range are read.
-        var fromDate = filter.FromDate?.Date ?? DateTime.Now.AddDays(-7).Date;
+        // With no FromDate the range defaults to the seven days before ToDate (or today), using
+        // local time. Only whole-day files in that range are read.
         var toDate = filter.ToDate?.Date ?? DateTime.Now.Date;
+        var fromDate = filter.FromDate?.Date ?? toDate.AddDays(-7);
 
         // Iterate through date range
         for (var date = fromDate; date <= toDate; date = date.AddDays(1))
@@ -184,8 +184,8 @@ public class FileAuditProvider : AuditProviderBase
         ThrowIfNotInitialized();
 
         long count = 0;
-        var fromDate = filter.FromDate?.Date ?? DateTime.Now.AddDays(-7).Date;
         var toDate = filter.ToDate?.Date ?? DateTime.Now.Date;
+        var fromDate = filter.FromDate?.Date ?? toDate.AddDays(-7);
 
         for (var date = fromDate; date <= toDate; date = date.AddDays(1))
         {
@@ -400,6 +400,7 @@ public class FileAuditProvider : AuditProviderBase
 
     protected override async ValueTask DisposeAsyncCore()
     {
+        if (_disposed) return;
         // Flush any remaining buffered events before disposing
         if (_initialized)
         {

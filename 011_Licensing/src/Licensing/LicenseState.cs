@@ -67,7 +67,7 @@ internal class LicenseState : ICerberusLicense
         _expiresAt = info?.NotAfter.UtcDateTime;
         // Truncates toward zero, so 1.9 days left reads as 1; null once expired, including during
         // grace.
-        _daysUntilExpiry = !IsExpired && info != null ? (int)(notAfter - DateTimeOffset.UtcNow).TotalDays : null;
+        _daysUntilExpiry = !IsExpired && !IsInGracePeriod && info != null ? (int)(notAfter - DateTimeOffset.UtcNow).TotalDays : null;
         _licenseType = info?.Type.ToString() ?? string.Empty;
         _customerName = info?.Customer.Name ?? string.Empty;
         _licenseId = info?.LicenseId ?? string.Empty;

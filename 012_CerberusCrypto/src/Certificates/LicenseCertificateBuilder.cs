@@ -119,8 +119,7 @@ public class LicenseCertificateBuilder
         // the CA certificate; Create throws if notBefore is after the expiry or falls outside the
         // CA's validity.
         var certificate = req.Create(
-            caCertWithPrivateKey.SubjectName,
-            X509SignatureGenerator.CreateForRSA(caPrivateKey, RSASignaturePadding.Pkcs1),
+            caCertWithPrivateKey,
             notBefore,
             request.LicenseExpiry,
             serialNumber);
