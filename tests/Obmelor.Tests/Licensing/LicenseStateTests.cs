@@ -68,15 +68,17 @@ public class LicenseStateTests
     }
 
     [Fact]
-    public void MissingProduct_OrInfo_IsUnlicensed()
+    public void MissingProduct_OrInfo_IsUnlicensed_AndRestrictionsAreReported()
     {
-        var bound = new ProductInfo { Code = "obmelor", MaxVersion = "2.0", HardwareId = "abc" };
-
         Assert.False(new LicenseState(true, Info(30, 0), null, false, true, true, false, "m").IsLicensed);
-        var state = LicenseState.CreateUnlicensed("m");
-        Assert.Equal((false, true, "m"), (state.IsLicensed, state.IsExpired, state.MachineId));
-        Assert.Empty(state.GetLicenseInfo().LicenseId);
+        var unlicensed = LicenseState.CreateUnlicensed("m");
+        Assert.Equal((false, true, "m"), (unlicensed.IsLicensed, unlicensed.IsExpired, unlicensed.MachineId));
+        Assert.Empty(unlicensed.GetLicenseInfo().LicenseId);
+
+        var bound = new ProductInfo { Code = "obmelor", MaxVersion = "2.0", HardwareId = "abc" };
         var restricted = new LicenseState(true, Info(30, 0), bound, false, true, true, false, "m");
-        Assert.Equal((true, true, false), (restricted.IsVersionRestricted, restricted.IsHardwareBound, new LicenseState(true, Info(30, 0), Product, false, true, true, false, "m").IsVersionRestricted));
+        var open = new LicenseState(true, Info(30, 0), Product, false, true, true, false, "m");
+        Assert.Equal((true, true), (restricted.IsVersionRestricted, restricted.IsHardwareBound));
+        Assert.Equal((false, false), (open.IsVersionRestricted, open.IsHardwareBound));
     }
 }
