@@ -1,0 +1,12 @@
+namespace Obmelor.Shared.Enums;
+
+/// <summary>
+/// Operating system family an agent reports.
+/// </summary>
+public enum AgentOperatingSystem
+{
+    Unknown,
+    Windows,
+    Linux,
+    MacOs
+}
