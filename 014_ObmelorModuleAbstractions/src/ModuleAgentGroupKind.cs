@@ -1,0 +1,10 @@
+namespace Obmelor.Module.Abstractions;
+
+/// <summary>
+/// Kinds of agent group.
+/// </summary>
+public enum ModuleAgentGroupKind
+{
+    Collection,
+    Tag
+}
