@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using Npgsql;
@@ -8,9 +9,10 @@ namespace Obmelor.Server.Data;
 
 /// <summary>
 /// <see cref="IModuleDb"/> on Dapper over SQLite or PostgreSQL. Each call opens its own pooled
-/// connection; Dapper expands <c>IN @List</c> parameters and runs multi-statement scripts as given.
+/// connection; multi-statement scripts run as given. Dapper expands <c>IN @List</c> on SQLite but
+/// passes the list as one array to Npgsql, so on PostgreSQL it is written <c>= ANY(@List)</c>.
 /// </summary>
-public sealed class ModuleDb : IModuleDb
+public sealed partial class ModuleDb : IModuleDb
 {
     private readonly string _connectionString;
 
@@ -52,7 +54,7 @@ public sealed class ModuleDb : IModuleDb
     public async Task<IReadOnlyList<T>> QueryAsync<T>(string sql, object? param, CancellationToken ct = default)
     {
         await using var connection = await OpenAsync(ct);
-        var rows = await connection.QueryAsync<T>(new CommandDefinition(sql, param, cancellationToken: ct));
+        var rows = await connection.QueryAsync<T>(new CommandDefinition(ForEngine(sql), param, cancellationToken: ct));
         return rows.AsList();
     }
 
@@ -60,7 +62,7 @@ public sealed class ModuleDb : IModuleDb
     public async Task<int> ExecuteAsync(string sql, object? param, CancellationToken ct = default)
     {
         await using var connection = await OpenAsync(ct);
-        return await connection.ExecuteAsync(new CommandDefinition(sql, param, cancellationToken: ct));
+        return await connection.ExecuteAsync(new CommandDefinition(ForEngine(sql), param, cancellationToken: ct));
     }
 
     /// <inheritdoc />
@@ -69,9 +71,15 @@ public sealed class ModuleDb : IModuleDb
         await using var connection = await OpenAsync(ct);
         await using var transaction = await connection.BeginTransactionAsync(ct);
         foreach (var command in commands)
-            await connection.ExecuteAsync(new CommandDefinition(command.Sql, command.Parameters, transaction, cancellationToken: ct));
+            await connection.ExecuteAsync(new CommandDefinition(ForEngine(command.Sql), command.Parameters, transaction, cancellationToken: ct));
         await transaction.CommitAsync(ct);
     }
+
+    private string ForEngine(string sql) =>
+        IsPostgres ? InList().Replace(sql, m => m.Groups[1].Success ? $"<> ALL({m.Groups[2].Value})" : $"= ANY({m.Groups[2].Value})") : sql;
+
+    [GeneratedRegex(@"\b(NOT\s+)?IN\s+(@\w+)", RegexOptions.IgnoreCase)]
+    private static partial Regex InList();
 
     private async Task<DbConnection> OpenAsync(CancellationToken ct)
     {

@@ -45,7 +45,7 @@ public class StartupTests
             "INSERT INTO Agents (Id, Hostname, OperatingSystem, Tags, FirstSeen, LastSeen) VALUES (@A, 'a', 'Windows', '', 'x', 'x'); " +
             "INSERT INTO Agents (Id, Hostname, OperatingSystem, Tags, FirstSeen, LastSeen) VALUES (@B, 'b', 'Linux', '', 'x', 'x');",
             new { A = a, B = b });
-        Assert.Equal(["a", "b"], await db.QueryAsync<string>("SELECT Hostname FROM Agents WHERE Id IN @Ids ORDER BY Hostname", new { Ids = new[] { a, b } }));
+        Assert.Equal(["a", "b"], await db.QueryAsync<string>("SELECT Hostname FROM Agents WHERE Id IN @Ids AND Id NOT IN @None ORDER BY Hostname", new { Ids = new[] { a, b }, None = new[] { "x" } }));
 
         // The second command breaks the primary key, so the first is rolled back with it.
         await Assert.ThrowsAnyAsync<Exception>(() => db.ExecuteInTransactionAsync(
