@@ -6,10 +6,10 @@ namespace Obmelor.Module.Abstractions;
 /// </summary>
 public interface IModuleDb
 {
-    Task<IReadOnlyList<T>> QueryAsync<T>(string sql, object? param, CancellationToken ct = default);
+    Task<IReadOnlyList<T>> QueryAsync<T>(string sql, object? param = null, CancellationToken ct = default);
 
     /// <summary>Runs a statement and returns the number of rows it touched.</summary>
-    Task<int> ExecuteAsync(string sql, object? param, CancellationToken ct = default);
+    Task<int> ExecuteAsync(string sql, object? param = null, CancellationToken ct = default);
 
     /// <summary>Runs the commands in order in one transaction.</summary>
     Task ExecuteInTransactionAsync(IReadOnlyList<ModuleDbCommand> commands, CancellationToken ct = default);
