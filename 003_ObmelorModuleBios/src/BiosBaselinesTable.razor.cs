@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Obmelor.Server.Components.Policies;
 using Obmelor.Server.Components.Shared;
 using Obmelor.Server.Services;
 

@@ -6,7 +6,6 @@ using Obmelor.Module.Abstractions;
 using Obmelor.Module.Bios.Components;
 using Obmelor.Server.Components.Shared;
 using Obmelor.Server.Services;
-using Obmelor.UI.Shared.Display;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
