@@ -1289,7 +1289,7 @@ public class BiosAgentTab : ComponentBase, IAsyncDisposable
         {
             var outcome = await Sender.RequestCollectAsync(AgentId);
             var message = Localizer[$"Bios.Send.{outcome}"];
-            // Every outcome other than Delivered is shown as an error; the toast text is looked up
+            // Every outcome other than Sent is shown as an error; the toast text is looked up
             // by the enum name, so each BiosSendOutcome value needs a "Bios.Send.{outcome}"
             // resource.
             if (outcome == BiosSendOutcome.Sent)
