@@ -222,7 +222,7 @@ public sealed class SysmonDemoFleet
             // Agents that are not installed, have no status row or are not demo members still use
             // a slot in the schedule, but they are skipped and get no report or notification.
             var current = _status.Get(id)?.Report;
-            if (current is null || !current.Installed)
+            if (!IsDemo(id) || current is null || !current.Installed)
                 continue;
             _status.SetReport(id,
                 current with { ConfigLoaded = true, ConfigHash = hash, ConfigFile = DemoConfigFile, Error = null },

@@ -1,5 +1,3 @@
-using Obmelor.Module.Sysmon.Sysmon;
-
 namespace Obmelor.Module.Sysmon;
 
 /// <summary>A deploy target — a group or a single agent — for the server selector.</summary>
