@@ -7,4 +7,3 @@ global using Microsoft.AspNetCore.Components.Web;
 global using Microsoft.AspNetCore.Authorization;
 global using Microsoft.Extensions.DependencyInjection;
 global using Microsoft.JSInterop;
-global using Obmelor.UI.Shared.DataGridProvider;
