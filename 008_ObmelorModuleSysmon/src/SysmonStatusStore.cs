@@ -59,9 +59,12 @@ public sealed class SysmonStatusStore
 
     private void Save(SysmonAgentStatus status)
     {
-        // TryUpdate only succeeds for an id already marked, so other agents go to the table.
-        if (_transient.TryGetValue(status.AgentId, out var kept) && _transient.TryUpdate(status.AgentId, status, kept))
+        // Marks are never lifted, so a marked agent stays in memory.
+        if (_transient.ContainsKey(status.AgentId))
+        {
+            _transient[status.AgentId] = status;
             return;
+        }
         var r = status.Report;
         SysmonDb.Wait(() => _db.ExecuteAsync(Upsert, new
         {
