@@ -23,8 +23,8 @@ public sealed class SysmonConfigDocument
     public string? SchemaVersion { get; }
 
     /// <summary>
-    /// Throws <see cref="SysmonConfigException"/> when the bytes are not well-formed XML (a DTD
-    /// counts as malformed) or the root element is not &lt;Sysmon&gt;.
+    /// Throws <see cref="SysmonConfigException"/> when the bytes are not well-formed XML or the
+    /// root element is not &lt;Sysmon&gt;.
     /// </summary>
     public static SysmonConfigDocument Load(byte[] content)
     {
