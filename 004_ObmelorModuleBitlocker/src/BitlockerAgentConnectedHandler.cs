@@ -1,5 +1,4 @@
 using Obmelor.Module.Abstractions;
-using Obmelor.UI.Shared.Grids;
 using System.Collections.Concurrent;
 
 namespace Obmelor.Module.Bitlocker;

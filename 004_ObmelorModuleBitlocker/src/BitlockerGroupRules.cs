@@ -1,5 +1,3 @@
-using Obmelor.Shared.Contracts;
-
 namespace Obmelor.Module.Bitlocker;
 
 /// <summary>Input rules for policy and assignment bodies, and the messages their errors carry.</summary>

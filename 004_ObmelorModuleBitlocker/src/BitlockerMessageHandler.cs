@@ -1,5 +1,4 @@
 using Obmelor.Module.Abstractions;
-using Obmelor.UI.Shared.Grids;
 using Microsoft.Extensions.Logging;
 
 namespace Obmelor.Module.Bitlocker;

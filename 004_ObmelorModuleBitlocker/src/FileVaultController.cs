@@ -41,9 +41,9 @@ public sealed class FileVaultController : ControllerBase
         return outcome switch
         {
             FileVaultRotateOutcome.Sent => Ok(ApiResponse<string>.Ok(code)),
-            FileVaultRotateOutcome.CredentialRequired => BadRequest(ApiResponse<string>.Fail(
+            FileVaultRotateOutcome.NothingToRotateWith => BadRequest(ApiResponse<string>.Fail(
                 "No key is escrowed yet: give the current personal recovery key, or an unlock user's name and password.")),
-            FileVaultRotateOutcome.DecryptFailed => StatusCode(500, ApiResponse<string>.Fail(
+            FileVaultRotateOutcome.NotARecoveryKey => StatusCode(500, ApiResponse<string>.Fail(
                 "The escrowed key could not be decrypted: give the current personal recovery key or an unlock user's password.")),
             FileVaultRotateOutcome.Forbidden => StatusCode(403, ApiResponse<string>.Fail(
                 "Rotating requires bitlocker.manage.")),

@@ -39,5 +39,5 @@ public static class FileVaultMessages
     /// check. Example: ABCD-1234-EFGH-5678-IJKL-9012 passes.
     /// </summary>
     private static readonly System.Text.RegularExpressions.Regex KeyShape =
-        new("^[A-Z0-9]{4}(?:-[A-Z0-9]{4}){5}$", System.Text.RegularExpressions.RegexOptions.Compiled);
+        new("^[A-Z0-9]{4}(?:-[A-Z0-9]{4}){5}\\z", System.Text.RegularExpressions.RegexOptions.Compiled);
 }
