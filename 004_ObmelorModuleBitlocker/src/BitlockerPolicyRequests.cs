@@ -1,0 +1,18 @@
+namespace Obmelor.Module.Bitlocker;
+
+/// <summary>The body that creates or replaces a policy; checked by <see cref="BitlockerPolicyRules.Check(BitlockerPolicyRequest?)"/>.</summary>
+public sealed record BitlockerPolicyRequest(
+    string Name,
+    string? Description,
+    BitlockerEncryptionMethod EncryptionMethod,
+    BitlockerOsProtector OsProtector,
+    bool Enabled = true,
+    bool EncryptFullVolume = false,
+    bool RequireEscrowBeforeEnable = true,
+    bool AutoProtect = true);
+
+/// <summary>The body that assigns a policy to an agent, collection or tag; it takes the next free priority.</summary>
+public sealed record BitlockerAssignmentRequest(
+    long PolicyId,
+    BitlockerTargetKind TargetKind,
+    string? TargetKey);
