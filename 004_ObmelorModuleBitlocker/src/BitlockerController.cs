@@ -7,8 +7,8 @@ namespace Obmelor.Module.Bitlocker;
 
 /// <summary>
 /// REST over the BitLocker stores: settings, policies, assignments and their order, per-agent overrides, the
-/// effective policy, the reported volumes, and an apply now. Reading needs bitlocker.view, changing
-/// bitlocker.manage, a Decrypt override also bitlocker.decrypt.
+/// effective policy, the reported volumes, an apply now, the PINs, and protect / encrypt. Reading needs bitlocker.view,
+/// changing bitlocker.manage, a Decrypt override also bitlocker.decrypt, a PIN reveal bitlocker.pin.reveal.
 /// </summary>
 [ApiController]
 [Microsoft.AspNetCore.Mvc.Route("api/bitlocker")]
@@ -159,6 +159,66 @@ public sealed class BitlockerController : ControllerBase
     [Authorize(Policy = ManagePolicy)]
     public async Task<ActionResult<ApiResponse<string>>> Apply(Guid id, [FromServices] IBitlockerEnforcement enforcement, CancellationToken ct) =>
         Ok(ApiResponse<string>.Ok((await enforcement.ReevaluateAsync(id, ct)).ToString()));
+
+    [HttpPut("policies/{id:long}/pin")]
+    [Authorize(Policy = ManagePolicy)]
+    public async Task<ActionResult<ApiResponse<string>>> SetPolicyPin(long id, [FromBody] BitlockerPinRequest body,
+        [FromServices] IBitlockerPinService pins, CancellationToken ct) =>
+        Pin(await pins.SetPolicyPinAsync(id, body.Pin, Username, ct));
+
+    [HttpPost("policies/{id:long}/pin/reveal")]
+    [Authorize(Policy = ViewPolicy)]
+    public async Task<ActionResult<ApiResponse<string>>> RevealPolicyPin(long id, [FromServices] IBitlockerPinService pins, CancellationToken ct) =>
+        Pin(await pins.RevealPolicyPinAsync(id, User, ct));
+
+    [HttpPut("agents/{id:guid}/pin")]
+    [Authorize(Policy = ManagePolicy)]
+    public async Task<ActionResult<ApiResponse<string>>> SetAgentPin(Guid id, [FromBody] BitlockerPinRequest body,
+        [FromServices] IBitlockerPinService pins, CancellationToken ct) =>
+        Pin(await pins.SetAgentPinAsync(id, body.Pin, Username, ct));
+
+    [HttpPost("agents/{id:guid}/pin/reveal")]
+    [Authorize(Policy = ViewPolicy)]
+    public async Task<ActionResult<ApiResponse<string>>> RevealAgentPin(Guid id, [FromServices] IBitlockerPinService pins, CancellationToken ct) =>
+        Pin(await pins.RevealAgentPinAsync(id, User, ct));
+
+    [HttpGet("agents/{id:guid}/protect")]
+    [Authorize(Policy = ViewPolicy)]
+    public async Task<ActionResult<ApiResponse<BitlockerProtectPlan>>> ProtectPlan(Guid id, [FromServices] IBitlockerProtectAndManage protect, CancellationToken ct) =>
+        Ok(ApiResponse<BitlockerProtectPlan>.Ok(await protect.PlanAsync(id, ct)));
+
+    [HttpPost("agents/{id:guid}/protect")]
+    [Authorize(Policy = ManagePolicy)]
+    public async Task<ActionResult<ApiResponse<BitlockerProtectResult>>> Protect(Guid id, [FromBody] BitlockerProtectRequest body,
+        [FromServices] IBitlockerProtectAndManage protect, CancellationToken ct) =>
+        Run(await protect.ProtectAsync(id, body, Username, ct));
+
+    [HttpGet("agents/{id:guid}/encrypt")]
+    [Authorize(Policy = ViewPolicy)]
+    public async Task<ActionResult<ApiResponse<BitlockerProtectPlan>>> EncryptPlan(Guid id, [FromServices] IBitlockerEncryptAndManage encrypt, CancellationToken ct) =>
+        Ok(ApiResponse<BitlockerProtectPlan>.Ok(await encrypt.PlanAsync(id, ct)));
+
+    [HttpPost("agents/{id:guid}/encrypt")]
+    [Authorize(Policy = ManagePolicy)]
+    public async Task<ActionResult<ApiResponse<BitlockerProtectResult>>> Encrypt(Guid id, [FromBody] BitlockerProtectRequest body,
+        [FromServices] IBitlockerEncryptAndManage encrypt, CancellationToken ct) =>
+        Run(await encrypt.EncryptAsync(id, body, Username, ct));
+
+    /// <summary>Started is 200; every other outcome is 409 with the outcome as the message.</summary>
+    private ActionResult<ApiResponse<BitlockerProtectResult>> Run(BitlockerProtectResult result) =>
+        result.Outcome == BitlockerProtectOutcome.Started
+            ? Ok(ApiResponse<BitlockerProtectResult>.Ok(result))
+            : Conflict(ApiResponse<BitlockerProtectResult>.Fail(result.Outcome.ToString(), result));
+
+    private ActionResult<ApiResponse<string>> Pin(BitlockerPinResult result) => result.Outcome switch
+    {
+        BitlockerPinOutcome.Set or BitlockerPinOutcome.Cleared => Ok(ApiResponse<string>.Ok(result.Outcome.ToString())),
+        BitlockerPinOutcome.Revealed => Ok(ApiResponse<string>.Ok(result.Pin!)),
+        BitlockerPinOutcome.Invalid => BadRequest(ApiResponse<string>.Fail("A PIN is 4 to 20 digits.")),
+        BitlockerPinOutcome.NotFound => NotFound(ApiResponse<string>.Fail("Nothing found to set or reveal.")),
+        BitlockerPinOutcome.Forbidden => StatusCode(403, ApiResponse<string>.Fail("Revealing a PIN requires bitlocker.pin.reveal.")),
+        _ => StatusCode(500, ApiResponse<string>.Fail("The reveal could not be audited, so the PIN was withheld."))
+    };
 
     private async Task<ActionResult<ApiResponse<BitlockerPolicy>>> PolicyAsync(Func<Task<BitlockerPolicy?>> change)
     {

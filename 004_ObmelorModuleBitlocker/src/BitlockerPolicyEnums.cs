@@ -40,6 +40,7 @@ public enum BitlockerOverrideMode
 }
 
 /// <summary>What enforcement drives a computer towards.</summary>
+[JsonConverter(typeof(BitlockerEnumName<BitlockerEffectiveMode>))]
 public enum BitlockerEffectiveMode
 {
     None,
@@ -48,6 +49,7 @@ public enum BitlockerEffectiveMode
 }
 
 /// <summary>Where an effective policy came from.</summary>
+[JsonConverter(typeof(BitlockerEnumName<BitlockerPolicySource>))]
 public enum BitlockerPolicySource
 {
     None,
