@@ -45,6 +45,9 @@ public sealed record RestartAgentStateRecord(
 {
     /// <summary>True when another server instance holds the pending restart (show a banner).</summary>
     public bool HeldByAnotherServer => Held == false && HeldBy is not null;
+
+    /// <summary>True once the agent has acknowledged a policy; only an ack writes <see cref="Held"/>.</summary>
+    public bool AckReceived => Held is not null;
 }
 
 /// <summary>One restart event in an agent's narrative timeline.</summary>

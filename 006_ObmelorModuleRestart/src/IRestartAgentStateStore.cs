@@ -8,7 +8,7 @@ namespace Obmelor.Module.Restart;
 public interface IRestartAgentStateStore
 {
     /// <summary>An agent's state.</summary>
-    Task<RestartAgentStateRecord> GetAsync(Guid agentId, CancellationToken ct);
+    Task<RestartAgentStateRecord?> GetAsync(Guid agentId, CancellationToken ct = default);
 
     /// <summary>The states of many agents, keyed by agent.</summary>
     Task<IReadOnlyDictionary<Guid, RestartAgentStateRecord>> GetManyAsync(
@@ -32,7 +32,7 @@ public interface IRestartAgentStateStore
     Task<bool> SaveAsync(Guid agentId, RestartStateReport report, CancellationToken ct);
 
     /// <summary>Recent transitions for one agent.</summary>
-    Task<IReadOnlyList<RestartAgentEvent>> GetEventsAsync(Guid agentId, int take, CancellationToken ct);
+    Task<IReadOnlyList<RestartAgentEvent>> GetEventsAsync(Guid agentId, int take, CancellationToken ct = default);
 
     /// <summary>
     /// Records that an agent acknowledged a policy.

@@ -6,5 +6,5 @@ namespace Obmelor.Module.Restart;
 public interface IRestartFleetService
 {
     /// <summary>Builds the current snapshot.</summary>
-    Task<RestartFleetView> GetAsync(CancellationToken ct);
+    Task<RestartFleetView> GetAsync(CancellationToken ct = default);
 }

@@ -3,8 +3,8 @@ namespace Obmelor.Module.Restart;
 /// <summary>Persistence for policies and assignments. The agent's fetch buffer slices this per agent.</summary>
 public interface IRestartPolicyStore
 {
-    Task<IReadOnlyList<RestartPolicyRecord>> GetPoliciesAsync(CancellationToken ct);
-    Task<RestartPolicyRecord?> GetPolicyAsync(long id, CancellationToken ct);
+    Task<IReadOnlyList<RestartPolicyRecord>> GetPoliciesAsync(CancellationToken ct = default);
+    Task<RestartPolicyRecord?> GetPolicyAsync(long id, CancellationToken ct = default);
     /// <summary>
     /// The store takes the creating user and time from the caller rather than reading them itself.
     /// </summary>
@@ -18,7 +18,7 @@ public interface IRestartPolicyStore
     /// <summary>Deletes a policy <i>and</i> every assignment that references it, atomically.</summary>
     Task<bool> DeletePolicyAsync(long id, CancellationToken ct);
 
-    Task<IReadOnlyList<RestartAssignment>> GetAssignmentsAsync(CancellationToken ct);
+    Task<IReadOnlyList<RestartAssignment>> GetAssignmentsAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Creates an assignment <i>and</i> recompiles its target expansion in the same transaction, so

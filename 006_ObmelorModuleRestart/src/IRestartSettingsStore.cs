@@ -4,7 +4,7 @@ namespace Obmelor.Module.Restart;
 public interface IRestartSettingsStore
 {
     /// <summary>Returns the settings row. The row always exists; install seeds it.</summary>
-    Task<RestartSettings> GetAsync(CancellationToken ct);
+    Task<RestartSettings> GetAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Flips the kill switch: just the one bit, and it advances <c>SettingsVersion</c> in the same

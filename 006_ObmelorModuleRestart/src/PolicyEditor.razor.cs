@@ -19,7 +19,7 @@ namespace Obmelor.Module.Restart;
 /// </summary>
 [Authorize]
 [Route("/policies/restart/editor/{PolicyId:long}")]
-public class RestartPolicyEditorPage : ComponentBase
+public partial class RestartPolicyEditorPage : ComponentBase
 {
     internal const string BasePath = "policies/restart";
     internal const string NewPath = "policies/restart/new";
@@ -117,7 +117,7 @@ public class RestartPolicyEditorPage : ComponentBase
     private string TargetName(RestartAssignment a) => a.TargetKind switch
     {
         RestartTargetKind.Agent => _agents.FirstOrDefault(x => x.AgentId.ToString() == a.TargetKey)?.Hostname ?? a.TargetKey,
-        RestartTargetKind.Collection => _groups.FirstOrDefault(g => g.Kind == AgentGroupKind.Static && g.Key == a.TargetKey)?.Name ?? a.TargetKey,
+        RestartTargetKind.Collection => _groups.FirstOrDefault(g => g.Kind == ModuleAgentGroupKind.Collection && g.Key == a.TargetKey)?.Name ?? a.TargetKey,
         _ => a.TargetKey,
     };
 

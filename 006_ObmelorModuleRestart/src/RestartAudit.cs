@@ -43,7 +43,7 @@ internal static class RestartAudit
         return new AuditEvent
         {
             Username = user, Success = true, EventType = "restart.policy-changed",
-            Severity = unattendedFlip ? AuditSeverity.Warning : AuditSeverity.Info,
+            Severity = unattendedFlip ? AuditSeverity.Warning : AuditSeverity.Information,
             Action = action, ResourceType = "RestartPolicy", ResourceId = p.Id.ToString(),
             OldValue = unattendedFlip && previous is not null ? $"AllowUnattendedPrebootRestart={previous.AllowUnattendedPrebootRestart}" : null,
             NewValue = unattendedFlip ? $"AllowUnattendedPrebootRestart={p.AllowUnattendedPrebootRestart}" : null,

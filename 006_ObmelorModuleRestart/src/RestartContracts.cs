@@ -37,7 +37,7 @@ public sealed record RestartPolicyRequest
     public bool SkipOnBattery { get; init; } = true;
     public ActiveUserBehaviour ActiveUserBehaviour { get; init; }
     public bool NoUserRestartImmediately { get; init; }
-    public ServerMode ServerMode { get; init; } = ServerMode.AllowWithoutUser;
+    public ServerMode ServerMode { get; init; } = ServerMode.NotifyOnly;
     public bool RestartOnFileRenameOnly { get; init; }
     public int JitterMinutes { get; init; } = 30;
     public int RemoteSessionDeferMinutes { get; init; } = 60;

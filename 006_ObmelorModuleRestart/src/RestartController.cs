@@ -121,7 +121,7 @@ public sealed class RestartController : ControllerBase
         }
         var view = await fleet.GetAsync(ct);
         return Ok(ApiResponse<RestartFleetSlice>.Ok(
-            RestartFleetSlice.Of(view, only, skip, take)));
+            RestartFleetSlice.Of(view, only, skip, take, RestartPendingFleetTool.MaxTake)));
     }
 
     // ---- policies -------------------------------------------------------------

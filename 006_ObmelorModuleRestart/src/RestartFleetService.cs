@@ -24,10 +24,11 @@ public sealed class RestartFleetService(
 
     /// <summary>
     /// <c>true</c> for a row the fleet list should show: the agent reports a pending restart,
-    /// or its state is neither idle nor restarted.
+    /// or its state is not a settled one (idle, nothing pending, done, unmanaged, unknown).
     /// </summary>
     public static bool IsWaiting(RestartAgentStateRecord s) =>
-        s.Pending || s.State is not (RestartState.Idle or RestartState.Restarted);
+        s.Pending || s.State is not (RestartState.Idle or RestartState.Restarted or RestartState.NoPending
+            or RestartState.Completed or RestartState.NotManaged or RestartState.Unknown);
 
     /// <summary>
     /// Builds the view from one snapshot of all agent states, so counts, rows and holds agree with

@@ -1,5 +1,4 @@
 using Obmelor.Module.Abstractions;
-using Obmelor.Module.Restart.Components.Shared;
 using Obmelor.Server.Components.Shared;
 using Obmelor.Server.Services;
 using Obmelor.Shared.Restart;

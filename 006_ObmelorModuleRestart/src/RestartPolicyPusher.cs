@@ -63,16 +63,16 @@ public sealed class RestartPolicyResolver(IRestartPolicyStore store, IModuleHost
     }
 
     /// <summary>
-    /// The pending agents one assignment targets. A rule assignment targets one machine (is <i>that machine</i> pending?); a
+    /// The pending agents one assignment targets. An agent assignment targets one machine (is <i>that machine</i> pending?); a
     /// collection/tag assignment names a group (<i>which pending machines belong to it</i>?).
     /// </summary>
     private async Task<IReadOnlyList<Guid>> MatchedAsync(RestartAssignment a, IReadOnlyCollection<Guid> pending, CancellationToken ct)
     {
-        // A rule assignment targets ONE machine (the Key is the agent id); a collection or tag assignment names a group.
-        if (a.TargetKind is RestartTargetKind.Rule)
+        // An agent assignment targets ONE machine (the Key is the agent id); a collection or tag assignment names a group.
+        if (a.TargetKind is RestartTargetKind.Agent)
             return Guid.TryParse(a.TargetKey, out var id) && pending.Contains(id) ? [id] : [];
 
-        // Every kind other than Rule and Collection is queried as a tag group.
+        // Every kind other than Agent and Collection is queried as a tag group.
         var kind = a.TargetKind is RestartTargetKind.Collection ? ModuleAgentGroupKind.Collection : ModuleAgentGroupKind.Tag;
         // One pending machine: a single membership query instead of a member listing.
         if (pending.Count == 1)

@@ -52,7 +52,7 @@ public sealed class RestartPolicyService(
     {
       await settings.SetEnforcementEnabledAsync(wanted, ct);
       logger.LogWarning(
-        "Restart enforcement turned {State} by {User}", wanted ? "ON" : "OFF", RestartAudit.OneLine(user));
+        "Restart enforcement turned {State} by {User}", wanted ? "ON" : "OFF", RestartAudit.OneLine(user, 200));
       await AuditAsync(RestartAudit.SettingToggled(
         nameof(RestartSettings.EnforcementEnabled),
         current.EnforcementEnabled.ToString(), wanted.ToString(), user,
@@ -100,7 +100,7 @@ public sealed class RestartPolicyService(
     ThrowIfBadSchedule(request);
     // Unlike update and delete, creation does not publish a targeting change.
     RestartPolicyRecord created = await store.CreatePolicyAsync(request, user, DateTime.Now, ct);
-    await AuditAsync(RestartAudit.Policy("Create", created, user), ct);
+    await AuditAsync(RestartAudit.Policy("Create", created, user, null), ct);
     return created;
   }
 
@@ -168,7 +168,7 @@ public sealed class RestartPolicyService(
     {
       // A collection that the host returns no member list for counts as missing and is refused.
       if (request.TargetKind == RestartTargetKind.Collection
-          && await host.GetAgentGroupMembersAsync(ModuleAgentGroupKind.StaticCollection, key, ct) is null)
+          && await host.GetAgentGroupMembersAsync(ModuleAgentGroupKind.Collection, key, ct) is null)
         throw new ArgumentException("No such collection.", nameof(request));
       // 'all' takes the literal key; the host's name is the display text.
     }

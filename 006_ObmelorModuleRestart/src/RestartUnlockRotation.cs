@@ -98,7 +98,7 @@ public sealed class RestartUnlockRotation : IAgentEventHandler<ModuleMessageRece
             await _audit.LogAsync(new AuditEvent
             {
                 EventType = "restart.filevault-key-rotation-requested",
-                Severity = rotated ? AuditSeverity.Info : AuditSeverity.Warning,
+                Severity = rotated ? AuditSeverity.Information : AuditSeverity.Warning,
                 Username = "system:restart-policy",
                 AgentId = e.AgentId,
                 ResourceType = "RestartPolicy",
