@@ -1,7 +1,6 @@
 using Obmelor.Audit.Abstractions;
 using Obmelor.Server.Services;
 using Obmelor.Shared.Restart;
-using Obmelor.UI.Shared.Components;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Hosting;
