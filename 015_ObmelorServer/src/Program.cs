@@ -6,8 +6,10 @@ using Obmelor.Module.Restart;
 using Obmelor.Server.Agents;
 using Obmelor.Server.Audit;
 using Obmelor.Server.Auth;
+using Obmelor.Server.Components;
 using Obmelor.Server.Data;
 using Obmelor.Server.Events;
+using Obmelor.Server.Mcp;
 using Obmelor.Server.Modules;
 using Obmelor.Server.Scheduling;
 using Obmelor.Shared.Authorization;
@@ -80,6 +82,9 @@ services.AddAuthorization(options =>
         options.AddPolicy(PermissionPolicy.For(id), policy => policy.RequireAuthenticatedUser().RequireAssertion(c => users.Holds(c.User, id)));
 });
 
+services.AddObmelorUi();
+services.AddObmelorMcp();
+
 var mvc = services.AddControllers();
 foreach (var assembly in catalog.Assemblies)
     mvc.AddApplicationPart(assembly);
@@ -91,6 +96,8 @@ await app.Services.GetRequiredService<MigrationRunner>().RunAsync();
 
 app.UseAuthentication();
 app.UseAuthorization();
+app.MapObmelorUi();
+app.MapObmelorMcp();
 app.MapAccountEndpoints();
 app.MapControllers();
 app.MapHub<AgentHub>(AgentHub.Path);
@@ -98,7 +105,7 @@ app.Run();
 
 static Task StatusOrRedirect(Microsoft.AspNetCore.Authentication.RedirectContext<CookieAuthenticationOptions> context, int status)
 {
-    if (context.Request.Path.StartsWithSegments("/api"))
+    if (context.Request.Path.StartsWithSegments("/api") || context.Request.Path.StartsWithSegments(McpSetup.Path))
         context.Response.StatusCode = status;
     else
         context.Response.Redirect(context.RedirectUri);
