@@ -80,7 +80,8 @@ services.AddAuthorization(options =>
         options.AddPolicy(PermissionPolicy.For(id), policy => policy.RequireAuthenticatedUser().RequireAssertion(c => users.Holds(c.User, id)));
 });
 
-var mvc = services.AddControllers();
+// Enums travel as names over REST, as the module APIs expect ("names only").
+var mvc = services.AddControllers().AddJsonOptions(o => o.JsonSerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 foreach (var assembly in catalog.Assemblies)
     mvc.AddApplicationPart(assembly);
 foreach (var module in modules)
