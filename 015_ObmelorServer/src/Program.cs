@@ -85,7 +85,8 @@ services.AddAuthorization(options =>
 services.AddObmelorUi();
 services.AddObmelorMcp();
 
-var mvc = services.AddControllers();
+// Enums travel as names over REST, as the module APIs expect ("names only").
+var mvc = services.AddControllers().AddJsonOptions(o => o.JsonSerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 foreach (var assembly in catalog.Assemblies)
     mvc.AddApplicationPart(assembly);
 foreach (var module in modules)
