@@ -1,0 +1,146 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Claims;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Obmelor.Audit.Abstractions;
+using Obmelor.Module.Abstractions;
+using Obmelor.Server.Scheduling;
+using Obmelor.Server.Services;
+using Obmelor.Shared.Enums;
+using Obmelor.Shared.Restart;
+using Obmelor.Tests.Server;
+
+namespace Obmelor.Tests.Ui;
+
+/// <summary>
+/// The UI shell through the running server, on the Restart module's contributions: pages are
+/// requested over HTTP and read as the server prerenders them.
+/// </summary>
+public class ShellTests : IClassFixture<ShellTests.Factory>
+{
+    public sealed class Factory : ObmelorFactory;
+
+    private readonly Factory _factory;
+
+    public ShellTests(Factory factory) => _factory = factory;
+
+    [Fact]
+    public async Task Pages_SendAnonymousUsersToTheLoginForm()
+    {
+        var client = _factory.CreateAnonymousClient();
+
+        var redirect = await client.GetAsync("/agents");
+        Assert.Equal(HttpStatusCode.Redirect, redirect.StatusCode);
+        Assert.Equal("/login", redirect.Headers.Location!.AbsolutePath);
+        Assert.Contains("ReturnUrl=%2Fagents", redirect.Headers.Location.Query);
+
+        var login = await client.GetStringAsync("/login?ReturnUrl=%2Fagents");
+        Assert.Contains("action=\"account/login\"", login);
+        Assert.Contains("name=\"password\"", login);
+        Assert.Contains("value=\"/agents\"", login);
+    }
+
+    [Fact]
+    public async Task AgentsPage_ListsTheConnectedAgent_AndFiltersOnARestartField()
+    {
+        var hostname = "ui-" + Guid.NewGuid().ToString("N")[..8];
+        await using var agent = await _factory.ConnectAgentAsync(hostname: hostname);
+        await agent.SendAsync(new ModuleMessage("restart", "state", Guid.NewGuid().ToString(), JsonSerializer.Serialize(
+            new RestartStateReport { State = RestartState.Pending, Reasons = ["WindowsUpdate"], ReportedAt = DateTimeOffset.UtcNow },
+            RestartWire.Json)));
+        var client = await _factory.SignInAsync(UserRole.User);
+
+        var all = await client.GetStringAsync("/agents");
+        Assert.Contains($"href=\"agents/{agent.Id}\">{hostname}</a>", all);
+        Assert.Contains("<td>Online</td>", all);
+        Assert.Contains(hostname, await client.GetStringAsync("/agents?field=Module.restart.State&value=Pending"));
+        Assert.DoesNotContain(hostname, await client.GetStringAsync("/agents?field=Module.restart.State&value=Overdue"));
+        Assert.DoesNotContain(hostname, await client.GetStringAsync("/agents?field=Module.nosuch.State&value=Pending"));
+    }
+
+    [Fact]
+    public async Task AgentPage_ShowsTheRestartTab()
+    {
+        await using var agent = await _factory.ConnectAgentAsync(hostname: "tab-host");
+        var client = await _factory.SignInAsync(UserRole.User);
+
+        var page = await client.GetStringAsync($"/agents/{agent.Id}");
+
+        Assert.Contains("<h1>tab-host</h1>", page);
+        Assert.Contains($"href=\"agents/{agent.Id}?tab=restart\">Restart</a>", page);
+        Assert.Contains("data-testid=\"restart-agent-tab\"", page);
+    }
+
+    [Fact]
+    public async Task PoliciesPages_ShowTheRestartCard_Page_AndEditor()
+    {
+        var client = await _factory.SignInAsync(UserRole.Admin);
+        var created = await client.PostAsJsonAsync("/api/restart/policies", new { name = "Weekly window", description = "" });
+        created.EnsureSuccessStatusCode();
+        var id = (await created.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").GetProperty("id").GetInt64();
+
+        var policies = await client.GetStringAsync("/policies");
+        Assert.Contains("data-testid=\"restart-policies-summary\"", policies);
+        Assert.Contains("href=\"policies/restart\"", policies);
+        Assert.Contains("data-testid=\"restart-page\"", await client.GetStringAsync("/policies/restart"));
+        Assert.Contains("data-testid=\"restart-editor-page\"", await client.GetStringAsync("/policies/restart/new"));
+        Assert.Contains("value=\"Weekly window\"", await client.GetStringAsync($"/policies/restart/editor/{id}"));
+    }
+
+    [Fact]
+    public async Task RestartContributions_AreHidden_FromAUserWithoutRestartView()
+    {
+        await using var agent = await _factory.ConnectAgentAsync();
+        var client = await _factory.SignInAsync(UserRole.Viewer);
+
+        var policies = await client.GetStringAsync("/policies");
+        Assert.DoesNotContain("policies/restart", policies);
+        Assert.DoesNotContain("restart-policies-summary", policies);
+        Assert.Contains("No such policy page.", await client.GetStringAsync("/policies/restart"));
+        Assert.DoesNotContain("restart-agent-tab", await client.GetStringAsync($"/agents/{agent.Id}"));
+    }
+
+    [Fact]
+    public async Task AuditPage_ListsEvents_FilteredByAModuleType_WithItsLocalizedName()
+    {
+        var audit = _factory.Services.GetRequiredService<IAuditProvider>();
+        var marker = Guid.NewGuid().ToString("N");
+        await audit.LogAsync(new AuditEvent { EventType = "restart.policy-changed", Username = "admin", Description = "policy " + marker });
+        var client = await _factory.SignInAsync(UserRole.Viewer);
+
+        var matching = await client.GetStringAsync("/audit?type=restart.policy-changed");
+        Assert.Contains("policy " + marker, matching);
+        Assert.Contains("<td>Restart policy changed</td>", matching);
+        Assert.DoesNotContain(marker, await client.GetStringAsync("/audit?type=restart.settings-changed"));
+    }
+
+    [Fact]
+    public async Task Scheduler_OffersRunNow_ToAHolderOfThePermission_AndRunsTheRefreshLeasesAction()
+    {
+        Assert.Contains("Run now", await (await _factory.SignInAsync(UserRole.Admin)).GetStringAsync("/scheduler"));
+        var page = await (await _factory.SignInAsync(UserRole.User)).GetStringAsync("/scheduler");
+        Assert.Contains("Refresh restart policy leases", page);
+        Assert.DoesNotContain("Run now", page);
+
+        var runner = _factory.Services.GetRequiredService<ScheduledActionRunner>();
+        var result = await runner.RunNowAsync(Principal(UserRole.Admin), "restart.refresh-leases", "test");
+        Assert.Equal(0, result.AffectedCount);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
+            runner.RunNowAsync(Principal(UserRole.User), "restart.refresh-leases", "test"));
+    }
+
+    [Fact]
+    public void Localization_ReadsTheHostAndModuleTables_AndShowsAnUnknownKeyAsItself()
+    {
+        var text = _factory.Services.GetRequiredService<ILocalizationService>();
+
+        Assert.Equal("Restart", text["Restart.Tab.Title"]);
+        Assert.Equal("Save", text["Common.Save"]);
+        Assert.Equal("Done: 3 affected.", text.Get("Scheduler.Result", 3));
+        Assert.Equal("No.Such.Key", text["No.Such.Key"]);
+    }
+
+    private static ClaimsPrincipal Principal(UserRole role) => new(new ClaimsIdentity(
+        [new Claim(ClaimTypes.Name, role.ToString().ToLowerInvariant()), new Claim(ClaimTypes.Role, role.ToString())], "Test"));
+}
