@@ -7,7 +7,7 @@ namespace Obmelor.Server.Auth;
 /// <summary>
 /// The sign-in stand-in's endpoints. <c>POST /account/login</c> takes the form fields
 /// <c>username</c>, <c>password</c> and optional <c>returnUrl</c>, sets the auth cookie and
-/// redirects (local URLs only), or answers 401; <c>POST /account/logout</c> clears the cookie.
+/// redirects (local URLs only), or answers 401 (the login page's form is sent back to it); <c>POST /account/logout</c> clears the cookie.
 /// </summary>
 public static class AccountEndpoints
 {
@@ -17,8 +17,11 @@ public static class AccountEndpoints
         {
             var form = await http.Request.ReadFormAsync();
             var user = users.Verify(form["username"], form["password"]);
+            // The login page's form always sends returnUrl: it gets the page back with the failure shown.
             if (user is null)
-                return Results.Unauthorized();
+                return form.ContainsKey("returnUrl")
+                    ? Results.LocalRedirect("/login?failed=true&ReturnUrl=" + Uri.EscapeDataString(form["returnUrl"].ToString()))
+                    : Results.Unauthorized();
 
             var identity = new ClaimsIdentity(
                 [new Claim(ClaimTypes.Name, user.Username), new Claim(ClaimTypes.Role, user.Role.ToString())],
