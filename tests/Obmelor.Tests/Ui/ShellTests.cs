@@ -26,7 +26,7 @@ public class ShellTests : IClassFixture<ShellTests.Factory>
     public ShellTests(Factory factory) => _factory = factory;
 
     [Fact]
-    public async Task Pages_SendAnonymousUsersToTheLoginForm()
+    public async Task Pages_SendAnonymousUsersToTheLoginForm_WhichShowsAFailedSignIn()
     {
         var client = _factory.CreateAnonymousClient();
 
@@ -39,6 +39,15 @@ public class ShellTests : IClassFixture<ShellTests.Factory>
         Assert.Contains("action=\"account/login\"", login);
         Assert.Contains("name=\"password\"", login);
         Assert.Contains("value=\"/agents\"", login);
+
+        var failed = await client.PostAsync("/account/login", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["username"] = "admin",
+            ["password"] = "wrong",
+            ["returnUrl"] = "/agents"
+        }));
+        Assert.Equal("/login?failed=true&ReturnUrl=%2Fagents", failed.Headers.Location!.OriginalString);
+        Assert.Contains("Wrong user name or password.", await client.GetStringAsync(failed.Headers.Location.OriginalString));
     }
 
     [Fact]
