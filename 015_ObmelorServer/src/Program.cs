@@ -82,7 +82,7 @@ services.AddAuthorization(options =>
         options.AddPolicy(PermissionPolicy.For(id), policy => policy.RequireAuthenticatedUser().RequireAssertion(c => users.Holds(c.User, id)));
 });
 
-services.AddObmelorUi();
+builder.AddObmelorUi();
 services.AddObmelorMcp();
 
 // Enums travel as names over REST, as the module APIs expect ("names only").

@@ -12,8 +12,12 @@ namespace Obmelor.Server.Components;
 /// </summary>
 public static class UiSetup
 {
-    public static IServiceCollection AddObmelorUi(this IServiceCollection services)
+    public static WebApplicationBuilder AddObmelorUi(this WebApplicationBuilder builder)
     {
+        // The framework's script (blazor.web.js) is a static web asset of the build; map it outside
+        // Development too, so that `dotnet run` serves it.
+        builder.WebHost.UseStaticWebAssets();
+        var services = builder.Services;
         services.AddRazorComponents().AddInteractiveServerComponents();
         services.AddCascadingAuthenticationState();
         services.AddSingleton<ILocalizationService>(sp =>
@@ -22,7 +26,7 @@ public static class UiSetup
         services.AddScoped<IModuleToasts>(sp => sp.GetRequiredService<ModuleToasts>());
         services.AddScoped<ModuleUi>();
         services.AddSingleton<ScheduledActionRunner>();
-        return services;
+        return builder;
     }
 
     /// <summary>Call after <c>UseAuthorization</c>.</summary>
