@@ -20,7 +20,7 @@ public sealed record RestartPolicyRequest
     /// <summary>
     /// This is the only string here without a default, so it is null unless set.
     /// </summary>
-    public string Description { get; init; }
+    public string? Description { get; init; }
     public bool Enabled { get; init; } = true;
     /// <summary>
     /// Null leaves the policy without a deadline.
