@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Obmelor.Module.Abstractions;
 using Obmelor.Module.Restart;
+using Obmelor.Module.Sysmon;
 using Obmelor.Server.Agents;
 using Obmelor.Server.Audit;
 using Obmelor.Server.Auth;
@@ -23,6 +24,7 @@ var services = builder.Services;
 IObmelorModule[] modules =
 [
     new RestartModule(),
+    new SysmonModule(),
 ];
 var catalog = new ModuleCatalog(modules);
 services.AddSingleton(catalog);
