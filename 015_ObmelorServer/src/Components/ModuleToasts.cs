@@ -47,11 +47,3 @@ public sealed class ModuleToasts : IModuleToasts
         _ = Task.Delay(Lifetime).ContinueWith(_ => Dismiss(toast), TaskScheduler.Default);
     }
 }
-
-/// <summary>One notice.</summary>
-public sealed class Toast(string message, bool isError)
-{
-    public string Message { get; } = message;
-
-    public bool IsError { get; } = isError;
-}
