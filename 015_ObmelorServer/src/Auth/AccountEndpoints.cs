@@ -7,7 +7,8 @@ namespace Obmelor.Server.Auth;
 /// <summary>
 /// The sign-in stand-in's endpoints. <c>POST /account/login</c> takes the form fields
 /// <c>username</c>, <c>password</c> and optional <c>returnUrl</c>, sets the auth cookie and
-/// redirects (local URLs only), or answers 401 (the login page's form is sent back to it); <c>POST /account/logout</c> clears the cookie.
+/// redirects (local URLs only), or answers 401 (the login page's form is sent back to the page);
+/// <c>POST /account/logout</c> clears the cookie.
 /// </summary>
 public static class AccountEndpoints
 {
