@@ -1,9 +1,6 @@
-using System.Text.Json.Serialization;
-
 namespace Obmelor.Module.Bitlocker;
 
 /// <summary>The cipher a policy asks for; the names are the values CK_Mod_bitlocker_Policies_Method allows.</summary>
-[JsonConverter(typeof(BitlockerEnumName<BitlockerEncryptionMethod>))]
 public enum BitlockerEncryptionMethod
 {
     XtsAes128,
@@ -11,7 +8,6 @@ public enum BitlockerEncryptionMethod
 }
 
 /// <summary>The protector on the operating-system volume: the TPM alone, or the TPM plus a start-up PIN.</summary>
-[JsonConverter(typeof(BitlockerEnumName<BitlockerOsProtector>))]
 public enum BitlockerOsProtector
 {
     Tpm,
@@ -19,7 +15,6 @@ public enum BitlockerOsProtector
 }
 
 /// <summary>What an assignment targets: one agent (by id), a collection or a tag (by key).</summary>
-[JsonConverter(typeof(BitlockerEnumName<BitlockerTargetKind>))]
 public enum BitlockerTargetKind
 {
     Agent,
@@ -31,7 +26,6 @@ public enum BitlockerTargetKind
 /// A computer's own override: On encrypts even without an enabled policy's say, Off leaves the computer
 /// alone, Decrypt turns BitLocker off.
 /// </summary>
-[JsonConverter(typeof(BitlockerEnumName<BitlockerOverrideMode>))]
 public enum BitlockerOverrideMode
 {
     On,
@@ -40,7 +34,6 @@ public enum BitlockerOverrideMode
 }
 
 /// <summary>What enforcement drives a computer towards.</summary>
-[JsonConverter(typeof(BitlockerEnumName<BitlockerEffectiveMode>))]
 public enum BitlockerEffectiveMode
 {
     None,
@@ -49,7 +42,6 @@ public enum BitlockerEffectiveMode
 }
 
 /// <summary>Where an effective policy came from.</summary>
-[JsonConverter(typeof(BitlockerEnumName<BitlockerPolicySource>))]
 public enum BitlockerPolicySource
 {
     None,

@@ -1,11 +1,13 @@
+using System.Text.Json.Serialization;
+
 namespace Obmelor.Module.Bitlocker;
 
 /// <summary>The body that creates or replaces a policy; checked by <see cref="BitlockerPolicyRules.Check(BitlockerPolicyRequest?)"/>.</summary>
 public sealed record BitlockerPolicyRequest(
     string Name,
     string? Description,
-    BitlockerEncryptionMethod EncryptionMethod,
-    BitlockerOsProtector OsProtector,
+    [property: JsonConverter(typeof(BitlockerEnumName<BitlockerEncryptionMethod>))] BitlockerEncryptionMethod EncryptionMethod,
+    [property: JsonConverter(typeof(BitlockerEnumName<BitlockerOsProtector>))] BitlockerOsProtector OsProtector,
     bool Enabled = true,
     bool EncryptFullVolume = false,
     bool RequireEscrowBeforeEnable = true,
@@ -14,5 +16,5 @@ public sealed record BitlockerPolicyRequest(
 /// <summary>The body that assigns a policy to an agent, collection or tag; it takes the next free priority.</summary>
 public sealed record BitlockerAssignmentRequest(
     long PolicyId,
-    BitlockerTargetKind TargetKind,
+    [property: JsonConverter(typeof(BitlockerEnumName<BitlockerTargetKind>))] BitlockerTargetKind TargetKind,
     string? TargetKey);

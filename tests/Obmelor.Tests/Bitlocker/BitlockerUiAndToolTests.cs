@@ -1,18 +1,13 @@
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Authorization;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using Obmelor.Module.Abstractions;
 using Obmelor.Module.Bitlocker;
-using Obmelor.Server.Services;
 using Obmelor.Shared.Enums;
 using static Obmelor.Tests.Bitlocker.BitlockerTestData;
 
 namespace Obmelor.Tests.Bitlocker;
 
-/// <summary>The tabs and the summary card rendered on the server's services, and the MCP tools not run elsewhere.</summary>
+/// <summary>The BitLocker tab, policies page and summary card in the server's UI, and the MCP tools not run elsewhere.</summary>
 public class BitlockerUiAndToolTests : IClassFixture<BitlockerFactory>
 {
     private readonly BitlockerFactory _factory;
@@ -20,7 +15,7 @@ public class BitlockerUiAndToolTests : IClassFixture<BitlockerFactory>
     public BitlockerUiAndToolTests(BitlockerFactory factory) => _factory = factory;
 
     [Fact]
-    public async Task Tabs_RenderTheStoredVolumesKeysPolicies_AndTheSummaryCounts()
+    public async Task Pages_ShowTheStoredVolumesKeysPolicies_AndTheSummaryCounts()
     {
         await using var agent = await _factory.ConnectAgentAsync(hostname: "bl-ui");
         await ReportAsync(_factory, agent, Os());
@@ -30,16 +25,17 @@ public class BitlockerUiAndToolTests : IClassFixture<BitlockerFactory>
         await store.CreatePolicyAsync(new BitlockerPolicyRequest("UI policy", null, BitlockerEncryptionMethod.XtsAes256, BitlockerOsProtector.Tpm), "t");
         var sync = _factory.Services.GetRequiredService<IBitlockerSyncStateStore>();
         await sync.UpsertAsync(new BitlockerSyncState(agent.Id, BitlockerSyncStatus.Drift, null, null, null, null, null));
+        var admin = await _factory.SignInAsync(UserRole.Admin);
 
-        var tab = await RenderAsync<BitlockerAgentTab>(new Dictionary<string, object?> { ["AgentId"] = agent.Id });
+        var tab = await admin.GetStringAsync($"/agents/{agent.Id}?tab=bitlocker");
         Assert.Contains("XtsAes256", tab);
         Assert.Contains(protector, tab);
-        Assert.Contains("Bitlocker.Tab.Reveal", tab);
-        Assert.Contains("UI policy", await RenderAsync<BitlockerSettingsTab>([]));
+        Assert.Contains(">Reveal</button>", tab);
+        Assert.Contains("UI policy", await admin.GetStringAsync("/policies/bitlocker"));
 
         var policies = (await store.GetPoliciesAsync()).Count;
         var drift = (await sync.GetFleetStatusAsync())!.SyncCounts[BitlockerSyncStatus.Drift];
-        var summary = await RenderAsync<BitlockerPoliciesSummary>([]);
+        var summary = await admin.GetStringAsync("/policies");
         Assert.Contains($"data-testid=\"summary-policies\">{policies}<", summary);
         Assert.Contains($"data-testid=\"summary-drift\">{drift}<", summary);
     }
@@ -60,34 +56,5 @@ public class BitlockerUiAndToolTests : IClassFixture<BitlockerFactory>
         _factory.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { User = User(UserRole.Admin) };
         var revealed = await RunToolAsync(_factory, "bitlocker_reveal_recovery_key", new { agentId = agent.Id, protectorId = protector, reason = "TICKET-7" });
         Assert.Equal(Password, revealed.GetProperty("RecoveryPassword").GetString());
-    }
-
-    /// <summary>Renders a component as the Admin user, with the module's key names standing for the text.</summary>
-    private async Task<string> RenderAsync<TComponent>(Dictionary<string, object?> parameters) where TComponent : IComponent
-    {
-        using var scope = _factory.Services.CreateScope();
-        var services = new UiServices(scope.ServiceProvider);
-        await using var renderer = new HtmlRenderer(services, services.GetRequiredService<ILoggerFactory>());
-        return await renderer.Dispatcher.InvokeAsync(async () =>
-            (await renderer.RenderComponentAsync<TComponent>(ParameterView.FromDictionary(parameters))).ToHtmlString());
-    }
-
-    private sealed class UiServices(IServiceProvider inner) : IServiceProvider, ILocalizationService
-    {
-        private readonly AuthenticationStateProvider _auth = new Admin();
-
-        public string this[string key] => key;
-
-        public string Get(string key, params object?[] args) => key;
-
-        public object? GetService(Type serviceType) =>
-            serviceType == typeof(ILocalizationService) ? this
-            : serviceType == typeof(AuthenticationStateProvider) ? _auth
-            : inner.GetService(serviceType);
-
-        private sealed class Admin : AuthenticationStateProvider
-        {
-            public override Task<AuthenticationState> GetAuthenticationStateAsync() => Task.FromResult(new AuthenticationState(User(UserRole.Admin)));
-        }
     }
 }
