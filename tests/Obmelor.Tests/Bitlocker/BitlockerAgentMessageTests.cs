@@ -27,7 +27,7 @@ public class BitlockerAgentMessageTests : IClassFixture<BitlockerFactory>
         var rest = await DataAsync(await viewer.GetAsync($"/api/bitlocker/agents/{agent.Id}/volumes"));
         Assert.Equal("FullyEncrypted", rest.GetProperty("volumes")[0].GetProperty("status").GetProperty("conversionStatus").GetString());
         var tool = await RunToolAsync(_factory, "bitlocker_volumes", new { agentId = agent.Id });
-        Assert.Equal("C:", tool.GetProperty("Volumes")[0].GetProperty("Status").GetProperty("MountPoint").GetString());
+        Assert.Equal("C:", tool.GetProperty("volumes")[0].GetProperty("status").GetProperty("mountPoint").GetString());
 
         await agent.SendAsync(new ModuleMessage("bitlocker", "status", "s-err", """{"volumes":[],"error":"WMI\u001b failed"}"""));
         var store = _factory.Services.GetRequiredService<IBitlockerVolumeStore>();

@@ -31,13 +31,13 @@ public class BitlockerEnforcementTests : IClassFixture<BitlockerFactory>
         var client = await _factory.SignInAsync(UserRole.Operator);
 
         Assert.Equal("NotLicensed", (await DataAsync(await client.PostAsync($"/api/bitlocker/agents/{agent.Id}/apply", null))).GetString());
-        Assert.Equal("NotLicensed", (await RunToolAsync(_factory, "bitlocker_apply", new { agentId = agent.Id })).GetProperty("Outcome").GetString());
+        Assert.Equal("NotLicensed", (await RunToolAsync(_factory, "bitlocker_apply", new { agentId = agent.Id, confirm = "bl-licence" })).GetProperty("outcome").GetString());
         foreach (var path in new[] { "protect", "encrypt" })
         {
             var response = await client.PostAsJsonAsync($"/api/bitlocker/agents/{agent.Id}/{path}", new { policyId = (long?)null });
             Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
             Assert.Contains("NotLicensed", await response.Content.ReadAsStringAsync());
-            Assert.Equal("NotLicensed", (await RunToolAsync(_factory, $"bitlocker_{path}_and_manage", new { agentId = agent.Id })).GetProperty("Outcome").GetString());
+            Assert.Equal("NotLicensed", (await RunToolAsync(_factory, $"bitlocker_{path}_and_manage", new { agentId = agent.Id, confirm = "bl-licence" })).GetProperty("outcome").GetString());
         }
         using var scope = _factory.Services.CreateScope();
         Assert.Equal(0, await scope.ServiceProvider.GetRequiredService<IBitlockerEnforcement>().ReevaluateFleetAsync(default));
@@ -134,7 +134,7 @@ public class BitlockerEnforcementTests : IClassFixture<BitlockerFactory>
         Assert.Contains(bad.Id, report.NonCompliant);
         Assert.DoesNotContain(good.Id, report.NonCompliant);
         var fleet = await RunToolAsync(_factory, "bitlocker_fleet_status", new { });
-        Assert.Equal(report.Total, fleet.GetProperty("Compliance").GetProperty("Total").GetInt32());
+        Assert.Equal(report.Total, fleet.GetProperty("compliance").GetProperty("total").GetInt32());
     }
 
     [Fact]

@@ -1,10 +1,10 @@
 using System.Net.Http.Json;
-using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Module.Abstractions;
 using Obmelor.Module.Bitlocker;
 using Obmelor.Shared.Enums;
+using Obmelor.Tests.Mcp;
 using Obmelor.Tests.Server;
 
 namespace Obmelor.Tests.Bitlocker;
@@ -39,17 +39,14 @@ internal static class BitlockerTestData
         await ObmelorFactory.WaitUntilAsync(async () => (await store.GetAsync(agent.Id, default)).Volumes.Count == volumes.Length);
     }
 
-    public static ClaimsPrincipal User(UserRole role) => new(new ClaimsIdentity(
-        [new Claim(ClaimTypes.Name, role.ToString().ToLowerInvariant()), new Claim(ClaimTypes.Role, role.ToString())], "test"));
-
-    /// <summary>Runs an MCP tool the way the host does, as the Admin user, with its arguments.</summary>
-    public static async Task<JsonElement> RunToolAsync(ObmelorFactory factory, string name, object arguments)
+    /// <summary>Calls an MCP tool over <c>/mcp</c> as the user of that role; a tool error throws with its text.</summary>
+    public static async Task<JsonElement> RunToolAsync(ObmelorFactory factory, string name, object arguments, UserRole role = UserRole.Admin)
     {
-        using var scope = factory.Services.CreateScope();
-        var tool = scope.ServiceProvider.GetServices<IModuleMcpTool>().Single(t => t.Name == name);
-        var args = JsonSerializer.SerializeToElement(arguments).EnumerateObject().ToDictionary(p => p.Name, p => p.Value.Clone());
-        var result = await tool.ExecuteAsync(new ModuleMcpToolContext(scope.ServiceProvider, args, "admin"), default);
-        return JsonSerializer.SerializeToElement(result);
+        var client = await factory.SignInAsync(role);
+        var result = await McpTests.CallAsync(client, "tools/call", new { name, arguments });
+        if (result.TryGetProperty("isError", out var isError) && isError.GetBoolean())
+            throw new InvalidOperationException(McpTests.Text(result));
+        return JsonDocument.Parse(McpTests.Text(result)).RootElement.Clone();
     }
 
     public static async Task<JsonElement> DataAsync(HttpResponseMessage response) =>

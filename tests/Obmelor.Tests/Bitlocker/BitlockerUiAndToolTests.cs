@@ -1,6 +1,4 @@
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using Obmelor.Module.Abstractions;
 using Obmelor.Module.Bitlocker;
 using Obmelor.Shared.Enums;
 using static Obmelor.Tests.Bitlocker.BitlockerTestData;
@@ -44,17 +42,19 @@ public class BitlockerUiAndToolTests : IClassFixture<BitlockerFactory>
     public async Task Tools_ShowTheEffectivePolicy_SetTheOverride_AndRevealAnEscrowedKey()
     {
         await using var agent = await _factory.ConnectAgentAsync(hostname: "bl-tools");
-        var set = await RunToolAsync(_factory, "bitlocker_set_override", new { agentId = agent.Id, mode = "Off", reason = "kiosk" });
-        Assert.Equal("Off", set.GetProperty("Mode").GetString());
+        var set = await RunToolAsync(_factory, "bitlocker_set_override", new { agentId = agent.Id, mode = "Off", reason = "kiosk", confirm = "bl-tools" });
+        Assert.Equal("Off", set.GetProperty("mode").GetString());
         var effective = await RunToolAsync(_factory, "bitlocker_effective_policy", new { agentId = agent.Id });
-        Assert.Equal(("None", "Override"), (effective.GetProperty("Mode").GetString(), effective.GetProperty("Source").GetString()));
-        await Assert.ThrowsAsync<ModuleMcpToolException>(() => RunToolAsync(_factory, "bitlocker_set_override", new { agentId = agent.Id, mode = "Decrypt" }));
+        Assert.Equal(("None", "Override"), (effective.GetProperty("mode").GetString(), effective.GetProperty("source").GetString()));
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => RunToolAsync(_factory, "bitlocker_set_override",
+            new { agentId = agent.Id, mode = "Decrypt", confirm = "bl-tools" }, UserRole.Operator));
+        Assert.Contains("bitlocker.decrypt", refused.Message);
 
         var protector = NewProtector();
         var escrow = Escrow(false, ("C:", protector));
         await agent.SendAsync(escrow);
-        _factory.Services.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { User = User(UserRole.Admin) };
-        var revealed = await RunToolAsync(_factory, "bitlocker_reveal_recovery_key", new { agentId = agent.Id, protectorId = protector, reason = "TICKET-7" });
-        Assert.Equal(Password, revealed.GetProperty("RecoveryPassword").GetString());
+        var revealed = await RunToolAsync(_factory, "bitlocker_reveal_recovery_key",
+            new { agentId = agent.Id, protectorId = protector, reason = "TICKET-7", confirm = "bl-tools" });
+        Assert.Equal(Password, revealed.GetProperty("recoveryPassword").GetString());
     }
 }
