@@ -1,0 +1,167 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Obmelor.Audit.Abstractions;
+using Obmelor.Module.Abstractions;
+using Obmelor.Shared.Enums;
+using Obmelor.Tests.Server;
+
+namespace Obmelor.Tests.FileVault;
+
+/// <summary>The FileVault module through the running server: hub messages, REST and audit.</summary>
+public class FileVaultTests : IClassFixture<FileVaultTests.SqliteFactory>
+{
+    public sealed class SqliteFactory : ObmelorFactory;
+
+    internal const string Key = "ABCD-1234-EFGH-5678-IJKL-9012";
+
+    private readonly ObmelorFactory _factory;
+
+    public FileVaultTests(SqliteFactory factory) => _factory = factory;
+
+    internal static ModuleMessage Message(string type, object payload, string? correlationId = null) =>
+        new("filevault", type, correlationId ?? Guid.NewGuid().ToString(), JsonSerializer.Serialize(payload));
+
+    /// <summary>Sends a <c>filevault/escrow</c> and returns the <c>stored</c> of its ack.</summary>
+    internal static async Task<bool> EscrowAsync(TestAgent agent, string key)
+    {
+        var escrow = Message("escrow", new { recoveryKey = key });
+        await agent.SendAsync(escrow);
+        var ack = await agent.WaitForMessageAsync(m => m.Type == "escrow-ack" && m.CorrelationId == escrow.CorrelationId);
+        return JsonDocument.Parse(ack.JsonPayload).RootElement.GetProperty("stored").GetBoolean();
+    }
+
+    private async Task<JsonElement> EscrowInfoAsync(Guid agentId)
+    {
+        using var viewer = await _factory.SignInAsync(UserRole.Viewer);
+        var body = await viewer.GetFromJsonAsync<JsonElement>($"api/filevault/agents/{agentId}/escrow");
+        return body.GetProperty("data");
+    }
+
+    private Task<IEnumerable<AuditEvent>> AuditAsync(Guid agentId, string eventType) =>
+        _factory.Services.GetRequiredService<IAuditProvider>().QueryAsync(new AuditQueryFilter { AgentId = agentId, EventType = eventType });
+
+    [Theory]
+    [MemberData(nameof(ObmelorFactory.Engines), MemberType = typeof(ObmelorFactory))]
+    public async Task Escrow_IsStoredEncrypted_Acked_AndShown_WhileAMalformedKeyIsRefused(string engine)
+    {
+        await using var factory = new ObmelorFactory(engine);
+        await using var mac = await factory.ConnectAgentAsync(hostname: "mac-escrow", operatingSystem: "MacOs");
+
+        Assert.True(await EscrowAsync(mac, Key));
+        var db = factory.Services.GetRequiredService<IModuleDb>();
+        var stored = Assert.Single(await db.QueryAsync<string>(
+            "SELECT EncryptedRecoveryKey FROM Mod_filevault_RecoveryKeys WHERE AgentId = @AgentId", new { AgentId = mac.Id.ToString() }));
+        Assert.NotEqual(Key, stored);
+        Assert.Equal(Key, await factory.Services.GetRequiredService<IModuleHost>().UnprotectSecretAsync(stored));
+
+        // Lower case and a trailing newline are not the key's shape; the stored key stays.
+        Assert.False(await EscrowAsync(mac, Key.ToLowerInvariant()));
+        Assert.False(await EscrowAsync(mac, Key + "\n"));
+        Assert.Equal([stored], await db.QueryAsync<string>(
+            "SELECT EncryptedRecoveryKey FROM Mod_filevault_RecoveryKeys WHERE AgentId = @AgentId", new { AgentId = mac.Id.ToString() }));
+
+        using var viewer = await factory.SignInAsync(UserRole.Viewer);
+        var info = (await viewer.GetFromJsonAsync<JsonElement>($"api/filevault/agents/{mac.Id}/escrow")).GetProperty("data");
+        Assert.True(info.GetProperty("hasKey").GetBoolean());
+        Assert.NotEqual(JsonValueKind.Null, info.GetProperty("escrowedAt").ValueKind);
+        Assert.DoesNotContain(Key, info.GetRawText());
+    }
+
+    [Fact]
+    public async Task EscrowOfAnUnknownAgent_ReadsAsNotEscrowed()
+    {
+        var info = await EscrowInfoAsync(Guid.NewGuid());
+
+        Assert.False(info.GetProperty("hasKey").GetBoolean());
+    }
+
+    [Fact]
+    public async Task RotateResultAndHandlerErrors_AreRecorded_ButNotErrorsAnsweringThePendingProbe()
+    {
+        await using var mac = await _factory.ConnectAgentAsync(hostname: "mac-errors", operatingSystem: "MacOs");
+
+        await mac.SendAsync(Message("error.unsupported", new { }, "pending-" + Guid.NewGuid()));
+        Assert.Equal(JsonValueKind.Null, (await EscrowInfoAsync(mac.Id)).GetProperty("lastError").ValueKind);
+
+        await mac.SendAsync(Message("rotate-result", new { error = "wrong\npassword" }));
+        Assert.Equal("wrong password", (await EscrowInfoAsync(mac.Id)).GetProperty("lastError").GetString());
+
+        await mac.SendAsync(Message("error.handler", new { error = "handler crashed" }));
+        Assert.Equal("handler crashed", (await EscrowInfoAsync(mac.Id)).GetProperty("lastError").GetString());
+        await mac.SendAsync(Message("error.unsupported", new { }));
+        Assert.StartsWith("This agent does not support FileVault escrow", (await EscrowInfoAsync(mac.Id)).GetProperty("lastError").GetString());
+
+        Assert.Equal(3, (await AuditAsync(mac.Id, "filevault.key-rotation-failed")).Count());
+        // A later escrow clears the error.
+        Assert.True(await EscrowAsync(mac, Key));
+        Assert.Equal(JsonValueKind.Null, (await EscrowInfoAsync(mac.Id)).GetProperty("lastError").ValueKind);
+    }
+
+    [Fact]
+    public async Task Connect_SendsThePendingRequest()
+    {
+        await using var mac = await _factory.ConnectAgentAsync(hostname: "mac-connect", operatingSystem: "MacOs");
+
+        var request = await mac.WaitForMessageAsync(m => m.ModuleId == "filevault" && m.Type == "pending-request");
+
+        Assert.StartsWith("pending-", request.CorrelationId);
+        Assert.Equal("{}", request.JsonPayload);
+    }
+
+    [Fact]
+    public async Task Rotate_AnswersByPermission_Credentials_AndAgentState()
+    {
+        await using var mac = await _factory.ConnectAgentAsync(hostname: "mac-rotate", operatingSystem: "MacOs");
+        using var viewer = await _factory.SignInAsync(UserRole.Viewer);
+        using var operatorClient = await _factory.SignInAsync(UserRole.Operator);
+        string url = $"api/filevault/agents/{mac.Id}/rotate";
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await viewer.PostAsJsonAsync(url, new { })).StatusCode);
+        // No key escrowed and none given: nothing to authenticate the rotation with.
+        Assert.Equal(HttpStatusCode.BadRequest, (await operatorClient.PostAsJsonAsync(url, new { })).StatusCode);
+        // A given secret to an agent that is not connected is not delivered.
+        Assert.Equal(HttpStatusCode.Conflict,
+            (await operatorClient.PostAsJsonAsync($"api/filevault/agents/{Guid.NewGuid()}/rotate", new { secret = Key })).StatusCode);
+
+        Assert.True(await EscrowAsync(mac, Key));
+        var response = await operatorClient.PostAsJsonAsync(url, new { username = "admin", secret = "" });
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        // The escrowed key authenticates on its own: the username given is dropped.
+        var rotate = await mac.WaitForMessageAsync(m => m.ModuleId == "filevault" && m.Type == "rotate");
+        var payload = JsonDocument.Parse(rotate.JsonPayload).RootElement;
+        Assert.Equal(Key, payload.GetProperty("secret").GetString());
+        Assert.Equal(JsonValueKind.Null, payload.GetProperty("username").ValueKind);
+        Assert.False(rotate.CorrelationId.StartsWith("pending-"));
+        var audited = await AuditAsync(mac.Id, "filevault.key-rotation-requested");
+        Assert.Contains(audited, e => e.Success && e.Username == "operator" && !e.Description!.Contains(Key));
+        Assert.Contains(audited, e => !e.Success && e.ErrorMessage == "NothingToRotateWith");
+    }
+
+    [Fact]
+    public async Task Reveal_NeedsThePermissionAndAReason_AndIsAuditedWithTheReason()
+    {
+        await using var mac = await _factory.ConnectAgentAsync(hostname: "mac-reveal", operatingSystem: "MacOs");
+        Assert.True(await EscrowAsync(mac, Key));
+        using var operatorClient = await _factory.SignInAsync(UserRole.Operator);
+        using var admin = await _factory.SignInAsync(UserRole.Admin);
+        string url = $"api/filevault/agents/{mac.Id}/reveal";
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await operatorClient.PostAsJsonAsync(url, new { reason = "TCK-1" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync(url, new { reason = " \n x " })).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound,
+            (await admin.PostAsJsonAsync($"api/filevault/agents/{Guid.NewGuid()}/reveal", new { reason = "TCK-1" })).StatusCode);
+
+        var response = await admin.PostAsJsonAsync(url, new { reason = "TCK-1\nlocked out" });
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(Key, (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").GetString());
+        Assert.True(response.Headers.CacheControl!.NoStore);
+        var revealed = Assert.Single(await AuditAsync(mac.Id, "filevault.key-revealed"));
+        Assert.Equal("admin", revealed.Username);
+        Assert.EndsWith("Reason: TCK-1 locked out", revealed.Description);
+        Assert.Equal(["ReasonRequired"], (await AuditAsync(mac.Id, "filevault.key-reveal-failed")).Select(e => e.ErrorMessage));
+    }
+}
