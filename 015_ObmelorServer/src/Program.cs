@@ -3,11 +3,15 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Obmelor.Module.Abstractions;
 using Obmelor.Module.Bitlocker;
+using Obmelor.Module.Restart;
+using Obmelor.Module.Sysmon;
 using Obmelor.Server.Agents;
 using Obmelor.Server.Audit;
 using Obmelor.Server.Auth;
+using Obmelor.Server.Components;
 using Obmelor.Server.Data;
 using Obmelor.Server.Events;
+using Obmelor.Server.Mcp;
 using Obmelor.Server.Modules;
 using Obmelor.Server.Scheduling;
 using Obmelor.Shared.Authorization;
@@ -21,6 +25,8 @@ var services = builder.Services;
 IObmelorModule[] modules =
 [
     new FileVaultModule(),
+    new RestartModule(),
+    new SysmonModule(),
 ];
 var catalog = new ModuleCatalog(modules);
 services.AddSingleton(catalog);
@@ -84,7 +90,11 @@ services.AddAuthorization(options =>
         options.AddPolicy(PermissionPolicy.For(id), policy => policy.RequireAuthenticatedUser().RequireAssertion(c => users.Holds(c.User, id)));
 });
 
-var mvc = services.AddControllers();
+builder.AddObmelorUi();
+services.AddObmelorMcp();
+
+// Enums travel as names over REST, as the module APIs expect ("names only").
+var mvc = services.AddControllers().AddJsonOptions(o => o.JsonSerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 foreach (var assembly in catalog.Assemblies)
     mvc.AddApplicationPart(assembly);
 foreach (var module in modules)
@@ -95,6 +105,8 @@ await app.Services.GetRequiredService<MigrationRunner>().RunAsync();
 
 app.UseAuthentication();
 app.UseAuthorization();
+app.MapObmelorUi();
+app.MapObmelorMcp();
 app.MapAccountEndpoints();
 app.MapControllers();
 app.MapHub<AgentHub>(AgentHub.Path);
@@ -102,7 +114,7 @@ app.Run();
 
 static Task StatusOrRedirect(Microsoft.AspNetCore.Authentication.RedirectContext<CookieAuthenticationOptions> context, int status)
 {
-    if (context.Request.Path.StartsWithSegments("/api"))
+    if (context.Request.Path.StartsWithSegments("/api") || context.Request.Path.StartsWithSegments(McpSetup.Path))
         context.Response.StatusCode = status;
     else
         context.Response.Redirect(context.RedirectUri);
