@@ -74,7 +74,8 @@ public class ShellTests : IClassFixture<ShellTests.Factory>
         await using var agent = await _factory.ConnectAgentAsync(hostname: "tab-host");
         var client = await _factory.SignInAsync(UserRole.User);
 
-        var page = await client.GetStringAsync($"/agents/{agent.Id}");
+        // Named, as the first tab is whichever joined module orders lowest.
+        var page = await client.GetStringAsync($"/agents/{agent.Id}?tab=restart");
 
         Assert.Contains("<h1>tab-host</h1>", page);
         Assert.Contains($"href=\"agents/{agent.Id}?tab=restart\">Restart</a>", page);
