@@ -4,7 +4,10 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Audit.Abstractions;
 using Obmelor.Module.Abstractions;
+using Obmelor.Module.Bitlocker;
+using Obmelor.Module.Restart;
 using Obmelor.Shared.Enums;
+using Obmelor.Tests.Mcp;
 using Obmelor.Tests.Server;
 
 namespace Obmelor.Tests.FileVault;
@@ -163,5 +166,62 @@ public class FileVaultTests : IClassFixture<FileVaultTests.SqliteFactory>
         Assert.Equal("admin", revealed.Username);
         Assert.EndsWith("Reason: TCK-1 locked out", revealed.Description);
         Assert.Equal(["ReasonRequired"], (await AuditAsync(mac.Id, "filevault.key-reveal-failed")).Select(e => e.ErrorMessage));
+    }
+
+    [Fact]
+    public async Task RevealTool_OverMcp_WantsTheHostnameAsConfirm_AndTheRevealPermission()
+    {
+        await using var mac = await _factory.ConnectAgentAsync(hostname: "mac-mcp", operatingSystem: "MacOs");
+        Assert.True(await EscrowAsync(mac, Key));
+        using var operatorClient = await _factory.SignInAsync(UserRole.Operator);
+        using var admin = await _factory.SignInAsync(UserRole.Admin);
+        object Call(string confirm) => new { name = "filevault_reveal_recovery_key", arguments = new { agentId = mac.Id, reason = "TCK-7", confirm } };
+
+        var refused = await McpTests.CallAsync(operatorClient, "tools/call", Call("mac-mcp"));
+        Assert.True(refused.GetProperty("isError").GetBoolean());
+        Assert.Contains("bitlocker.reveal", McpTests.Text(refused));
+        var unconfirmed = await McpTests.CallAsync(admin, "tools/call", Call(mac.Id.ToString()));
+        Assert.True(unconfirmed.GetProperty("isError").GetBoolean());
+        Assert.Empty(await AuditAsync(mac.Id, "filevault.key-revealed"));
+
+        var result = await McpTests.CallAsync(admin, "tools/call", Call("mac-mcp"));
+
+        Assert.False(result.TryGetProperty("isError", out var isError) && isError.GetBoolean(), McpTests.Text(result));
+        Assert.Equal(Key, JsonDocument.Parse(McpTests.Text(result)).RootElement.GetProperty("recoveryKey").GetString());
+        Assert.Contains("TCK-7", Assert.Single(await AuditAsync(mac.Id, "filevault.key-revealed")).Description);
+    }
+
+    [Fact]
+    public async Task Tab_ShowsTheEscrowState_AndOffersRotateAndReveal_OnlyByPermission()
+    {
+        await using var mac = await _factory.ConnectAgentAsync(hostname: "mac-tab", operatingSystem: "MacOs");
+        Assert.True(await EscrowAsync(mac, Key));
+        using var viewer = await _factory.SignInAsync(UserRole.Viewer);
+        using var admin = await _factory.SignInAsync(UserRole.Admin);
+        string url = $"/agents/{mac.Id}?tab=filevault";
+
+        var page = await admin.GetStringAsync(url);
+
+        Assert.Contains("data-testid=\"filevault-agent-tab\"", page);
+        Assert.Contains("Personal recovery key escrowed", page);
+        Assert.Contains("data-testid=\"filevault-rotate\"", page);
+        Assert.Contains("data-testid=\"filevault-reveal-reason\"", page);
+        Assert.DoesNotContain(Key, page);
+        var viewed = await viewer.GetStringAsync(url);
+        Assert.Contains("data-testid=\"filevault-agent-tab\"", viewed);
+        Assert.DoesNotContain("filevault-rotate", viewed);
+        Assert.DoesNotContain("filevault-reveal", viewed);
+    }
+
+    [Fact]
+    public async Task RestartUnlockKeys_FindTheStoredKey_OnlyBehindTheLicenceCheck()
+    {
+        await using var mac = await _factory.ConnectAgentAsync(hostname: "mac-restart", operatingSystem: "MacOs");
+        Assert.True(await EscrowAsync(mac, Key));
+        using var scope = _factory.Services.CreateScope();
+
+        // The row Restart reads is there; FileVault is not licensed, so Restart offers no key.
+        Assert.NotNull(await scope.ServiceProvider.GetRequiredService<IFileVaultKeyStore>().GetEncryptedKeyAsync(mac.Id, default));
+        Assert.Equal((null, null, "NoEscrowedKey"), await scope.ServiceProvider.GetRequiredService<IRestartUnlockKeys>().ReadAsync(mac.Id, default));
     }
 }

@@ -74,7 +74,7 @@ public class McpTests : IClassFixture<McpTests.Factory>
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
     }
 
-    private static string Text(JsonElement result) => result.GetProperty("content")[0].GetProperty("text").GetString()!;
+    internal static string Text(JsonElement result) => result.GetProperty("content")[0].GetProperty("text").GetString()!;
 
     private static HttpRequestMessage Request(string method, object parameters)
     {
@@ -88,7 +88,7 @@ public class McpTests : IClassFixture<McpTests.Factory>
     }
 
     // The answer comes as a server-sent event whose data line is the JSON-RPC response.
-    private static async Task<JsonElement> CallAsync(HttpClient client, string method, object parameters)
+    internal static async Task<JsonElement> CallAsync(HttpClient client, string method, object parameters)
     {
         var response = await client.SendAsync(Request(method, parameters));
         response.EnsureSuccessStatusCode();
