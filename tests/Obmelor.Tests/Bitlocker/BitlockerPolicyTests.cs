@@ -29,8 +29,10 @@ public class BitlockerPolicyTests : IClassFixture<BitlockerFactory>
             new { policyId = id, targetKind = "Agent", targetKey = agent.Id.ToString() });
         Assert.Equal(HttpStatusCode.OK, assigned.StatusCode);
 
+        Assert.Equal(HttpStatusCode.OK, (await operatorClient.PutAsJsonAsync($"/api/bitlocker/policies/{id}",
+            body with { name = "Laptops REST" })).StatusCode);
         var effective = await DataAsync(await viewer.GetAsync($"/api/bitlocker/agents/{agent.Id}/effective-policy"));
-        Assert.Equal(("Encrypt", "Assignment", "Laptops rest"), (effective.GetProperty("mode").GetString(),
+        Assert.Equal(("Encrypt", "Assignment", "Laptops REST"), (effective.GetProperty("mode").GetString(),
             effective.GetProperty("source").GetString(), effective.GetProperty("policy").GetProperty("name").GetString()));
 
         Assert.Equal(HttpStatusCode.OK, (await operatorClient.DeleteAsync($"/api/bitlocker/policies/{id}")).StatusCode);
