@@ -67,7 +67,7 @@ public sealed class BitlockerEncryptAndManage : IBitlockerEncryptAndManage
 
         var op = Op(agentId, user, BitlockerProtectFlow.OsVolume(volumes)?.Readiness.ToString(), DateTime.Now);
         if (!await _sender.SendToAgentAsync(agentId, new ModuleMessage("bitlocker", "encrypt", "encrypt-" + Guid.NewGuid().ToString("N"),
-                BitlockerWire.Serialize(BitlockerProtectFlow.Command(BitlockerProtectOp.EncryptKind, policy, pin))), ct))
+                BitlockerPolicyJson.Serialize(BitlockerProtectFlow.Command(BitlockerProtectOp.EncryptKind, policy, pin))), ct))
             return new BitlockerProtectResult(BitlockerProtectOutcome.Offline, last);
         await _ops.UpsertAsync(op, ct);
         var host = await BitlockerProtectFlow.HostnameAsync(_host, agentId, ct);

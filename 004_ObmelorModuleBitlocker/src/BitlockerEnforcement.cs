@@ -132,7 +132,7 @@ public sealed class BitlockerEnforcement : IBitlockerEnforcement
         }
 
         var correlationId = "apply-" + Guid.NewGuid().ToString("N");
-        if (!await _sender.SendToAgentAsync(agentId, new ModuleMessage("bitlocker", "apply", correlationId, BitlockerWire.Serialize(request)), ct))
+        if (!await _sender.SendToAgentAsync(agentId, new ModuleMessage("bitlocker", "apply", correlationId, BitlockerPolicyJson.Serialize(request)), ct))
             return BitlockerApplyOutcome.Offline;
         await _sync.UpsertAsync(new BitlockerSyncState(agentId, BitlockerSyncStatus.Applying, null, hash, now, state?.LastResultAt, correlationId), ct);
 

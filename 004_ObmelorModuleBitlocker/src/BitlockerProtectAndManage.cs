@@ -108,7 +108,7 @@ public sealed class BitlockerProtectAndManage : IBitlockerProtectAndManage
         var now = DateTime.Now;
         var op = Op(agentId, policy, user, auto, last, BitlockerProtectFlow.OsVolume(volumes)?.Readiness.ToString(), now);
         if (!await _sender.SendToAgentAsync(agentId, new ModuleMessage("bitlocker", "protect", "protect-" + Guid.NewGuid().ToString("N"),
-                BitlockerWire.Serialize(BitlockerProtectFlow.Command(BitlockerProtectOp.ProtectKind, policy, pin))), ct))
+                BitlockerPolicyJson.Serialize(BitlockerProtectFlow.Command(BitlockerProtectOp.ProtectKind, policy, pin))), ct))
             return new BitlockerProtectResult(BitlockerProtectOutcome.Offline, last);
         await _ops.UpsertAsync(op, ct);
         var host = await BitlockerProtectFlow.HostnameAsync(_host, agentId, ct);

@@ -56,7 +56,7 @@ public sealed class BitlockerRotation : IBitlockerRotation
             var correlationId = "rotate-" + Guid.NewGuid().ToString("N");
             _correlations.Register(agentId, correlationId, due.Count, now);
             if (!await _sender.SendToAgentAsync(agentId, new ModuleMessage("bitlocker", "rotate", correlationId,
-                    BitlockerWire.Serialize(new BitlockerRotateRequest(due))), ct))
+                    BitlockerPolicyJson.Serialize(new BitlockerRotateRequest(due))), ct))
                 continue;
             asked++;
             var host = _hostnames.For(agentId);

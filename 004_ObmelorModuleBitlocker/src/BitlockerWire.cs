@@ -32,11 +32,9 @@ public sealed record BitlockerRotatedProtector(string OldProtectorId, string New
 /// <summary>Agent→server <c>bitlocker/rotate-result</c>; the new keys come as a <c>bitlocker/escrow</c> with the rotate's correlation id.</summary>
 public sealed record BitlockerRotateResult(IReadOnlyList<BitlockerRotatedProtector>? Rotated, string? Error = null);
 
-/// <summary>Serialization of the module's messages, with the status report's options.</summary>
+/// <summary>Reading the agent's answers and hashing the desired state, with <see cref="BitlockerPolicyJson"/>'s options.</summary>
 public static class BitlockerWire
 {
-    public static string Serialize<T>(T value) => JsonSerializer.Serialize(value, BitlockerStatusReport.Json);
-
     /// <summary>Null for a blank or malformed payload.</summary>
     public static T? Parse<T>(string? json) where T : class
     {
@@ -44,7 +42,7 @@ public static class BitlockerWire
             return null;
         try
         {
-            return JsonSerializer.Deserialize<T>(json, BitlockerStatusReport.Json);
+            return JsonSerializer.Deserialize<T>(json, BitlockerPolicyJson.Options);
         }
         catch (JsonException)
         {
@@ -57,5 +55,5 @@ public static class BitlockerWire
     /// digest of it is stored.
     /// </summary>
     public static string Hash(BitlockerApplyRequest request) =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Serialize(request with { Pin = null })))).ToLowerInvariant();
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(BitlockerPolicyJson.Serialize(request with { Pin = null })))).ToLowerInvariant();
 }
