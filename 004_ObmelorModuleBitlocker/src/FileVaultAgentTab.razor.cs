@@ -107,9 +107,10 @@ public class FileVaultAgentTab : ComponentBase, IAsyncDisposable
         _user = (await AuthState.GetAuthenticationStateAsync()).User;
         _canManage = (await Authorization.AuthorizeAsync(_user, null, "perm:bitlocker.manage")).Succeeded;
         _canReveal = (await Authorization.AuthorizeAsync(_user, null, "perm:bitlocker.reveal")).Succeeded;
-        // Optional: without live updates the tab shows what it read on open.
+        // Optional: without live updates the tab shows what it read on open. Fleet-wide, so the
+        // subscription holds when the page moves on to another agent.
         if (Services.GetService<IModuleAgentWatcher>() is { } watcher)
-            _watch = await watcher.WatchAsync(AgentId, OnUpdateAsync);
+            _watch = await watcher.WatchFleetAsync(OnUpdateAsync);
     }
 
     protected override async Task OnParametersSetAsync()
