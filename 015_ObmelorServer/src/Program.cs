@@ -3,12 +3,16 @@ using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Obmelor.Module.Abstractions;
 using Obmelor.Module.Bios;
+using Obmelor.Module.Bitlocker;
+using Obmelor.Module.Restart;
 using Obmelor.Module.Sysmon;
 using Obmelor.Server.Agents;
 using Obmelor.Server.Audit;
 using Obmelor.Server.Auth;
+using Obmelor.Server.Components;
 using Obmelor.Server.Data;
 using Obmelor.Server.Events;
+using Obmelor.Server.Mcp;
 using Obmelor.Server.Modules;
 using Obmelor.Server.Scheduling;
 using Obmelor.Shared.Authorization;
@@ -22,6 +26,9 @@ var services = builder.Services;
 IObmelorModule[] modules =
 [
     new BiosModule(),
+    new FileVaultModule(),
+    new BitlockerModule(),
+    new RestartModule(),
     new SysmonModule(),
 ];
 var catalog = new ModuleCatalog(modules);
@@ -67,6 +74,10 @@ var permissions = new Dictionary<string, UserRole>(StringComparer.Ordinal)
 };
 foreach (var permission in modules.SelectMany(m => m.GetPermissions()))
     permissions[permission.Id] = permission.DefaultRole;
+// FileVault declares none and reuses BitLocker's; until BitlockerModule joins, the ones it uses stand here.
+if (modules.All(m => m.ModuleId != "bitlocker"))
+    foreach (var (id, role) in new[] { ("bitlocker.view", UserRole.Viewer), ("bitlocker.manage", UserRole.Operator), ("bitlocker.reveal", UserRole.Admin) })
+        permissions[id] = role;
 var users = new UserDirectory(configuration.GetSection("Users").Get<List<UserAccount>>() ?? [], permissions);
 services.AddSingleton(users);
 services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(options =>
@@ -82,7 +93,11 @@ services.AddAuthorization(options =>
         options.AddPolicy(PermissionPolicy.For(id), policy => policy.RequireAuthenticatedUser().RequireAssertion(c => users.Holds(c.User, id)));
 });
 
-var mvc = services.AddControllers();
+builder.AddObmelorUi();
+services.AddObmelorMcp();
+
+// Enums travel as names over REST, as the module APIs expect ("names only").
+var mvc = services.AddControllers().AddJsonOptions(o => o.JsonSerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 foreach (var assembly in catalog.Assemblies)
     mvc.AddApplicationPart(assembly);
 foreach (var module in modules)
@@ -93,6 +108,8 @@ await app.Services.GetRequiredService<MigrationRunner>().RunAsync();
 
 app.UseAuthentication();
 app.UseAuthorization();
+app.MapObmelorUi();
+app.MapObmelorMcp();
 app.MapAccountEndpoints();
 app.MapControllers();
 app.MapHub<AgentHub>(AgentHub.Path);
@@ -100,7 +117,7 @@ app.Run();
 
 static Task StatusOrRedirect(Microsoft.AspNetCore.Authentication.RedirectContext<CookieAuthenticationOptions> context, int status)
 {
-    if (context.Request.Path.StartsWithSegments("/api"))
+    if (context.Request.Path.StartsWithSegments("/api") || context.Request.Path.StartsWithSegments(McpSetup.Path))
         context.Response.StatusCode = status;
     else
         context.Response.Redirect(context.RedirectUri);

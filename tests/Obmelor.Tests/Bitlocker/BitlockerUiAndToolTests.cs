@@ -1,0 +1,60 @@
+using Microsoft.Extensions.DependencyInjection;
+using Obmelor.Module.Bitlocker;
+using Obmelor.Shared.Enums;
+using static Obmelor.Tests.Bitlocker.BitlockerTestData;
+
+namespace Obmelor.Tests.Bitlocker;
+
+/// <summary>The BitLocker tab, policies page and summary card in the server's UI, and the MCP tools not run elsewhere.</summary>
+public class BitlockerUiAndToolTests : IClassFixture<BitlockerFactory>
+{
+    private readonly BitlockerFactory _factory;
+
+    public BitlockerUiAndToolTests(BitlockerFactory factory) => _factory = factory;
+
+    [Fact]
+    public async Task Pages_ShowTheStoredVolumesKeysPolicies_AndTheSummaryCounts()
+    {
+        await using var agent = await _factory.ConnectAgentAsync(hostname: "bl-ui");
+        await ReportAsync(_factory, agent, Os());
+        var protector = NewProtector();
+        await agent.SendAsync(Escrow(false, ("C:", protector)));
+        var store = _factory.Services.GetRequiredService<IBitlockerPolicyStore>();
+        await store.CreatePolicyAsync(new BitlockerPolicyRequest("UI policy", null, BitlockerEncryptionMethod.XtsAes256, BitlockerOsProtector.Tpm), "t");
+        var sync = _factory.Services.GetRequiredService<IBitlockerSyncStateStore>();
+        await sync.UpsertAsync(new BitlockerSyncState(agent.Id, BitlockerSyncStatus.Drift, null, null, null, null, null));
+        var admin = await _factory.SignInAsync(UserRole.Admin);
+
+        var tab = await admin.GetStringAsync($"/agents/{agent.Id}?tab=bitlocker");
+        Assert.Contains("XtsAes256", tab);
+        Assert.Contains(protector, tab);
+        Assert.Contains(">Reveal</button>", tab);
+        Assert.Contains("UI policy", await admin.GetStringAsync("/policies/bitlocker"));
+
+        var policies = (await store.GetPoliciesAsync()).Count;
+        var drift = (await sync.GetFleetStatusAsync())!.SyncCounts[BitlockerSyncStatus.Drift];
+        var summary = await admin.GetStringAsync("/policies");
+        Assert.Contains($"data-testid=\"summary-policies\">{policies}<", summary);
+        Assert.Contains($"data-testid=\"summary-drift\">{drift}<", summary);
+    }
+
+    [Fact]
+    public async Task Tools_ShowTheEffectivePolicy_SetTheOverride_AndRevealAnEscrowedKey()
+    {
+        await using var agent = await _factory.ConnectAgentAsync(hostname: "bl-tools");
+        var set = await RunToolAsync(_factory, "bitlocker_set_override", new { agentId = agent.Id, mode = "Off", reason = "kiosk", confirm = "bl-tools" });
+        Assert.Equal("Off", set.GetProperty("mode").GetString());
+        var effective = await RunToolAsync(_factory, "bitlocker_effective_policy", new { agentId = agent.Id });
+        Assert.Equal(("None", "Override"), (effective.GetProperty("mode").GetString(), effective.GetProperty("source").GetString()));
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => RunToolAsync(_factory, "bitlocker_set_override",
+            new { agentId = agent.Id, mode = "Decrypt", confirm = "bl-tools" }, UserRole.Operator));
+        Assert.Contains("bitlocker.decrypt", refused.Message);
+
+        var protector = NewProtector();
+        var escrow = Escrow(false, ("C:", protector));
+        await agent.SendAsync(escrow);
+        var revealed = await RunToolAsync(_factory, "bitlocker_reveal_recovery_key",
+            new { agentId = agent.Id, protectorId = protector, reason = "TICKET-7", confirm = "bl-tools" });
+        Assert.Equal(Password, revealed.GetProperty("recoveryPassword").GetString());
+    }
+}
