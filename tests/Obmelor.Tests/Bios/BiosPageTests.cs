@@ -1,0 +1,45 @@
+using System.Net.Http.Json;
+using Obmelor.Module.Bios;
+using Obmelor.Shared.Enums;
+using Obmelor.Tests.Server;
+
+namespace Obmelor.Tests.Bios;
+
+/// <summary>The BIOS pages as the server prerenders them for a signed-in user.</summary>
+public class BiosPageTests : IClassFixture<BiosPageTests.Factory>
+{
+    public sealed class Factory : ObmelorFactory;
+
+    private readonly Factory _factory;
+
+    public BiosPageTests(Factory factory) => _factory = factory;
+
+    [Fact]
+    public async Task PoliciesPages_AndTheAgentTab_Render()
+    {
+        var model = "ProBook " + Guid.NewGuid().ToString("N")[..8];
+        await using var agent = await _factory.ConnectAgentAsync(hostname: "page-host");
+        await agent.SendAsync(BiosServerTests.Report(model, secureBoot: "Disable"));
+        var editor = await _factory.SignInAsync(UserRole.Editor);
+        var baseline = await (await editor.PostAsJsonAsync("api/bios/baselines", new BiosBaselineRequest(
+            "Page " + model, null, "HP", model, true, new Dictionary<string, string> { ["Secure Boot"] = "Enable" })))
+            .Content.ReadFromJsonAsync<Shared.DTOs.ApiResponse<BiosBaseline>>(BiosWire.Json);
+        var viewer = await _factory.SignInAsync(UserRole.Viewer);
+
+        var policies = await viewer.GetStringAsync("/policies");
+        Assert.Contains("data-testid=\"bios-policies-summary\"", policies);
+        Assert.Contains("href=\"policies/bios\"", policies);
+        var page = await viewer.GetStringAsync("/policies/bios");
+        Assert.Contains("data-testid=\"bios-page\"", page);
+        Assert.Contains(model, page);
+        Assert.Contains(model, await viewer.GetStringAsync($"/policies/bios/baselines/{baseline!.Data!.Id}"));
+        Assert.Contains("data-testid=\"bios-baseline-editor\"", await editor.GetStringAsync("/policies/bios/baselines/new"));
+        var compliance = await viewer.GetStringAsync("/policies/bios/compliance?state=drifted");
+        Assert.Contains("data-testid=\"bios-compliance-page\"", compliance);
+        Assert.Contains("page-host", compliance);
+
+        var tab = await viewer.GetStringAsync($"/agents/{agent.Id}?tab=bios");
+        Assert.Contains("data-testid=\"bios-agent-tab\"", tab);
+        Assert.Contains("Secure Boot", tab);
+    }
+}
