@@ -37,6 +37,8 @@ public class BiosPageTests : IClassFixture<BiosPageTests.Factory>
         var compliance = await viewer.GetStringAsync("/policies/bios/compliance?state=drifted");
         Assert.Contains("data-testid=\"bios-compliance-page\"", compliance);
         Assert.Contains("page-host", compliance);
+        // The remediate dialog's file picker is the host's script.
+        Assert.Contains("obmelorPickFile", await viewer.GetStringAsync("/obmelor.js"));
 
         var tab = await viewer.GetStringAsync($"/agents/{agent.Id}?tab=bios");
         Assert.Contains("data-testid=\"bios-agent-tab\"", tab);
