@@ -32,8 +32,10 @@ public class BiosPageTests : IClassFixture<BiosPageTests.Factory>
         var page = await viewer.GetStringAsync("/policies/bios");
         Assert.Contains("data-testid=\"bios-page\"", page);
         Assert.Contains(model, page);
-        Assert.Contains(model, await viewer.GetStringAsync($"/policies/bios/baselines/{baseline!.Data!.Id}"));
-        Assert.Contains("data-testid=\"bios-baseline-editor\"", await editor.GetStringAsync("/policies/bios/baselines/new"));
+        var edit = await viewer.GetStringAsync($"/policies/bios/baselines/{baseline!.Data!.Id}");
+        Assert.Contains(model, edit);
+        var create = await editor.GetStringAsync("/policies/bios/baselines/new");
+        Assert.Contains("data-testid=\"bios-baseline-editor\"", create);
         var compliance = await viewer.GetStringAsync("/policies/bios/compliance?state=drifted");
         Assert.Contains("data-testid=\"bios-compliance-page\"", compliance);
         Assert.Contains("page-host", compliance);
@@ -43,5 +45,8 @@ public class BiosPageTests : IClassFixture<BiosPageTests.Factory>
         var tab = await viewer.GetStringAsync($"/agents/{agent.Id}?tab=bios");
         Assert.Contains("data-testid=\"bios-agent-tab\"", tab);
         Assert.Contains("Secure Boot", tab);
+
+        // Every text the pages show is in the module's string table: an unknown key would show as itself.
+        Assert.All(new[] { policies, page, edit, create, compliance, tab }, html => Assert.DoesNotContain("Bios.", html));
     }
 }
