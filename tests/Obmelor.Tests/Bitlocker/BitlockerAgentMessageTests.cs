@@ -10,11 +10,11 @@ using static Obmelor.Tests.Bitlocker.BitlockerTestData;
 namespace Obmelor.Tests.Bitlocker;
 
 /// <summary>The agent's BitLocker messages through the running server: status, escrow, apply-result, rotate-result.</summary>
-public class BitlockerAgentMessageTests : IClassFixture<BitlockerFactory>
+public class BitlockerAgentMessageTests : IClassFixture<LabTagFactory>
 {
-    private readonly BitlockerFactory _factory;
+    private readonly LabTagFactory _factory;
 
-    public BitlockerAgentMessageTests(BitlockerFactory factory) => _factory = factory;
+    public BitlockerAgentMessageTests(LabTagFactory factory) => _factory = factory;
 
     [Fact]
     public async Task Status_IsAskedOnConnect_Stored_ShownOverRestAndMcp_AndAnErrorKeepsTheVolumes()

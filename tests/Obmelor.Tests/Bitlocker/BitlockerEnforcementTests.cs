@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Audit.Abstractions;
 using Obmelor.Module.Bitlocker;
 using Obmelor.Shared.Enums;
+using Obmelor.Tests.Server;
 using static Obmelor.Tests.Bitlocker.BitlockerTestData;
 
 namespace Obmelor.Tests.Bitlocker;
@@ -12,11 +13,11 @@ namespace Obmelor.Tests.Bitlocker;
 /// Apply, protect and encrypt stop at the licence check, which no licence passes here; what they build behind it
 /// (the apply payload, the sync rule, the op rows) is tested on its own, as are rotation and compliance.
 /// </summary>
-public class BitlockerEnforcementTests : IClassFixture<BitlockerFactory>
+public class BitlockerEnforcementTests : IClassFixture<LabTagFactory>
 {
-    private readonly BitlockerFactory _factory;
+    private readonly LabTagFactory _factory;
 
-    public BitlockerEnforcementTests(BitlockerFactory factory) => _factory = factory;
+    public BitlockerEnforcementTests(LabTagFactory factory) => _factory = factory;
 
     private static BitlockerPolicy Policy(BitlockerOsProtector protector = BitlockerOsProtector.Tpm, bool autoProtect = true) =>
         new(7, "P", null, true, BitlockerEncryptionMethod.XtsAes256, false, protector, true, autoProtect, "t", DateTime.Now, null, null, null, null);

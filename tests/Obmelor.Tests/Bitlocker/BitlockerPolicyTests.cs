@@ -3,16 +3,17 @@ using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Module.Bitlocker;
 using Obmelor.Shared.Enums;
+using Obmelor.Tests.Server;
 using static Obmelor.Tests.Bitlocker.BitlockerTestData;
 
 namespace Obmelor.Tests.Bitlocker;
 
 /// <summary>Policies, assignments and overrides over REST and the store, and the effective policy they make.</summary>
-public class BitlockerPolicyTests : IClassFixture<BitlockerFactory>
+public class BitlockerPolicyTests : IClassFixture<LabTagFactory>
 {
-    private readonly BitlockerFactory _factory;
+    private readonly LabTagFactory _factory;
 
-    public BitlockerPolicyTests(BitlockerFactory factory) => _factory = factory;
+    public BitlockerPolicyTests(LabTagFactory factory) => _factory = factory;
 
     [Fact]
     public async Task Policy_CreatedOverRest_IsTheStandInAgentsEffectivePolicy_UntilDeleted()

@@ -52,18 +52,3 @@ internal static class BitlockerTestData
     public static async Task<JsonElement> DataAsync(HttpResponseMessage response) =>
         (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
 }
-
-/// <summary>The shared server with one tag group, <c>lab</c>, for the policy targeting tests.</summary>
-public sealed class BitlockerFactory : ObmelorFactory
-{
-    protected override void AddSettings(IDictionary<string, string?> settings)
-    {
-        settings["Groups:0:Kind"] = "Tag";
-        settings["Groups:0:Key"] = "lab";
-        settings["Groups:0:Name"] = "Lab";
-        settings["Groups:0:Filters:0:Group"] = "ConnectionFields";
-        settings["Groups:0:Filters:0:FieldPath"] = "Tags";
-        settings["Groups:0:Filters:0:Operator"] = "StartsWith";
-        settings["Groups:0:Filters:0:Value"] = "lab";
-    }
-}

@@ -1,16 +1,17 @@
 using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Module.Bitlocker;
 using Obmelor.Shared.Enums;
+using Obmelor.Tests.Server;
 using static Obmelor.Tests.Bitlocker.BitlockerTestData;
 
 namespace Obmelor.Tests.Bitlocker;
 
 /// <summary>The BitLocker tab, policies page and summary card in the server's UI, and the MCP tools not run elsewhere.</summary>
-public class BitlockerUiAndToolTests : IClassFixture<BitlockerFactory>
+public class BitlockerUiAndToolTests : IClassFixture<LabTagFactory>
 {
-    private readonly BitlockerFactory _factory;
+    private readonly LabTagFactory _factory;
 
-    public BitlockerUiAndToolTests(BitlockerFactory factory) => _factory = factory;
+    public BitlockerUiAndToolTests(LabTagFactory factory) => _factory = factory;
 
     [Fact]
     public async Task Pages_ShowTheStoredVolumesKeysPolicies_AndTheSummaryCounts()

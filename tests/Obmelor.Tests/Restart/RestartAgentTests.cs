@@ -14,26 +14,11 @@ namespace Obmelor.Tests.Restart;
 /// The Restart module's agent side through the running server: the hub messages, the push behind
 /// the licence check, the fleet view, the filter fields and the MCP tools.
 /// </summary>
-public class RestartAgentTests : IClassFixture<RestartAgentTests.LabFactory>
+public class RestartAgentTests : IClassFixture<LabTagFactory>
 {
-    /// <summary>The server with one tag group, "lab" (agents tagged lab*).</summary>
-    public sealed class LabFactory : ObmelorFactory
-    {
-        protected override void AddSettings(IDictionary<string, string?> settings)
-        {
-            settings["Groups:0:Kind"] = "Tag";
-            settings["Groups:0:Key"] = "lab";
-            settings["Groups:0:Name"] = "Lab";
-            settings["Groups:0:Filters:0:Group"] = "ConnectionFields";
-            settings["Groups:0:Filters:0:FieldPath"] = "Tags";
-            settings["Groups:0:Filters:0:Operator"] = "StartsWith";
-            settings["Groups:0:Filters:0:Value"] = "lab";
-        }
-    }
+    private readonly LabTagFactory _factory;
 
-    private readonly LabFactory _factory;
-
-    public RestartAgentTests(LabFactory factory) => _factory = factory;
+    public RestartAgentTests(LabTagFactory factory) => _factory = factory;
 
     private static ModuleMessage Message(string type, object payload) =>
         new("restart", type, Guid.NewGuid().ToString(), JsonSerializer.Serialize(payload, RestartWire.Json));
