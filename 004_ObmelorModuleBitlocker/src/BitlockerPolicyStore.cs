@@ -1,4 +1,3 @@
-using System.Globalization;
 using Obmelor.Audit.Abstractions;
 using Obmelor.Module.Abstractions;
 using Microsoft.Extensions.Logging;
@@ -11,8 +10,6 @@ namespace Obmelor.Module.Bitlocker;
 /// </summary>
 public sealed class BitlockerPolicyStore : IBitlockerPolicyStore
 {
-    private const string DateFormat = "yyyy/MM/dd HH:mm:ss";
-
     private const string SelectPolicy = """
         SELECT Id, Name, Description, Enabled, EncryptionMethod, EncryptFullVolume, OsProtector, RequireEscrowBeforeEnable,
                AutoProtect, CreatedBy, CreatedAt, ModifiedBy, ModifiedAt, PinSetBy, PinSetAt
@@ -164,11 +161,11 @@ public sealed class BitlockerPolicyStore : IBitlockerPolicyStore
         await _db.ExecuteAsync("""
             INSERT INTO Mod_bitlocker_Overrides (AgentId, Mode, SetBy, SetAt, Reason) VALUES (@AgentId, @Mode, @User, @At, @Reason)
             ON CONFLICT (AgentId) DO UPDATE SET Mode = excluded.Mode, SetBy = excluded.SetBy, SetAt = excluded.SetAt, Reason = excluded.Reason
-            """, new { AgentId = agentId.ToString(), Mode = mode.ToString(), User = user, At = Stamp(at), Reason = reason }, ct);
+            """, new { AgentId = agentId.ToString(), Mode = mode.ToString(), User = user, At = BitlockerDb.Stamp(at), Reason = reason }, ct);
         await AuditAsync(BitlockerAuditEvents.OverrideChanged, user, "Set", "BitlockerOverride", agentId.ToString(),
             $"Set the BitLocker override of agent {agentId} to {mode}.", agentId, ct);
         await ChangedAsync(agentId);
-        return new BitlockerOverride(agentId, mode, user, Parse(Stamp(at))!.Value, reason);
+        return new BitlockerOverride(agentId, mode, user, BitlockerDb.Parse(BitlockerDb.Stamp(at))!.Value, reason);
     }
 
     public async Task<bool> ClearOverrideAsync(Guid agentId, string user, CancellationToken ct = default)
@@ -202,7 +199,7 @@ public sealed class BitlockerPolicyStore : IBitlockerPolicyStore
         RequireEscrowBeforeEnable = r.RequireEscrowBeforeEnable ? 1 : 0,
         AutoProtect = r.AutoProtect ? 1 : 0,
         User = user,
-        At = Stamp(DateTime.Now)
+        At = BitlockerDb.Stamp(DateTime.Now)
     };
 
     private static Guid? Targeted(BitlockerAssignment a) =>
@@ -225,19 +222,14 @@ public sealed class BitlockerPolicyStore : IBitlockerPolicyStore
             Success = true
         }, ct);
 
-    private static string Stamp(DateTime at) => at.ToString(DateFormat, CultureInfo.InvariantCulture);
-
-    private static DateTime? Parse(string? stamp) =>
-        stamp is null ? null : DateTime.ParseExact(stamp, DateFormat, CultureInfo.InvariantCulture);
-
     private static BitlockerPolicy ToPolicy(PolicyRow r) => new(
         r.Id, r.Name, r.Description, r.Enabled != 0,
         Enum.Parse<BitlockerEncryptionMethod>(r.EncryptionMethod), r.EncryptFullVolume != 0,
         Enum.Parse<BitlockerOsProtector>(r.OsProtector), r.RequireEscrowBeforeEnable != 0, r.AutoProtect != 0,
-        r.CreatedBy, Parse(r.CreatedAt)!.Value, r.ModifiedBy, Parse(r.ModifiedAt), r.PinSetBy, Parse(r.PinSetAt));
+        r.CreatedBy, BitlockerDb.Parse(r.CreatedAt)!.Value, r.ModifiedBy, BitlockerDb.Parse(r.ModifiedAt), r.PinSetBy, BitlockerDb.Parse(r.PinSetAt));
 
     private static BitlockerOverride ToOverride(OverrideRow r) =>
-        new(Guid.Parse(r.AgentId), Enum.Parse<BitlockerOverrideMode>(r.Mode), r.SetBy, Parse(r.SetAt)!.Value, r.Reason);
+        new(Guid.Parse(r.AgentId), Enum.Parse<BitlockerOverrideMode>(r.Mode), r.SetBy, BitlockerDb.Parse(r.SetAt)!.Value, r.Reason);
 
     private sealed class PolicyRow
     {

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Obmelor.Module.Abstractions;
 
 namespace Obmelor.Module.Bitlocker;
@@ -6,8 +5,6 @@ namespace Obmelor.Module.Bitlocker;
 /// <summary>All SQL on <c>Mod_bitlocker_ProtectOps</c>.</summary>
 public sealed class BitlockerProtectOpStore : IBitlockerProtectOpStore
 {
-    private const string DateFormat = "yyyy/MM/dd HH:mm:ss";
-
     private const string Select = """
         SELECT AgentId, Kind, State, Reason, StartedBy, StartedAt, UpdatedAt, AutoPolicy, AutoFailures, NextAutoAt, TpmReadiness,
                EncryptPercent, EncryptingSince
@@ -47,24 +44,19 @@ public sealed class BitlockerProtectOpStore : IBitlockerProtectOpStore
         op.State,
         op.Reason,
         op.StartedBy,
-        StartedAt = Stamp(op.StartedAt),
-        UpdatedAt = Stamp(op.UpdatedAt),
+        StartedAt = BitlockerDb.Stamp(op.StartedAt),
+        UpdatedAt = BitlockerDb.Stamp(op.UpdatedAt),
         op.AutoPolicy,
         op.AutoFailures,
-        NextAutoAt = Stamp(op.NextAutoAt),
+        NextAutoAt = BitlockerDb.Stamp(op.NextAutoAt),
         op.TpmReadiness,
         op.EncryptPercent,
-        EncryptingSince = Stamp(op.EncryptingSince)
+        EncryptingSince = BitlockerDb.Stamp(op.EncryptingSince)
     }, ct);
 
-    private static string? Stamp(DateTime? at) => at?.ToString(DateFormat, CultureInfo.InvariantCulture);
-
-    private static DateTime? Parse(string? stamp) =>
-        stamp is null ? null : DateTime.ParseExact(stamp, DateFormat, CultureInfo.InvariantCulture);
-
     private static BitlockerProtectOp ToOp(Row r) => new(
-        Guid.Parse(r.AgentId), r.Kind, r.State, r.Reason, r.StartedBy, Parse(r.StartedAt)!.Value, Parse(r.UpdatedAt)!.Value,
-        r.AutoPolicy, r.AutoFailures, Parse(r.NextAutoAt), r.TpmReadiness, r.EncryptPercent, Parse(r.EncryptingSince));
+        Guid.Parse(r.AgentId), r.Kind, r.State, r.Reason, r.StartedBy, BitlockerDb.Parse(r.StartedAt)!.Value, BitlockerDb.Parse(r.UpdatedAt)!.Value,
+        r.AutoPolicy, r.AutoFailures, BitlockerDb.Parse(r.NextAutoAt), r.TpmReadiness, r.EncryptPercent, BitlockerDb.Parse(r.EncryptingSince));
 
     private sealed class Row
     {

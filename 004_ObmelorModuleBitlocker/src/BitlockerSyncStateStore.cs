@@ -1,4 +1,3 @@
-using System.Globalization;
 using Obmelor.Module.Abstractions;
 
 namespace Obmelor.Module.Bitlocker;
@@ -6,8 +5,6 @@ namespace Obmelor.Module.Bitlocker;
 /// <summary>All SQL on <c>Mod_bitlocker_SyncState</c>.</summary>
 public sealed class BitlockerSyncStateStore : IBitlockerSyncStateStore
 {
-    private const string DateFormat = "yyyy/MM/dd HH:mm:ss";
-
     private const string Select =
         "SELECT AgentId, Status, Detail, DesiredHash, LastAppliedAt, LastResultAt, CorrelationId FROM Mod_bitlocker_SyncState";
 
@@ -42,8 +39,8 @@ public sealed class BitlockerSyncStateStore : IBitlockerSyncStateStore
         Status = state.Status.ToString(),
         state.Detail,
         state.DesiredHash,
-        LastAppliedAt = Stamp(state.LastAppliedAt),
-        LastResultAt = Stamp(state.LastResultAt),
+        LastAppliedAt = BitlockerDb.Stamp(state.LastAppliedAt),
+        LastResultAt = BitlockerDb.Stamp(state.LastResultAt),
         state.CorrelationId
     }, ct);
 
@@ -54,14 +51,9 @@ public sealed class BitlockerSyncStateStore : IBitlockerSyncStateStore
         return new BitlockerFleetStatus(rows.ToDictionary(r => Enum.Parse<BitlockerSyncStatus>(r.Status), r => (int)r.Agents));
     }
 
-    private static string? Stamp(DateTime? at) => at?.ToString(DateFormat, CultureInfo.InvariantCulture);
-
-    private static DateTime? Parse(string? stamp) =>
-        stamp is null ? null : DateTime.ParseExact(stamp, DateFormat, CultureInfo.InvariantCulture);
-
     private static BitlockerSyncState ToState(Row r) => new(
         Guid.Parse(r.AgentId), Enum.Parse<BitlockerSyncStatus>(r.Status), r.Detail, r.DesiredHash,
-        Parse(r.LastAppliedAt), Parse(r.LastResultAt), r.CorrelationId);
+        BitlockerDb.Parse(r.LastAppliedAt), BitlockerDb.Parse(r.LastResultAt), r.CorrelationId);
 
     private sealed class Row
     {

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 using Obmelor.Module.Abstractions;
 
@@ -10,8 +9,6 @@ namespace Obmelor.Module.Bitlocker;
 /// </summary>
 public sealed class BitlockerVolumeStore : IBitlockerVolumeStore
 {
-    private const string DateFormat = "yyyy/MM/dd HH:mm:ss";
-
     private const string Select = """
         SELECT AgentId, MountPoint, VolumeType, CapacityGb, ConversionStatus, EncryptionPercentage, EncryptionMethod,
                ProtectionStatus, LockStatus, AutoUnlock, ProtectorTypesJson, Readiness, CollectedAt
@@ -28,7 +25,7 @@ public sealed class BitlockerVolumeStore : IBitlockerVolumeStore
     public Task SaveReportAsync(Guid agentId, BitlockerStatusReport report, DateTime at, CancellationToken ct)
     {
         var agent = agentId.ToString();
-        var stamp = Stamp(at);
+        var stamp = BitlockerDb.Stamp(at);
         // One transaction: the agent's volume list is replaced whole, so a volume it no longer
         // reports goes, and the collection error a good report answers goes with it.
         var commands = new List<ModuleDbCommand>
@@ -66,7 +63,7 @@ public sealed class BitlockerVolumeStore : IBitlockerVolumeStore
         _db.ExecuteAsync("""
             INSERT INTO Mod_bitlocker_CollectionErrors (AgentId, LastError, LastErrorAt) VALUES (@AgentId, @Error, @At)
             ON CONFLICT (AgentId) DO UPDATE SET LastError = excluded.LastError, LastErrorAt = excluded.LastErrorAt
-            """, new { AgentId = agentId.ToString(), Error = error, At = Stamp(at) }, ct);
+            """, new { AgentId = agentId.ToString(), Error = error, At = BitlockerDb.Stamp(at) }, ct);
 
     public async Task<BitlockerVolumesView> GetAsync(Guid agentId, CancellationToken ct)
     {
@@ -74,7 +71,7 @@ public sealed class BitlockerVolumeStore : IBitlockerVolumeStore
         var rows = await _db.QueryAsync<Row>(Select + " WHERE AgentId = @AgentId ORDER BY MountPoint", new { AgentId = agent }, ct);
         var errors = await _db.QueryAsync<ErrorRow>(
             "SELECT LastError, LastErrorAt FROM Mod_bitlocker_CollectionErrors WHERE AgentId = @AgentId", new { AgentId = agent }, ct);
-        var error = errors.Select(e => new BitlockerCollectionError(e.LastError, Parse(e.LastErrorAt))).FirstOrDefault();
+        var error = errors.Select(e => new BitlockerCollectionError(e.LastError, BitlockerDb.Parse(e.LastErrorAt)!.Value)).FirstOrDefault();
         return new BitlockerVolumesView(rows.Select(ToVolume).ToList(), error);
     }
 
@@ -90,10 +87,6 @@ public sealed class BitlockerVolumeStore : IBitlockerVolumeStore
             .ToDictionary(g => g.Key, g => (IReadOnlyList<BitlockerVolume>)g.ToList());
     }
 
-    private static string Stamp(DateTime at) => at.ToString(DateFormat, CultureInfo.InvariantCulture);
-
-    private static DateTime Parse(string stamp) => DateTime.ParseExact(stamp, DateFormat, CultureInfo.InvariantCulture);
-
     private static BitlockerVolume ToVolume(Row r) => new(
         Guid.Parse(r.AgentId),
         new BitlockerVolumeStatusDto(
@@ -108,7 +101,7 @@ public sealed class BitlockerVolumeStore : IBitlockerVolumeStore
             r.AutoUnlock is { } b ? b != 0 : null,
             JsonSerializer.Deserialize<List<string>>(r.ProtectorTypesJson) ?? [],
             Enum.Parse<BitlockerReadiness>(r.Readiness)),
-        Parse(r.CollectedAt));
+        BitlockerDb.Parse(r.CollectedAt)!.Value);
 
     private sealed class Row
     {
