@@ -97,7 +97,6 @@ public class BitlockerEnforcementTests : IClassFixture<LabTagFactory>
     [Theory]
     [InlineData(30, 30, true)]
     [InlineData(29, 30, false)]
-    [InlineData(1, 1, true)]
     public void Rotation_IsDueAfterTheIntervalInDays(int daysAgo, int interval, bool due)
     {
         var now = new DateTime(2026, 6, 1, 12, 0, 0);

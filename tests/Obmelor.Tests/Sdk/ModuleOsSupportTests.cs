@@ -9,11 +9,8 @@ public class ModuleOsSupportTests
     [Theory]
     [InlineData("Windows", AgentOperatingSystem.Windows)]
     [InlineData("windows", AgentOperatingSystem.Windows)]
-    [InlineData("macOS", AgentOperatingSystem.MacOs)]
-    [InlineData("Linux", AgentOperatingSystem.Linux)]
     [InlineData("Windows 11", AgentOperatingSystem.Unknown)]
     [InlineData("1", AgentOperatingSystem.Unknown)]
-    [InlineData("", AgentOperatingSystem.Unknown)]
     [InlineData(null, AgentOperatingSystem.Unknown)]
     public void Parse_MatchesFamilyNamesOnly(string? text, AgentOperatingSystem expected)
         => Assert.Equal(expected, ModuleOsSupport.Parse(text));

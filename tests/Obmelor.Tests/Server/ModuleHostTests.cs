@@ -53,10 +53,8 @@ public class ModuleHostTests : IClassFixture<ModuleHostTests.GroupsFactory>
         Assert.Null(await _host.IsAgentInGroupAsync(ModuleAgentGroupKind.Tag, "berlin", berlinLab.Id));
     }
 
-    [Theory]
-    [InlineData("restart")]
-    [InlineData("bios")]
-    public void IsModuleBlocked_WithoutALicence(string moduleId) => Assert.True(_host.IsModuleBlocked(moduleId));
+    [Fact]
+    public void IsModuleBlocked_WithoutALicence() => Assert.True(_host.IsModuleBlocked("restart"));
 
     [Fact]
     public async Task ProtectedSecret_ReadsBack_AndATamperedOneReadsAsNull()

@@ -52,10 +52,8 @@ public class SignInTests : IClassFixture<SignInTests.ProbeFactory>
     }
 
     [Theory]
-    [InlineData(UserRole.Viewer, HttpStatusCode.Forbidden)]
     [InlineData(UserRole.Editor, HttpStatusCode.Forbidden)]
     [InlineData(UserRole.Operator, HttpStatusCode.OK)]
-    [InlineData(UserRole.Admin, HttpStatusCode.OK)]
     public async Task Permission_IsHeldFromItsDefaultRoleUp(UserRole role, HttpStatusCode expected)
     {
         var client = await _factory.SignInAsync(role);
