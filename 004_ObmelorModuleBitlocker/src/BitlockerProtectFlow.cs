@@ -71,7 +71,7 @@ public abstract class BitlockerProtectFlow
 
     public async Task<BitlockerProtectPlan> PlanAsync(Guid agentId, CancellationToken ct)
     {
-        var windows = await IsWindowsAsync(agentId, ct);
+        var windows = IsWindows((await _host.GetAgentsAsync([agentId], ct)).FirstOrDefault());
         var effective = await _resolver.ResolveAsync(agentId, ct);
         var volumes = (await _volumes.GetAsync(agentId, ct)).Volumes;
         var op = await _ops.GetAsync(agentId, ct);
@@ -97,8 +97,8 @@ public abstract class BitlockerProtectFlow
             : effective.Policy;
         var volumes = (await _volumes.GetAsync(agentId, ct)).Volumes;
         var last = await _ops.GetAsync(agentId, ct);
-        var windows = await IsWindowsAsync(agentId, ct);
-        if (Blocker(_kind, windows, volumes, policy, last) is { } blocker)
+        var agent = (await _host.GetAgentsAsync([agentId], ct)).FirstOrDefault();
+        if (Blocker(_kind, IsWindows(agent), volumes, policy, last) is { } blocker)
             return new BitlockerProtectResult(blocker, last);
         string? pin = null;
         if (policy!.OsProtector == BitlockerOsProtector.TpmPin && (pin = await PinAsync(agentId, policy, ct)) is null)
@@ -110,7 +110,7 @@ public abstract class BitlockerProtectFlow
                 BitlockerPolicyJson.Serialize(new BitlockerProtectCommand(_kind, policy.OsProtector, policy.EncryptionMethod, policy.EncryptFullVolume, pin))), ct))
             return new BitlockerProtectResult(BitlockerProtectOutcome.Offline, last);
         await _ops.UpsertAsync(op, ct);
-        var host = BitlockerMessageHandler.Sanitize((await _host.GetAgentsAsync([agentId], ct)).FirstOrDefault()?.Hostname ?? agentId.ToString());
+        var host = BitlockerMessageHandler.Sanitize(agent?.Hostname ?? agentId.ToString());
         await BitlockerAudit.WriteAsync(_audit, _logger, new AuditEvent
         {
             EventType = eventType,
@@ -133,9 +133,8 @@ public abstract class BitlockerProtectFlow
             await _notifier.NotifyAsync(agentId, "bitlocker", ct);
     }
 
-    private async Task<bool> IsWindowsAsync(Guid agentId, CancellationToken ct) =>
-        (await _host.GetAgentsAsync([agentId], ct)).FirstOrDefault() is { } agent
-        && ModuleOsSupport.Supports(BitlockerModule.SupportedOs, ModuleOsSupport.Parse(agent.OperatingSystem));
+    private static bool IsWindows(ModuleAgentInfo? agent) =>
+        agent is not null && ModuleOsSupport.Supports(BitlockerModule.SupportedOs, ModuleOsSupport.Parse(agent.OperatingSystem));
 
     /// <summary>The PIN a TPM+PIN policy needs (the agent's override first); null when none is stored.</summary>
     private async Task<string?> PinAsync(Guid agentId, BitlockerPolicy policy, CancellationToken ct)
