@@ -42,9 +42,8 @@ public sealed class ModuleHost : IModuleHost
     /// <inheritdoc />
     public async Task<IReadOnlyList<ModuleAgentInfo>> GetAgentsAsync(IReadOnlyCollection<Guid> agentIds, CancellationToken ct = default)
     {
-        var connected = _connections.AgentIds.ToHashSet();
         var rows = await _agents.ListAsync(agentIds, ct);
-        return rows.Select(r => new ModuleAgentInfo(r.AgentId, r.Hostname, r.OperatingSystem, connected.Contains(r.AgentId))).ToList();
+        return rows.Select(r => new ModuleAgentInfo(r.AgentId, r.Hostname, r.OperatingSystem, _connections.ConnectionOf(r.AgentId) is not null)).ToList();
     }
 
     /// <inheritdoc />
