@@ -30,7 +30,6 @@ public sealed class BiosDailyRefresher : BackgroundService
         {
             try
             {
-                // A fresh scope per pass.
                 await using var scope = _scopes.CreateAsyncScope();
                 var host = scope.ServiceProvider.GetRequiredService<IModuleHost>();
                 var sender = scope.ServiceProvider.GetRequiredService<IBiosSender>();
