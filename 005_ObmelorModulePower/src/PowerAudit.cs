@@ -116,7 +116,7 @@ internal static class PowerAudit
     public static AuditEvent EnforcementToggled(bool previous, bool enabled, string? user) => new()
     {
         EventType = "power.enforcement-toggled",
-        Severity = AuditSeverity.Exceptional,
+        Severity = AuditSeverity.Warning,
         Username = user,
         Success = true,
         Action = enabled ? "Enable" : "Disable",
@@ -133,7 +133,7 @@ internal static class PowerAudit
     public static AuditEvent AutoConvergeToggled(bool previous, bool enabled, string? user) => new()
     {
         EventType = "power.enforcement-toggled",
-        Severity = AuditSeverity.Exceptional,
+        Severity = AuditSeverity.Warning,
         Username = user,
         Success = true,
         Action = enabled ? "Enable" : "Disable",

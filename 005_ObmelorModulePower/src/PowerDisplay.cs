@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using Obmelor.UI.Shared;
 
 namespace Obmelor.Module.Power;
 

@@ -86,7 +86,7 @@ public sealed class PowerPolicyResolver : IPowerPolicyResolver
 
     /// <summary>
     /// Which <paramref name="pending"/> agents one assignment's host-side group set covers. A Collection
-    /// target's set is the host's group members; a Label target's is the host's agents carrying it.
+    /// target's set is the host's group members; a Tag target's is the host's agents carrying it.
     /// </summary>
     private async Task<IReadOnlyList<Guid>> MatchedAsync(PowerAssignment a, IReadOnlyCollection<Guid> pending, CancellationToken ct)
     {
@@ -96,7 +96,7 @@ public sealed class PowerPolicyResolver : IPowerPolicyResolver
         // Any kind other than Agent or Collection is treated as a label.
         var kind = a.TargetKind == PowerTargetKind.Collection
             ? ModuleAgentGroupKind.Collection
-            : ModuleAgentGroupKind.Label;
+            : ModuleAgentGroupKind.Tag;
 
         // ONE agent on hand: a single membership probe rather than listing the whole group.
         if (pending.Count == 1)

@@ -36,7 +36,7 @@ public static class PowerPolicyRules
         }
 
         // A null Values map means no settings and passes; checking stops at the first bad key.
-        foreach (var (key, value) in r.Values ?? [])
+        foreach (var (key, value) in r.Values ?? new Dictionary<string, PowerValue>())
         {
             var setting = PowerCatalog.ByKey(key);
             if (setting is null)
@@ -109,7 +109,7 @@ public static class PowerPolicyRules
         // For example, bounds 1 and 120 with unit "min" read "between 1 and 120 min".
         return setting is null
             ? "A power setting value is out of range."
-            : $"'{key}' takes a value between {setting.Min} and {setting.Max}"
+            : $"'{key}' takes a value between {PowerDisplay.InputBounds(setting).Min} and {PowerDisplay.InputBounds(setting).Max}"
               + $"{(setting.Unit is null ? "" : " " + setting.Unit)}, or null for unmanaged.";
     }
 }

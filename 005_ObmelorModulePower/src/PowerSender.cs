@@ -92,7 +92,7 @@ public sealed class PowerSender : IPowerSender
         // The send carries the policy's values, name and id.
         var request = PowerWire.ApplyRequest(
             policy.Values,
-            sentByUserId: null,
+            scheme: null,
             policyName: policy.Name,
             policyId: policy.Id,
             _localizer is null ? null : key => _localizer[key]);

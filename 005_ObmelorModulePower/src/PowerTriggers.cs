@@ -73,8 +73,7 @@ public sealed class PowerTriggers :
     /// Every status result from the power module is judged, whether or not the hub asked for it.
     /// </remarks>
     public Task HandleAsync(ModuleMessageReceivedEvent e, CancellationToken ct) =>
-        string.Equals(e.Message.ModuleId, "power", StringComparison.OrdinalIgnoreCase)
-        && e.Message.Type == "status.result"
+        PowerIngest.Is(e, PowerMessages.StatusResult)
             ? _enforcement.EvaluateAndApplyAsync(e.AgentId, ct)
             : Task.CompletedTask;
 
