@@ -43,7 +43,7 @@ public sealed class AgentHub : Hub
 
         Context.Items[AgentIdKey] = agentId;
         _connections.Add(agentId, Context.ConnectionId);
-        await _events.RaiseAgentEventAsync(new AgentConnectedEvent(agentId, hostname, DateTime.UtcNow));
+        await _events.RaiseAgentEventAsync(new AgentConnectedEvent(agentId, hostname, DateTime.Now));
     }
 
     public override Task OnDisconnectedAsync(Exception? exception)
@@ -60,6 +60,6 @@ public sealed class AgentHub : Hub
     {
         if (!Context.Items.TryGetValue(AgentIdKey, out var id) || id is not Guid agentId)
             throw new HubException("Connect with an agent id first.");
-        return _events.RaiseAgentEventAsync(new ModuleMessageReceivedEvent(agentId, message, DateTime.UtcNow));
+        return _events.RaiseAgentEventAsync(new ModuleMessageReceivedEvent(agentId, message, DateTime.Now));
     }
 }
