@@ -20,7 +20,7 @@ public sealed record RestartPolicyRequest
     /// <summary>
     /// This is the only string here without a default, so it is null unless set.
     /// </summary>
-    public string Description { get; init; }
+    public string? Description { get; init; }
     public bool Enabled { get; init; } = true;
     /// <summary>
     /// Null leaves the policy without a deadline.
@@ -37,7 +37,7 @@ public sealed record RestartPolicyRequest
     public bool SkipOnBattery { get; init; } = true;
     public ActiveUserBehaviour ActiveUserBehaviour { get; init; }
     public bool NoUserRestartImmediately { get; init; }
-    public ServerMode ServerMode { get; init; } = ServerMode.AllowWithoutUser;
+    public ServerMode ServerMode { get; init; } = ServerMode.NotifyOnly;
     public bool RestartOnFileRenameOnly { get; init; }
     public int JitterMinutes { get; init; } = 30;
     public int RemoteSessionDeferMinutes { get; init; } = 60;
