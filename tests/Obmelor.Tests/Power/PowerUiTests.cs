@@ -1,0 +1,138 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Obmelor.Module.Abstractions;
+using Obmelor.Module.Power;
+using Obmelor.Shared.Enums;
+using Obmelor.Tests.Server;
+
+namespace Obmelor.Tests.Power;
+
+/// <summary>
+/// The Power pages as the running server prerenders them for a signed-in user, and the Power tools
+/// over the MCP endpoint.
+/// </summary>
+public class PowerUiTests : IClassFixture<PowerUiTests.Factory>
+{
+    public sealed class Factory : ObmelorFactory;
+
+    private readonly Factory _factory;
+
+    public PowerUiTests(Factory factory) => _factory = factory;
+
+    /// <summary>A policy managing the lid, assigned to a new agent that reports its battery side off target.</summary>
+    private async Task<(HttpClient Admin, TestAgent Agent, long PolicyId)> ManagedAgentAsync(string hostname)
+    {
+        var admin = await _factory.SignInAsync(UserRole.Admin);
+        var agent = await _factory.ConnectAgentAsync(hostname: hostname);
+        var policyId = (await PowerApiTests.DataAsync(await admin.PostAsJsonAsync("/api/power/policies", new
+        {
+            name = "Lid " + hostname,
+            enabled = true,
+            values = new Dictionary<string, object> { ["LidClose"] = new { ac = 1, dc = 1 } }
+        }))).GetProperty("id").GetInt64();
+        await PowerApiTests.DataAsync(await admin.PostAsJsonAsync("/api/power/assignments",
+            new { policyId, targetKind = "Agent", targetKey = agent.Id.ToString() }));
+        await agent.SendAsync(new ModuleMessage("power", "status.result", Guid.NewGuid().ToString(), JsonSerializer.Serialize(new
+        {
+            hasBattery = true,
+            settings = new[] { new { key = "LidClose", ac = 1, dc = 0, availability = "Available" } },
+            error = ""
+        }, PowerWire.Json)));
+        return (admin, agent, policyId);
+    }
+
+    [Fact]
+    public async Task PoliciesPage_Editor_Card_AndAgentTab_Render()
+    {
+        var (admin, agent, policyId) = await ManagedAgentAsync("ui-power");
+        await using var _ = agent;
+
+        var policies = await admin.GetStringAsync("/policies");
+        Assert.Contains("href=\"policies/power\"", policies);
+        Assert.Contains("data-testid=\"power-policies-summary\"", policies);
+
+        var page = await admin.GetStringAsync("/policies/power");
+        Assert.Contains($"data-testid=\"power-policy-row\" data-policy=\"{policyId}\"", page);
+        Assert.Contains("<td>ui-power</td>", page);
+        Assert.Contains("data-testid=\"power-assignment-form\"", page);
+
+        var editor = await admin.GetStringAsync($"/policies/power/editor/{policyId}");
+        Assert.Contains("value=\"Lid ui-power\"", editor);
+        Assert.Contains("data-setting=\"LidClose\" data-managed=\"true\"", editor);
+        Assert.Contains("data-testid=\"power-grid\"", await admin.GetStringAsync("/policies/power/new"));
+
+        var tab = await admin.GetStringAsync($"/agents/{agent.Id}?tab=power");
+        Assert.Contains("data-testid=\"power-agent-policy\">Lid ui-power</div>", tab);
+        Assert.Contains("data-testid=\"power-agent-drift\" data-state=\"Drift\">Drift</td>", tab);
+    }
+
+    [Fact]
+    public async Task AgentsPage_FiltersOnThePowerDriftState()
+    {
+        var (admin, agent, _) = await ManagedAgentAsync("drift-power");
+        await using var _ = agent;
+
+        Assert.Contains("drift-power", await admin.GetStringAsync("/agents?field=Module.power.DriftState&value=Drift"));
+        Assert.DoesNotContain("drift-power", await admin.GetStringAsync("/agents?field=Module.power.DriftState&value=InSync"));
+    }
+
+    [Fact]
+    public async Task PowerPages_OfferNoManagement_ToAnOperator()
+    {
+        var operatorClient = await _factory.SignInAsync(UserRole.Operator);
+
+        var page = await operatorClient.GetStringAsync("/policies/power");
+        Assert.Contains("data-testid=\"power-settings-tab\"", page);
+        Assert.DoesNotContain("power-policy-new", page);
+        Assert.Contains("data-testid=\"power-no-permission\"", await operatorClient.GetStringAsync("/policies/power/new"));
+    }
+
+    [Fact]
+    public async Task EachTool_AnswersOverMcp_AndTheApplyIsRefusedWithoutTheHostnameAsConfirm()
+    {
+        var (admin, agent, _) = await ManagedAgentAsync("mcp-power");
+        await using var __ = agent;
+
+        foreach (var (tool, arguments) in new (string, object)[]
+                 {
+                     ("power_policies", new { }),
+                     ("power_effective_policy", new { agentId = agent.Id }),
+                     ("power_reported_state", new { agentId = agent.Id }),
+                     ("power_apply", new { agentId = agent.Id, confirm = "mcp-power" }),
+                 })
+        {
+            var result = await CallAsync(admin, "tools/call", new { name = tool, arguments });
+            Assert.False(result.TryGetProperty("isError", out var isError) && isError.GetBoolean(), $"{tool}: {Text(result)}");
+        }
+
+        var reported = await CallAsync(admin, "tools/call", new { name = "power_reported_state", arguments = new { agentId = agent.Id } });
+        Assert.Contains("\"state\":\"Drift\"", Text(reported));
+        var applied = await CallAsync(admin, "tools/call", new { name = "power_apply", arguments = new { agentId = agent.Id, confirm = "mcp-power" } });
+        Assert.Contains("NotLicensed", Text(applied));
+
+        var unconfirmed = await CallAsync(admin, "tools/call", new { name = "power_apply", arguments = new { agentId = agent.Id, confirm = agent.Id } });
+        Assert.True(unconfirmed.GetProperty("isError").GetBoolean());
+        var operatorClient = await _factory.SignInAsync(UserRole.Operator);
+        var refused = await CallAsync(operatorClient, "tools/call", new { name = "power_apply", arguments = new { agentId = agent.Id, confirm = "mcp-power" } });
+        Assert.True(refused.GetProperty("isError").GetBoolean());
+        Assert.DoesNotContain(agent.Received, m => m.ModuleId == "power");
+    }
+
+    private static string Text(JsonElement result) => result.GetProperty("content")[0].GetProperty("text").GetString()!;
+
+    // The answer comes as a server-sent event whose data line is the JSON-RPC response.
+    private static async Task<JsonElement> CallAsync(HttpClient client, string method, object parameters)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, "/mcp")
+        {
+            Content = JsonContent.Create(new { jsonrpc = "2.0", id = 1, method, @params = parameters })
+        };
+        request.Headers.Accept.ParseAdd("application/json");
+        request.Headers.Accept.ParseAdd("text/event-stream");
+        var response = await client.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        var body = await response.Content.ReadAsStringAsync();
+        var json = body.Split('\n').Where(l => l.StartsWith("data:")).Select(l => l["data:".Length..]).DefaultIfEmpty(body).First();
+        return JsonDocument.Parse(json).RootElement.GetProperty("result").Clone();
+    }
+}
