@@ -2,6 +2,8 @@ using Cerberus.Client.DependencyInjection;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Obmelor.Module.Abstractions;
+using Obmelor.Module.Bios;
+using Obmelor.Module.Bitlocker;
 using Obmelor.Module.Power;
 using Obmelor.Module.Restart;
 using Obmelor.Module.Sysmon;
@@ -24,6 +26,9 @@ var services = builder.Services;
 // The modules of this server; each module joins with one line here.
 IObmelorModule[] modules =
 [
+    new BiosModule(),
+    new FileVaultModule(),
+    new BitlockerModule(),
     new PowerModule(),
     new RestartModule(),
     new SysmonModule(),
@@ -71,6 +76,10 @@ var permissions = new Dictionary<string, UserRole>(StringComparer.Ordinal)
 };
 foreach (var permission in modules.SelectMany(m => m.GetPermissions()))
     permissions[permission.Id] = permission.DefaultRole;
+// FileVault declares none and reuses BitLocker's; until BitlockerModule joins, the ones it uses stand here.
+if (modules.All(m => m.ModuleId != "bitlocker"))
+    foreach (var (id, role) in new[] { ("bitlocker.view", UserRole.Viewer), ("bitlocker.manage", UserRole.Operator), ("bitlocker.reveal", UserRole.Admin) })
+        permissions[id] = role;
 var users = new UserDirectory(configuration.GetSection("Users").Get<List<UserAccount>>() ?? [], permissions);
 services.AddSingleton(users);
 services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(options =>

@@ -1,0 +1,52 @@
+using System.Net.Http.Json;
+using Obmelor.Module.Bios;
+using Obmelor.Shared.Enums;
+using Obmelor.Tests.Server;
+
+namespace Obmelor.Tests.Bios;
+
+/// <summary>The BIOS pages as the server prerenders them for a signed-in user.</summary>
+public class BiosPageTests : IClassFixture<BiosPageTests.Factory>
+{
+    public sealed class Factory : ObmelorFactory;
+
+    private readonly Factory _factory;
+
+    public BiosPageTests(Factory factory) => _factory = factory;
+
+    [Fact]
+    public async Task PoliciesPages_AndTheAgentTab_Render()
+    {
+        var model = "ProBook " + Guid.NewGuid().ToString("N")[..8];
+        await using var agent = await _factory.ConnectAgentAsync(hostname: "page-host");
+        await agent.SendAsync(BiosServerTests.Report(model, secureBoot: "Disable"));
+        var editor = await _factory.SignInAsync(UserRole.Editor);
+        var baseline = await (await editor.PostAsJsonAsync("api/bios/baselines", new BiosBaselineRequest(
+            "Page " + model, null, "HP", model, true, new Dictionary<string, string> { ["Secure Boot"] = "Enable" })))
+            .Content.ReadFromJsonAsync<Shared.DTOs.ApiResponse<BiosBaseline>>(BiosWire.Json);
+        var viewer = await _factory.SignInAsync(UserRole.Viewer);
+
+        var policies = await viewer.GetStringAsync("/policies");
+        Assert.Contains("data-testid=\"bios-policies-summary\"", policies);
+        Assert.Contains("href=\"policies/bios\"", policies);
+        var page = await viewer.GetStringAsync("/policies/bios");
+        Assert.Contains("data-testid=\"bios-page\"", page);
+        Assert.Contains(model, page);
+        var edit = await viewer.GetStringAsync($"/policies/bios/baselines/{baseline!.Data!.Id}");
+        Assert.Contains(model, edit);
+        var create = await editor.GetStringAsync("/policies/bios/baselines/new");
+        Assert.Contains("data-testid=\"bios-baseline-editor\"", create);
+        var compliance = await viewer.GetStringAsync("/policies/bios/compliance?state=drifted");
+        Assert.Contains("data-testid=\"bios-compliance-page\"", compliance);
+        Assert.Contains("page-host", compliance);
+        // The remediate dialog's file picker is the host's script.
+        Assert.Contains("obmelorPickFile", await viewer.GetStringAsync("/obmelor.js"));
+
+        var tab = await viewer.GetStringAsync($"/agents/{agent.Id}?tab=bios");
+        Assert.Contains("data-testid=\"bios-agent-tab\"", tab);
+        Assert.Contains("Secure Boot", tab);
+
+        // Every text the pages show is in the module's string table: an unknown key would show as itself.
+        Assert.All(new[] { policies, page, edit, create, compliance, tab }, html => Assert.DoesNotContain("Bios.", html));
+    }
+}
