@@ -3,6 +3,7 @@ using System.Text.Json;
 using Obmelor.Module.Abstractions;
 using Obmelor.Module.Power;
 using Obmelor.Shared.Enums;
+using Obmelor.Tests.Mcp;
 using Obmelor.Tests.Server;
 
 namespace Obmelor.Tests.Power;
@@ -97,42 +98,21 @@ public class PowerUiTests : IClassFixture<PowerUiTests.Factory>
                  {
                      ("power_policies", new { }),
                      ("power_effective_policy", new { agentId = agent.Id }),
-                     ("power_reported_state", new { agentId = agent.Id }),
-                     ("power_apply", new { agentId = agent.Id, confirm = "mcp-power" }),
                  })
         {
-            var result = await CallAsync(admin, "tools/call", new { name = tool, arguments });
-            Assert.False(result.TryGetProperty("isError", out var isError) && isError.GetBoolean(), $"{tool}: {Text(result)}");
+            Assert.Contains("\"name\":\"Lid mcp-power\"", McpTests.Text(await McpTests.CallAsync(admin, "tools/call", new { name = tool, arguments })));
         }
 
-        var reported = await CallAsync(admin, "tools/call", new { name = "power_reported_state", arguments = new { agentId = agent.Id } });
-        Assert.Contains("\"state\":\"Drift\"", Text(reported));
-        var applied = await CallAsync(admin, "tools/call", new { name = "power_apply", arguments = new { agentId = agent.Id, confirm = "mcp-power" } });
-        Assert.Contains("NotLicensed", Text(applied));
+        var reported = await McpTests.CallAsync(admin, "tools/call", new { name = "power_reported_state", arguments = new { agentId = agent.Id } });
+        Assert.Contains("\"state\":\"Drift\"", McpTests.Text(reported));
+        var applied = await McpTests.CallAsync(admin, "tools/call", new { name = "power_apply", arguments = new { agentId = agent.Id, confirm = "mcp-power" } });
+        Assert.Contains("NotLicensed", McpTests.Text(applied));
 
-        var unconfirmed = await CallAsync(admin, "tools/call", new { name = "power_apply", arguments = new { agentId = agent.Id, confirm = agent.Id } });
+        var unconfirmed = await McpTests.CallAsync(admin, "tools/call", new { name = "power_apply", arguments = new { agentId = agent.Id, confirm = agent.Id } });
         Assert.True(unconfirmed.GetProperty("isError").GetBoolean());
         var operatorClient = await _factory.SignInAsync(UserRole.Operator);
-        var refused = await CallAsync(operatorClient, "tools/call", new { name = "power_apply", arguments = new { agentId = agent.Id, confirm = "mcp-power" } });
+        var refused = await McpTests.CallAsync(operatorClient, "tools/call", new { name = "power_apply", arguments = new { agentId = agent.Id, confirm = "mcp-power" } });
         Assert.True(refused.GetProperty("isError").GetBoolean());
         Assert.DoesNotContain(agent.Received, m => m.ModuleId == "power");
-    }
-
-    private static string Text(JsonElement result) => result.GetProperty("content")[0].GetProperty("text").GetString()!;
-
-    // The answer comes as a server-sent event whose data line is the JSON-RPC response.
-    private static async Task<JsonElement> CallAsync(HttpClient client, string method, object parameters)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Post, "/mcp")
-        {
-            Content = JsonContent.Create(new { jsonrpc = "2.0", id = 1, method, @params = parameters })
-        };
-        request.Headers.Accept.ParseAdd("application/json");
-        request.Headers.Accept.ParseAdd("text/event-stream");
-        var response = await client.SendAsync(request);
-        response.EnsureSuccessStatusCode();
-        var body = await response.Content.ReadAsStringAsync();
-        var json = body.Split('\n').Where(l => l.StartsWith("data:")).Select(l => l["data:".Length..]).DefaultIfEmpty(body).First();
-        return JsonDocument.Parse(json).RootElement.GetProperty("result").Clone();
     }
 }
