@@ -72,10 +72,6 @@ var permissions = new Dictionary<string, UserRole>(StringComparer.Ordinal)
 };
 foreach (var permission in modules.SelectMany(m => m.GetPermissions()))
     permissions[permission.Id] = permission.DefaultRole;
-// FileVault declares none and reuses BitLocker's; until BitlockerModule joins, the ones it uses stand here.
-if (modules.All(m => m.ModuleId != "bitlocker"))
-    foreach (var (id, role) in new[] { ("bitlocker.view", UserRole.Viewer), ("bitlocker.manage", UserRole.Operator), ("bitlocker.reveal", UserRole.Admin) })
-        permissions[id] = role;
 var users = new UserDirectory(configuration.GetSection("Users").Get<List<UserAccount>>() ?? [], permissions);
 services.AddSingleton(users);
 services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(options =>
