@@ -13,7 +13,7 @@ namespace Obmelor.Tests.FileVault;
 
 /// <summary>
 /// The audited reveals of both modules against an audit trail that records or refuses: no audit
-/// row, no key. BitLocker's key store and service are joined here as its module registers them.
+/// row, no key.
 /// </summary>
 public class RevealAuditTests : IClassFixture<RevealAuditTests.AuditFactory>
 {
@@ -43,13 +43,7 @@ public class RevealAuditTests : IClassFixture<RevealAuditTests.AuditFactory>
     {
         public RecordingAudit Audit { get; } = new();
 
-        protected override void ConfigureServices(IServiceCollection services)
-        {
-            services.AddSingleton<IAuditProvider>(Audit);
-            services.AddSingleton<IModuleMigrationSource, BitlockerMigrations>();
-            services.AddSingleton<IBitlockerRecoveryKeyStore, BitlockerRecoveryKeyStore>();
-            services.AddScoped<IBitlockerService, BitlockerService>();
-        }
+        protected override void ConfigureServices(IServiceCollection services) => services.AddSingleton<IAuditProvider>(Audit);
     }
 
     private const string Password = "111111-222222-333333-444444-555555-666666-777777-888888";
