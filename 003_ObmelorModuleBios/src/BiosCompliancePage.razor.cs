@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Obmelor.Module.Abstractions;
-using Obmelor.Module.Bios.Components;
 using Obmelor.Server.Components.Shared;
 using Obmelor.Server.Services;
 using Microsoft.AspNetCore.Authorization;

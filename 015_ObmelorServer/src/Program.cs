@@ -2,6 +2,7 @@ using Cerberus.Client.DependencyInjection;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Obmelor.Module.Abstractions;
+using Obmelor.Module.Bios;
 using Obmelor.Module.Bitlocker;
 using Obmelor.Module.Restart;
 using Obmelor.Module.Sysmon;
@@ -24,6 +25,7 @@ var services = builder.Services;
 // The modules of this server; each module joins with one line here.
 IObmelorModule[] modules =
 [
+    new BiosModule(),
     new FileVaultModule(),
     new BitlockerModule(),
     new RestartModule(),
