@@ -44,6 +44,10 @@ internal static class ShortcutsDisplay
         // Segments are trimmed and empty ones are dropped. They are later rejoined with single
         // spaces.
         var parts = detail.Split("; ", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (parts.Length == 0)
+        {
+            return failed ? loc["Shortcuts.Detail.NoReason"] : null;
+        }
         // Only the first segment decides here. A Failed row whose first segment is not a known
         // code is shown whole as an error, even if later segments are codes.
         if (state == ShortcutItemState.Failed && !Codes.Contains(CodeOf(parts[0])))
@@ -86,9 +90,9 @@ internal static class ShortcutsDisplay
     /// </summary>
     public static string Where(ILocalizationService loc, ShortcutLocation location, string? subFolder, string? fullPath, ShortcutScope scope)
     {
-        // A Path location is shown as the full path as given, or empty when there is none. It is
+        // A FullPath location is shown as the full path as given, or empty when there is none. It is
         // never localised.
-        var place = location == ShortcutLocation.Path
+        var place = location == ShortcutLocation.FullPath
             ? fullPath ?? ""
             : loc[$"Shortcuts.Location.{location}"];
         if (!string.IsNullOrWhiteSpace(subFolder))

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Obmelor.Module.Abstractions;
-using Obmelor.Module.Policies;
 using Obmelor.Shared.Enums;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

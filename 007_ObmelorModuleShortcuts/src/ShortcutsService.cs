@@ -158,7 +158,7 @@ public sealed class ShortcutsService : IShortcutsService
         }
         // Any single full-path item in the policy is enough to refuse the whole delete to a caller
         // without the permission.
-        if (!mayFullPath && policy.Items.Any(i => i.Location == ShortcutLocation.FULL_PATH))
+        if (!mayFullPath && policy.Items.Any(i => i.Location == ShortcutLocation.FullPath))
         {
             throw new ShortcutsForbiddenException(FullPathDenied);
         }
@@ -276,7 +276,7 @@ public sealed class ShortcutsService : IShortcutsService
         {
             return;
         }
-        if (before?.Location == ShortcutLocation.FULL_PATH || after?.Location == ShortcutLocation.FULL_PATH)
+        if (before?.Location == ShortcutLocation.FullPath || after?.Location == ShortcutLocation.FullPath)
         {
             throw new ShortcutsForbiddenException(FullPathDenied);
         }
@@ -294,7 +294,7 @@ public sealed class ShortcutsService : IShortcutsService
             Name = (r.Name ?? "").Trim(),
             IconSha256 = string.IsNullOrWhiteSpace(r.IconSha256) ? null : r.IconSha256.Trim().ToLowerInvariant(),
             Hotkey = string.IsNullOrWhiteSpace(r.Hotkey) ? null : r.Hotkey.Trim(),
-            SubFolder = string.IsNullOrWhiteSpace(r.SubFolder) ? null : r.SubFolder.Trim().Trim('\\', '/'),
+            SubFolder = string.IsNullOrWhiteSpace(r.SubFolder) ? "" : r.SubFolder.Trim().Trim('\\', '/'),
         };
 
     // The hotkeys are checked against the other items of the same policy, here
@@ -318,14 +318,14 @@ public sealed class ShortcutsService : IShortcutsService
         {
             (ShortcutIconInfo icon, _) = await icons.GetAsync(sha, ct)
                 ?? throw new ArgumentException("No such icon - upload it first (POST api/shortcuts/icons).", nameof(request));
-            // Which format an Os takes: .ico on Windows, .png/.svg on Linux.
-            if (!(request.Os == ShortcutOs.WINDOWS ? new[] { ShortcutIconFormat.ICO }
-                  : new[] { ShortcutIconFormat.PNG, ShortcutIconFormat.SVG }).Contains(icon.Format))
+            // Which format an Os takes: .ico on Windows, .png/.svg on Linux and macOS.
+            if (!(request.Os == ShortcutOs.Windows ? new[] { ShortcutIconFormat.Ico }
+                  : new[] { ShortcutIconFormat.Png, ShortcutIconFormat.Svg }).Contains(icon.Format))
             {
                 throw new ArgumentException(
-                    request.Os == ShortcutOs.WINDOWS
+                    request.Os == ShortcutOs.Windows
                         ? "A Windows shortcut icon must be an .ico (IconLocation does not take PNG)."
-                        : "A Linux shortcut icon must be a .png or .svg.", nameof(request));
+                        : $"A {(request.Os == ShortcutOs.MacOs ? "macOS" : "Linux")} shortcut icon must be a .png or .svg.", nameof(request));
             }
             // The policy's byte budget, summed over its distinct icons - an icon
             // used by several items is counted once.
@@ -525,11 +525,11 @@ public static class ShortcutsIconRules
         // tolerance for variants.
         if (content.Length >= 4 && content[0] == 0 && content[1] == 0 && content[2] == 1 && content[3] == 0)
         {
-            return ShortcutIconFormat.ICO;
+            return ShortcutIconFormat.Ico;
         }
         if (content.AsSpan().StartsWith(Png))
         {
-            return ShortcutIconFormat.PNG;
+            return ShortcutIconFormat.Png;
         }
 
         // The BOM and leading whitespace are trimmed so that a prolog after them still parses as
@@ -548,7 +548,7 @@ public static class ShortcutsIconRules
                 problem = "An SVG icon may not contain scripts, foreignObject or external links.";
                 return null;
             }
-            return ShortcutIconFormat.SVG;
+            return ShortcutIconFormat.Svg;
         }
         problem = "An icon must be an .ico (Windows) or a .png / .svg (Linux).";
         return null;
