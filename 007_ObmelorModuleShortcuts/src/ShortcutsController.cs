@@ -31,7 +31,7 @@ public sealed class ShortcutsController(IShortcutsService service, IShortcutsPol
     [HttpPut("settings")]
     [Authorize(Policy = ManagePolicy)]
     public Task<ActionResult<ApiResponse<ShortcutsSettings>>> PutSettings([FromBody] ShortcutsSettingsRequest request, CancellationToken ct) =>
-        Run(() => service.SaveSettingsAsync(request, Caller, ct), null);
+        Run<ShortcutsSettings>(async () => await service.SaveSettingsAsync(request, Caller, ct), null);
 
     // ---- policies -------------------------------------------------------------
 
