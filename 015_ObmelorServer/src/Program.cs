@@ -2,6 +2,7 @@ using Cerberus.Client.DependencyInjection;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Obmelor.Module.Abstractions;
+using Obmelor.Module.Shortcuts;
 using Obmelor.Server.Agents;
 using Obmelor.Server.Audit;
 using Obmelor.Server.Auth;
@@ -19,6 +20,7 @@ var services = builder.Services;
 // The modules of this server; each module joins with one line here.
 IObmelorModule[] modules =
 [
+    new ShortcutsModule(),
 ];
 var catalog = new ModuleCatalog(modules);
 services.AddSingleton(catalog);
