@@ -1,0 +1,86 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Obmelor.Module.Shortcuts;
+using Obmelor.Shared.DTOs;
+using Obmelor.Shared.Shortcuts;
+using Obmelor.Tests.Server;
+
+namespace Obmelor.Tests.Shortcuts;
+
+/// <summary>The server with one tag group, "lab" (agents tagged lab), and the shortcuts calls the tests make.</summary>
+public class ShortcutsFactory : ObmelorFactory
+{
+    public ShortcutsFactory() : this(Sqlite)
+    {
+    }
+
+    protected ShortcutsFactory(string engine) : base(engine)
+    {
+    }
+
+    /// <summary>A factory of its own on the given engine, for the tests that run on each.</summary>
+    public sealed class OnEngine(string engine) : ShortcutsFactory(engine);
+
+    protected override void AddSettings(IDictionary<string, string?> settings)
+    {
+        settings["Groups:0:Kind"] = "Tag";
+        settings["Groups:0:Key"] = "lab";
+        settings["Groups:0:Name"] = "Lab machines";
+        settings["Groups:0:Filters:0:Group"] = "ConnectionFields";
+        settings["Groups:0:Filters:0:FieldPath"] = "Tags";
+        settings["Groups:0:Filters:0:Operator"] = "StartsWith";
+        settings["Groups:0:Filters:0:Value"] = "lab";
+    }
+
+    public static ShortcutItemRequest WindowsItem(string name = "Notepad") => new()
+    {
+        Os = ShortcutOs.Windows, Kind = ShortcutKind.Lnk, Action = ShortcutAction.Create, Scope = ShortcutScope.AllUsers,
+        Location = ShortcutLocation.Desktop, Name = name, Target = @"C:\Windows\notepad.exe",
+    };
+
+    public static ShortcutItemRequest LinuxItem(string name = "Files") => new()
+    {
+        Os = ShortcutOs.Linux, Kind = ShortcutKind.Desktop, Action = ShortcutAction.Create, Scope = ShortcutScope.AllUsers,
+        Location = ShortcutLocation.ApplicationsMenu, Name = name, Target = "/usr/bin/nautilus",
+    };
+
+    /// <summary>PNG magic, then <paramref name="seed"/> and zeros up to <paramref name="size"/> bytes.</summary>
+    public static byte[] Png(int size = 64, int seed = 0)
+    {
+        var bytes = new byte[size];
+        new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A }.CopyTo(bytes, 0);
+        BitConverter.GetBytes(seed).CopyTo(bytes, 8);
+        return bytes;
+    }
+
+    public static byte[] Ico(int seed = 0)
+    {
+        var bytes = new byte[64];
+        bytes[2] = 1;
+        BitConverter.GetBytes(seed).CopyTo(bytes, 8);
+        return bytes;
+    }
+
+    /// <summary>Sends the request and returns the status and the answer's envelope.</summary>
+    public static async Task<(int Status, ApiResponse<T> Body)> SendAsync<T>(HttpClient client, HttpMethod method, string url, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, url) { Content = body is null ? null : JsonContent.Create(body, body.GetType()) };
+        using var response = await client.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        // A refusal by the authorization policy has no body.
+        return ((int)response.StatusCode, text.Length == 0 ? new ApiResponse<T>() : JsonSerializer.Deserialize<ApiResponse<T>>(text, JsonSerializerOptions.Web)!);
+    }
+
+    /// <summary>Sends the request and returns the data of a 200 answer; fails the test on any other.</summary>
+    public static async Task<T> OkAsync<T>(HttpClient client, HttpMethod method, string url, object? body = null)
+    {
+        var (status, answer) = await SendAsync<T>(client, method, url, body);
+        Assert.True(status == 200, $"{method} {url} answered {status}: {answer.Message}");
+        return answer.Data!;
+    }
+
+    public async Task<ShortcutPolicyRecord> CreatePolicyAsync(HttpClient client, string? name = null) =>
+        await OkAsync<ShortcutPolicyRecord>(client, HttpMethod.Post, "api/shortcuts/policies",
+            new ShortcutPolicyRequest { Name = name ?? "Policy " + Guid.NewGuid().ToString("N")[..8] });
+}
