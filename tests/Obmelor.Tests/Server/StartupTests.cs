@@ -37,7 +37,7 @@ public class StartupTests
         // A second run, as at the next start, skips the applied ids.
         await factory.Services.GetRequiredService<MigrationRunner>().RunAsync();
         Assert.Equal(["MOD_probe_001_Items", "MOD_probe_002_Note"],
-            await db.QueryAsync<string>("SELECT Id FROM MigrationHistory ORDER BY Id", null));
+            await db.QueryAsync<string>("SELECT Id FROM MigrationHistory WHERE Id LIKE 'MOD_probe_%' ORDER BY Id", null));
 
         var a = Guid.NewGuid().ToString();
         var b = Guid.NewGuid().ToString();
