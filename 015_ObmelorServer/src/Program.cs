@@ -2,7 +2,9 @@ using Cerberus.Client.DependencyInjection;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Obmelor.Module.Abstractions;
+using Obmelor.Module.Restart;
 using Obmelor.Module.Shortcuts;
+using Obmelor.Module.Sysmon;
 using Obmelor.Server.Agents;
 using Obmelor.Server.Audit;
 using Obmelor.Server.Auth;
@@ -20,7 +22,9 @@ var services = builder.Services;
 // The modules of this server; each module joins with one line here.
 IObmelorModule[] modules =
 [
+    new RestartModule(),
     new ShortcutsModule(),
+    new SysmonModule(),
 ];
 var catalog = new ModuleCatalog(modules);
 services.AddSingleton(catalog);
@@ -80,7 +84,8 @@ services.AddAuthorization(options =>
         options.AddPolicy(PermissionPolicy.For(id), policy => policy.RequireAuthenticatedUser().RequireAssertion(c => users.Holds(c.User, id)));
 });
 
-var mvc = services.AddControllers();
+// Enums travel as names over REST, as the module APIs expect ("names only").
+var mvc = services.AddControllers().AddJsonOptions(o => o.JsonSerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 foreach (var assembly in catalog.Assemblies)
     mvc.AddApplicationPart(assembly);
 foreach (var module in modules)
