@@ -2,14 +2,17 @@ using Cerberus.Client.DependencyInjection;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.DataProtection;
 using Obmelor.Module.Abstractions;
+using Obmelor.Module.Bitlocker;
 using Obmelor.Module.Restart;
 using Obmelor.Module.Shortcuts;
 using Obmelor.Module.Sysmon;
 using Obmelor.Server.Agents;
 using Obmelor.Server.Audit;
 using Obmelor.Server.Auth;
+using Obmelor.Server.Components;
 using Obmelor.Server.Data;
 using Obmelor.Server.Events;
+using Obmelor.Server.Mcp;
 using Obmelor.Server.Modules;
 using Obmelor.Server.Scheduling;
 using Obmelor.Shared.Authorization;
@@ -22,6 +25,8 @@ var services = builder.Services;
 // The modules of this server; each module joins with one line here.
 IObmelorModule[] modules =
 [
+    new FileVaultModule(),
+    new BitlockerModule(),
     new RestartModule(),
     new ShortcutsModule(),
     new SysmonModule(),
@@ -69,6 +74,10 @@ var permissions = new Dictionary<string, UserRole>(StringComparer.Ordinal)
 };
 foreach (var permission in modules.SelectMany(m => m.GetPermissions()))
     permissions[permission.Id] = permission.DefaultRole;
+// FileVault declares none and reuses BitLocker's; until BitlockerModule joins, the ones it uses stand here.
+if (modules.All(m => m.ModuleId != "bitlocker"))
+    foreach (var (id, role) in new[] { ("bitlocker.view", UserRole.Viewer), ("bitlocker.manage", UserRole.Operator), ("bitlocker.reveal", UserRole.Admin) })
+        permissions[id] = role;
 var users = new UserDirectory(configuration.GetSection("Users").Get<List<UserAccount>>() ?? [], permissions);
 services.AddSingleton(users);
 services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(options =>
@@ -84,6 +93,9 @@ services.AddAuthorization(options =>
         options.AddPolicy(PermissionPolicy.For(id), policy => policy.RequireAuthenticatedUser().RequireAssertion(c => users.Holds(c.User, id)));
 });
 
+builder.AddObmelorUi();
+services.AddObmelorMcp();
+
 // Enums travel as names over REST, as the module APIs expect ("names only").
 var mvc = services.AddControllers().AddJsonOptions(o => o.JsonSerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 foreach (var assembly in catalog.Assemblies)
@@ -96,6 +108,8 @@ await app.Services.GetRequiredService<MigrationRunner>().RunAsync();
 
 app.UseAuthentication();
 app.UseAuthorization();
+app.MapObmelorUi();
+app.MapObmelorMcp();
 app.MapAccountEndpoints();
 app.MapControllers();
 app.MapHub<AgentHub>(AgentHub.Path);
@@ -103,7 +117,7 @@ app.Run();
 
 static Task StatusOrRedirect(Microsoft.AspNetCore.Authentication.RedirectContext<CookieAuthenticationOptions> context, int status)
 {
-    if (context.Request.Path.StartsWithSegments("/api"))
+    if (context.Request.Path.StartsWithSegments("/api") || context.Request.Path.StartsWithSegments(McpSetup.Path))
         context.Response.StatusCode = status;
     else
         context.Response.Redirect(context.RedirectUri);
