@@ -93,11 +93,10 @@ public class ShortcutsAgentTests : IClassFixture<ShortcutsFactory>
         Assert.Equal([("Word", ShortcutItemState.Applied, @"C:\Users\Public\Desktop\Word.lnk", ""), ("Excel", ShortcutItemState.Failed, "", "NoFolder")],
             rows.Select(r => (r.ItemName, r.State, r.Path, r.Detail)));
 
+        var (text, _) = await McpAsync(admin, "shortcuts_agent_state", new { agentId = agent.Id });
+        var state = JsonDocument.Parse(text).RootElement.GetProperty("state");
+        Assert.Equal((policy.Id, 3), (state.GetProperty("policyId").GetInt64(), state.GetProperty("appliedRevision").GetInt32()));
         using var scope = factory.Services.CreateScope();
-        var answer = Json(await Tool(factory, "shortcuts_agent_state").ExecuteAsync(Context(scope, $"{{\"agentId\":\"{agent.Id}\"}}"), default));
-        Assert.Equal((policy.Id, 3), (answer.GetProperty("state").GetProperty("policyId").GetInt64(), answer.GetProperty("state").GetProperty("appliedRevision").GetInt32()));
-        // Outside an HTTP request nobody holds shortcuts.fullpath, so the tool leaves the paths out.
-        Assert.All(answer.GetProperty("items").EnumerateArray(), i => Assert.Equal("", i.GetProperty("path").GetString()));
         var filter = scope.ServiceProvider.GetServices<IAgentFilterFieldProvider>().Single(p => p.ModuleId == "shortcuts");
         Assert.Equal("true", (await filter.GetValuesAsync("Failed", [agent.Id], default))[agent.Id]);
         Assert.Equal("Office", (await filter.GetValuesAsync("Policy", [agent.Id], default))[agent.Id]);
@@ -126,29 +125,37 @@ public class ShortcutsAgentTests : IClassFixture<ShortcutsFactory>
     }
 
     [Fact]
-    public async Task McpTools_ListPolicies_ResolveAnAgent_SaveAnItem()
+    public async Task McpTools_OverHttp_SaveAnItem_ResolveAnAgent_ListPolicies_ShowPathsToFullPathHoldersOnly()
     {
         var admin = await _factory.SignInAsync("admin");
+        var viewer = await _factory.SignInAsync("viewer");
         var policy = await _factory.CreatePolicyAsync(admin, "Mcp policy");
         await using var agent = await _factory.ConnectAgentAsync();
         await AssignAsync(admin, policy.Id, ShortcutTargetKind.Agent, agent.Id.ToString());
-        using var scope = _factory.Services.CreateScope();
 
-        var save = Tool(_factory, "shortcuts_item_save");
-        var item = JsonSerializer.Serialize(LinuxItem("Terminal"), ShortcutsWire.Json);
-        var saved = Assert.IsType<ShortcutItemRecord>(await save.ExecuteAsync(Context(scope, $"{{\"policyId\":{policy.Id},\"item\":{item}}}"), default));
-        Assert.Equal(("Terminal", ShortcutKind.Desktop), (saved.Name, saved.Kind));
-        var fullPath = JsonSerializer.Serialize(LinuxItem() with { Location = ShortcutLocation.FullPath, FullPath = "/opt/app.desktop" }, ShortcutsWire.Json);
-        var refused = await Assert.ThrowsAsync<ModuleMcpToolException>(() => save.ExecuteAsync(Context(scope, $"{{\"policyId\":{policy.Id},\"item\":{fullPath}}}"), default));
-        Assert.Equal("Items with a full path need the shortcuts.fullpath permission.", refused.Message);
+        // Over HTTP the tool reads the caller's shortcuts.fullpath, which the admin holds.
+        var item = LinuxItem("Terminal") with { Location = ShortcutLocation.FullPath, FullPath = "/opt/terminal.desktop" };
+        var (text, isError) = await McpAsync(admin, "shortcuts_item_save", new { policyId = policy.Id, item });
+        Assert.False(isError, text);
+        var saved = JsonSerializer.Deserialize<ShortcutItemRecord>(text, JsonSerializerOptions.Web)!;
+        Assert.Equal(("Terminal", "/opt/terminal.desktop"), (saved.Name, saved.FullPath));
+        Assert.True((await McpAsync(viewer, "shortcuts_item_save", new { policyId = policy.Id, item })).IsError);
 
-        var effective = Json(await Tool(_factory, "shortcuts_effective_items").ExecuteAsync(Context(scope, $"{{\"agentId\":\"{agent.Id}\"}}"), default));
-        Assert.Equal(ShortcutKeys.Of(policy.Id, saved.Id), effective.GetProperty("items")[0].GetProperty("key").GetString());
-        await Assert.ThrowsAsync<ModuleMcpToolException>(() => Tool(_factory, "shortcuts_effective_items").ExecuteAsync(Context(scope, $"{{\"agentId\":\"{Guid.NewGuid()}\"}}"), default));
+        (text, _) = await McpAsync(admin, "shortcuts_effective_items", new { agentId = agent.Id });
+        Assert.Equal(ShortcutKeys.Of(policy.Id, saved.Id), JsonDocument.Parse(text).RootElement.GetProperty("items")[0].GetProperty("key").GetString());
+        Assert.Equal(("Agent not found.", true), await McpAsync(admin, "shortcuts_effective_items", new { agentId = Guid.NewGuid() }));
+        Assert.Contains("\"Mcp policy\"", (await McpAsync(viewer, "shortcuts_policies", new { })).Text);
 
-        var listed = Json(await Tool(_factory, "shortcuts_policies").ExecuteAsync(Context(scope, "{}"), default));
-        Assert.Contains(listed.GetProperty("policies").EnumerateArray(), p => p.GetProperty("name").GetString() == "Mcp policy");
-        Assert.True(listed.GetProperty("assignments").GetArrayLength() > 0);
+        await agent.SendAsync(State(new ShortcutsStateReport
+        {
+            PolicyId = policy.Id,
+            Items = [new() { ItemKey = ShortcutKeys.Of(policy.Id, saved.Id), State = ShortcutItemState.Applied, Path = "/opt/terminal.desktop" }],
+        }));
+        Assert.Equal("/opt/terminal.desktop", Path(await McpAsync(admin, "shortcuts_agent_state", new { agentId = agent.Id })));
+        Assert.Equal("", Path(await McpAsync(viewer, "shortcuts_agent_state", new { agentId = agent.Id })));
+
+        static string? Path((string Text, bool IsError) answer) =>
+            JsonDocument.Parse(answer.Text).RootElement.GetProperty("items")[0].GetProperty("path").GetString();
     }
 
     private static ModuleMessage State(ShortcutsStateReport report) =>
@@ -162,13 +169,4 @@ public class ShortcutsAgentTests : IClassFixture<ShortcutsFactory>
         using var scope = _factory.Services.CreateScope();
         return (await scope.ServiceProvider.GetRequiredService<IShortcutsResolver>().ResolveManyAsync([agentId], default))[agentId];
     }
-
-    private static IModuleMcpTool Tool(ObmelorFactory factory, string name) =>
-        factory.Services.GetServices<IModuleMcpTool>().Single(t => t.Name == name);
-
-    private static ModuleMcpToolContext Context(IServiceScope scope, string arguments) =>
-        new(scope.ServiceProvider, JsonDocument.Parse(arguments).RootElement.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.Clone()), "admin");
-
-    /// <summary>A tool's answer as the MCP facade would send it.</summary>
-    private static JsonElement Json(object? answer) => JsonSerializer.SerializeToElement(answer, JsonSerializerOptions.Web);
 }

@@ -83,4 +83,26 @@ public class ShortcutsFactory : ObmelorFactory
     public async Task<ShortcutPolicyRecord> CreatePolicyAsync(HttpClient client, string? name = null) =>
         await OkAsync<ShortcutPolicyRecord>(client, HttpMethod.Post, "api/shortcuts/policies",
             new ShortcutPolicyRequest { Name = name ?? "Policy " + Guid.NewGuid().ToString("N")[..8] });
+
+    /// <summary>
+    /// Calls an MCP tool over <c>/mcp</c> as the client's user; returns the tool's text and whether
+    /// it is a tool error.
+    /// </summary>
+    public static async Task<(string Text, bool IsError)> McpAsync(HttpClient client, string tool, object arguments)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, "/mcp")
+        {
+            Content = JsonContent.Create(new { jsonrpc = "2.0", id = 1, method = "tools/call", @params = new { name = tool, arguments } })
+        };
+        request.Headers.Accept.ParseAdd("application/json");
+        request.Headers.Accept.ParseAdd("text/event-stream");
+        using var response = await client.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        var body = await response.Content.ReadAsStringAsync();
+        // The answer comes as a server-sent event whose data line is the JSON-RPC response.
+        var json = body.Split('\n').Where(l => l.StartsWith("data:")).Select(l => l["data:".Length..]).DefaultIfEmpty(body).First();
+        var result = JsonDocument.Parse(json).RootElement.GetProperty("result");
+        return (result.GetProperty("content")[0].GetProperty("text").GetString()!,
+            result.TryGetProperty("isError", out var isError) && isError.GetBoolean());
+    }
 }
