@@ -1289,10 +1289,10 @@ public class BiosAgentTab : ComponentBase, IAsyncDisposable
         {
             var outcome = await Sender.RequestCollectAsync(AgentId);
             var message = Localizer[$"Bios.Send.{outcome}"];
-            // Every outcome other than Delivered is shown as an error; the toast text is looked up
+            // Every outcome other than Sent is shown as an error; the toast text is looked up
             // by the enum name, so each BiosSendOutcome value needs a "Bios.Send.{outcome}"
             // resource.
-            if (outcome == BiosSendOutcome.Delivered)
+            if (outcome == BiosSendOutcome.Sent)
                 Toasts.ShowSuccess(message);
             else
                 Toasts.ShowError(message);
