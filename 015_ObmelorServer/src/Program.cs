@@ -5,6 +5,7 @@ using Obmelor.Module.Abstractions;
 using Obmelor.Module.Bios;
 using Obmelor.Module.Bitlocker;
 using Obmelor.Module.Restart;
+using Obmelor.Module.Shortcuts;
 using Obmelor.Module.Sysmon;
 using Obmelor.Server.Agents;
 using Obmelor.Server.Audit;
@@ -29,6 +30,7 @@ IObmelorModule[] modules =
     new FileVaultModule(),
     new BitlockerModule(),
     new RestartModule(),
+    new ShortcutsModule(),
     new SysmonModule(),
 ];
 var catalog = new ModuleCatalog(modules);
