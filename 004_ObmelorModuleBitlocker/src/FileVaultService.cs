@@ -78,7 +78,8 @@ public sealed class FileVaultService(
             {
                 // A fresh correlation id without the pending- prefix, so error replies to it are
                 // reported as failed rotations.
-                bool sent = await sender.SendToAgentAsync(agentId,
+                // Nothing is sent while the module is not licensed; the caller sees SendFailed.
+                bool sent = !_host.IsModuleBlocked("filevault") && await sender.SendToAgentAsync(agentId,
                     new ModuleMessage("filevault", "rotate", Guid.NewGuid().ToString(),
                         FileVaultPayload.Serialize(new { username = username, secret = secret })), ct);
                 outcome = sent ? FileVaultRotateOutcome.Sent : FileVaultRotateOutcome.SendFailed;

@@ -128,18 +128,14 @@ public class FileVaultTests : IClassFixture<FileVaultTests.SqliteFactory>
         Assert.Equal(HttpStatusCode.Conflict,
             (await operatorClient.PostAsJsonAsync($"api/filevault/agents/{Guid.NewGuid()}/rotate", new { secret = Key })).StatusCode);
 
+        // With a key escrowed the rotation is authenticated, but nothing is sent while the licence is refused.
         Assert.True(await EscrowAsync(mac, Key));
         var response = await operatorClient.PostAsJsonAsync(url, new { username = "admin", secret = "" });
 
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        // The escrowed key authenticates on its own: the username given is dropped.
-        var rotate = await mac.WaitForMessageAsync(m => m.ModuleId == "filevault" && m.Type == "rotate");
-        var payload = JsonDocument.Parse(rotate.JsonPayload).RootElement;
-        Assert.Equal(Key, payload.GetProperty("secret").GetString());
-        Assert.Equal(JsonValueKind.Null, payload.GetProperty("username").ValueKind);
-        Assert.False(rotate.CorrelationId.StartsWith("pending-"));
+        Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
+        Assert.DoesNotContain(mac.Received, m => m.ModuleId == "filevault" && m.Type == "rotate");
         var audited = await AuditAsync(mac.Id, "filevault.key-rotation-requested");
-        Assert.Contains(audited, e => e.Success && e.Username == "operator" && !e.Description!.Contains(Key));
+        Assert.Contains(audited, e => !e.Success && e.Username == "operator" && e.ErrorMessage == "SendFailed" && !e.Description!.Contains(Key));
         Assert.Contains(audited, e => !e.Success && e.ErrorMessage == "NothingToRotateWith");
     }
 
