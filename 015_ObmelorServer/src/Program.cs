@@ -4,7 +4,9 @@ using Microsoft.AspNetCore.DataProtection;
 using Obmelor.Module.Abstractions;
 using Obmelor.Module.Bios;
 using Obmelor.Module.Bitlocker;
+using Obmelor.Module.Power;
 using Obmelor.Module.Restart;
+using Obmelor.Module.Shortcuts;
 using Obmelor.Module.Sysmon;
 using Obmelor.Server.Agents;
 using Obmelor.Server.Audit;
@@ -28,7 +30,9 @@ IObmelorModule[] modules =
     new BiosModule(),
     new FileVaultModule(),
     new BitlockerModule(),
+    new PowerModule(),
     new RestartModule(),
+    new ShortcutsModule(),
     new SysmonModule(),
 ];
 var catalog = new ModuleCatalog(modules);
