@@ -85,8 +85,8 @@ public sealed class ShortcutsAgentStateStore : IShortcutsAgentStateStore
     /// <summary>Control characters become spaces, blank text becomes null and long text is cut.</summary>
     private static string? Clean(string? text)
     {
-        string clean = new string((text ?? "").Select(c => char.IsControl(c) ? ' ' : c).ToArray()).Trim();
-        return clean.Length == 0 ? null : clean.Length > MaxText ? clean[..MaxText] : clean;
+        string clean = ShortcutsAudit.OneLine(text, MaxText);
+        return clean.Length == 0 ? null : clean;
     }
 
     private static string[] Keys(IReadOnlyCollection<Guid> ids) => ids.Select(i => i.ToString()).Distinct().ToArray();
