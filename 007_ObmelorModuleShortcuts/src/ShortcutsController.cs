@@ -162,7 +162,7 @@ public sealed class ShortcutsController(IShortcutsService service, IShortcutsPol
         }
         catch (ArgumentException ex)
         {
-            return BadRequest(ApiResponse<T>.Fail(Clean(ex)));
+            return BadRequest(ApiResponse<T>.Fail(ShortcutsRules.Problem(ex)));
         }
         catch (ShortcutsForbiddenException ex)
         {
@@ -185,7 +185,4 @@ public sealed class ShortcutsController(IShortcutsService service, IShortcutsPol
             return StatusCode(StatusCodes.Status403Forbidden, ApiResponse<bool>.Fail(ex.Message));
         }
     }
-
-    private static string Clean(ArgumentException ex) =>
-        ex.ParamName is null ? ex.Message : ex.Message.Replace($" (Parameter '{ex.ParamName}')", "");
 }

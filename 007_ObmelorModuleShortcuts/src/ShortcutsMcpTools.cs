@@ -123,7 +123,7 @@ public sealed class ShortcutsItemSaveTool : IModuleMcpTool
         }
         catch (ArgumentException ex)
         {
-            throw new ModuleMcpToolException(ex.ParamName is null ? ex.Message : ex.Message.Replace($" (Parameter '{ex.ParamName}')", ""));
+            throw new ModuleMcpToolException(ShortcutsRules.Problem(ex));
         }
         catch (ShortcutsForbiddenException ex)
         {

@@ -107,7 +107,7 @@ public partial class ShortcutsPoliciesTab : ComponentBase
         }
         catch (Exception ex) when (ex is ArgumentException or ShortcutsForbiddenException or ShortcutsDuplicatePolicyNameException)
         {
-            Toasts.ShowError(ex is ArgumentException { ParamName: { } p } ? ex.Message.Replace($" (Parameter '{p}')", "") : ex.Message);
+            Toasts.ShowError(ex is ArgumentException argument ? ShortcutsRules.Problem(argument) : ex.Message);
         }
         catch (Exception ex)
         {

@@ -112,6 +112,10 @@ public static class ShortcutsRules
         return r.RunStyle is not null && r.Kind != ShortcutKind.Lnk ? "A run style is for a Windows .lnk only." : null;
     }
 
+    /// <summary>A refusal of the service in its own words, without the parameter suffix <see cref="ArgumentException"/> adds.</summary>
+    public static string Problem(ArgumentException ex) =>
+        ex.ParamName is null ? ex.Message : ex.Message.Replace($" (Parameter '{ex.ParamName}')", "");
+
     /// <summary>A hotkey may belong to one item of the policy only; modifiers in any order count as the same hotkey.</summary>
     public static string? CheckHotkeys(IEnumerable<ShortcutItemRequest> items)
     {
