@@ -16,6 +16,9 @@ public sealed record ShortcutPolicyRecord
     public string? ModifiedBy { get; init; }
     public DateTime? ModifiedAt { get; init; }
     public IReadOnlyList<ShortcutItemRecord> Items { get; init; } = [];
+
+    /// <summary>The enabled items in <c>Ordinal</c> order: what an agent under the policy is sent.</summary>
+    public IEnumerable<ShortcutItemRecord> SentItems() => Items.Where(i => i.Enabled).OrderBy(i => i.Ordinal);
 }
 
 /// <summary>The editable policy fields.</summary>

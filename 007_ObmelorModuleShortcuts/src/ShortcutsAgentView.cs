@@ -13,7 +13,7 @@ public sealed class ShortcutsAgentView(IShortcutsResolver resolver, IShortcutsPo
         var reported = (await states.GetItemsAsync([agentId], ct)).ToLookup(s => s.ItemKey);
         List<ShortcutAgentRow> rows = [];
         HashSet<string> shown = [];
-        foreach (var item in (effective?.Items ?? []).Where(i => i.Enabled).OrderBy(i => i.Ordinal))
+        foreach (var item in (effective?.SentItems() ?? []))
         {
             string key = ShortcutKeys.Of(effective!.Id, item.Id);
             shown.Add(key);

@@ -45,7 +45,7 @@ public sealed class ShortcutsEffectiveItemsTool : IModuleMcpTool
         {
             policy = p is null ? null : new { p.Id, p.Name, p.Revision },
             assignment = effective.Assignment,
-            items = p?.Items.Where(i => i.Enabled).OrderBy(i => i.Ordinal).Select(i => new { key = ShortcutKeys.Of(p.Id, i.Id), item = i }).ToList(),
+            items = p?.SentItems().Select(i => new { key = ShortcutKeys.Of(p.Id, i.Id), item = i }).ToList(),
         };
     }
 }

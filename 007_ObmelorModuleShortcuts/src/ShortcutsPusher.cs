@@ -75,7 +75,7 @@ public sealed class ShortcutsPusher(IShortcutsResolver resolver, IShortcutsSetti
             PolicyName = p?.Name,
             EnforcementEnabled = s.EnforcementEnabled,
             LeaseUntil = now.AddDays(s.LeaseDays),
-            Items = p is null ? [] : p.Items.Where(i => i.Enabled).OrderBy(i => i.Ordinal).Select(i => new ShortcutsPolicyItem
+            Items = p is null ? [] : p.SentItems().Select(i => new ShortcutsPolicyItem
             {
                 Key = ShortcutKeys.Of(p.Id, i.Id), Os = i.Os, Kind = i.Kind, Action = i.Action, Scope = i.Scope, Location = i.Location,
                 Name = i.Name, SubFolder = i.SubFolder.Length == 0 ? null : i.SubFolder, FullPath = i.FullPath, Target = i.Target,
