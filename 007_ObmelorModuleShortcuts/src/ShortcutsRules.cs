@@ -3,9 +3,8 @@ using Obmelor.Shared.Shortcuts;
 namespace Obmelor.Module.Shortcuts;
 
 /// <summary>
-/// The checks a settings, policy or item request must pass before it is stored, shared by the
-/// service and the editor. Each returns null when the request is valid, otherwise the problem in
-/// words a person can act on.
+/// The checks the service runs on a settings, policy or item request before it is stored. Each
+/// returns null when the request is valid, otherwise the problem in words a person can act on.
 /// </summary>
 public static class ShortcutsRules
 {
