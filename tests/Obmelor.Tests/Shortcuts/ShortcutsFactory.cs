@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Module.Shortcuts;
 using Obmelor.Shared.DTOs;
 using Obmelor.Shared.Shortcuts;
+using Obmelor.Tests.Mcp;
 using Obmelor.Tests.Server;
 
 namespace Obmelor.Tests.Shortcuts;
@@ -90,19 +91,7 @@ public class ShortcutsFactory : ObmelorFactory
     /// </summary>
     public static async Task<(string Text, bool IsError)> McpAsync(HttpClient client, string tool, object arguments)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, "/mcp")
-        {
-            Content = JsonContent.Create(new { jsonrpc = "2.0", id = 1, method = "tools/call", @params = new { name = tool, arguments } })
-        };
-        request.Headers.Accept.ParseAdd("application/json");
-        request.Headers.Accept.ParseAdd("text/event-stream");
-        using var response = await client.SendAsync(request);
-        response.EnsureSuccessStatusCode();
-        var body = await response.Content.ReadAsStringAsync();
-        // The answer comes as a server-sent event whose data line is the JSON-RPC response.
-        var json = body.Split('\n').Where(l => l.StartsWith("data:")).Select(l => l["data:".Length..]).DefaultIfEmpty(body).First();
-        var result = JsonDocument.Parse(json).RootElement.GetProperty("result");
-        return (result.GetProperty("content")[0].GetProperty("text").GetString()!,
-            result.TryGetProperty("isError", out var isError) && isError.GetBoolean());
+        var result = await McpTests.CallAsync(client, "tools/call", new { name = tool, arguments });
+        return (McpTests.Text(result), result.TryGetProperty("isError", out var isError) && isError.GetBoolean());
     }
 }
