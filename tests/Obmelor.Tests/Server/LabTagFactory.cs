@@ -1,8 +1,16 @@
 namespace Obmelor.Tests.Server;
 
 /// <summary>The server with one tag group, <c>lab</c> (agents tagged lab*), for the policy targeting tests.</summary>
-public sealed class LabTagFactory : ObmelorFactory
+public class LabTagFactory : ObmelorFactory
 {
+    public LabTagFactory()
+    {
+    }
+
+    protected LabTagFactory(string engine) : base(engine)
+    {
+    }
+
     protected override void AddSettings(IDictionary<string, string?> settings)
     {
         settings["Groups:0:Kind"] = "Tag";

@@ -9,8 +9,8 @@ using Obmelor.Tests.Server;
 
 namespace Obmelor.Tests.Shortcuts;
 
-/// <summary>The server with one tag group, "lab" (agents tagged lab), and the shortcuts calls the tests make.</summary>
-public class ShortcutsFactory : ObmelorFactory
+/// <summary>The lab-tag server (<see cref="LabTagFactory"/>) and the shortcuts calls the tests make.</summary>
+public class ShortcutsFactory : LabTagFactory
 {
     public ShortcutsFactory() : this(Sqlite)
     {
@@ -22,17 +22,6 @@ public class ShortcutsFactory : ObmelorFactory
 
     /// <summary>A factory of its own on the given engine, for the tests that run on each.</summary>
     public sealed class OnEngine(string engine) : ShortcutsFactory(engine);
-
-    protected override void AddSettings(IDictionary<string, string?> settings)
-    {
-        settings["Groups:0:Kind"] = "Tag";
-        settings["Groups:0:Key"] = "lab";
-        settings["Groups:0:Name"] = "Lab machines";
-        settings["Groups:0:Filters:0:Group"] = "ConnectionFields";
-        settings["Groups:0:Filters:0:FieldPath"] = "Tags";
-        settings["Groups:0:Filters:0:Operator"] = "StartsWith";
-        settings["Groups:0:Filters:0:Value"] = "lab";
-    }
 
     public static ShortcutItemRequest WindowsItem(string name = "Notepad") => new()
     {
