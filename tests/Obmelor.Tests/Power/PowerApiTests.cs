@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Audit.Abstractions;
 using Obmelor.Shared.Enums;
 using Obmelor.Tests.Server;
+using static Obmelor.Tests.Server.ObmelorFactory;
 
 namespace Obmelor.Tests.Power;
 
@@ -20,12 +21,6 @@ public class PowerApiTests
             settings["Groups:0:Key"] = "berlin";
             settings["Groups:0:Name"] = "Berlin";
         }
-    }
-
-    internal static async Task<JsonElement> DataAsync(HttpResponseMessage response)
-    {
-        Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
-        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
     }
 
     private static async Task<string?> MessageAsync(HttpResponseMessage response) =>

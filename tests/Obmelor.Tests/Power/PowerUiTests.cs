@@ -25,13 +25,13 @@ public class PowerUiTests : IClassFixture<PowerUiTests.Factory>
     {
         var admin = await _factory.SignInAsync(UserRole.Admin);
         var agent = await _factory.ConnectAgentAsync(hostname: hostname);
-        var policyId = (await PowerApiTests.DataAsync(await admin.PostAsJsonAsync("/api/power/policies", new
+        var policyId = (await ObmelorFactory.DataAsync(await admin.PostAsJsonAsync("/api/power/policies", new
         {
             name = "Lid " + hostname,
             enabled = true,
             values = new Dictionary<string, object> { ["LidClose"] = new { ac = 1, dc = 1 } }
         }))).GetProperty("id").GetInt64();
-        await PowerApiTests.DataAsync(await admin.PostAsJsonAsync("/api/power/assignments",
+        await ObmelorFactory.DataAsync(await admin.PostAsJsonAsync("/api/power/assignments",
             new { policyId, targetKind = "Agent", targetKey = agent.Id.ToString() }));
         await agent.SendAsync(new ModuleMessage("power", "status.result", Guid.NewGuid().ToString(), JsonSerializer.Serialize(new
         {

@@ -7,6 +7,7 @@ using Obmelor.Module.Restart;
 using Obmelor.Shared.Enums;
 using Obmelor.Shared.Restart;
 using Obmelor.Tests.Server;
+using static Obmelor.Tests.Server.ObmelorFactory;
 
 namespace Obmelor.Tests.Restart;
 
@@ -22,12 +23,6 @@ public class RestartAgentTests : IClassFixture<LabTagFactory>
 
     private static ModuleMessage Message(string type, object payload) =>
         new("restart", type, Guid.NewGuid().ToString(), JsonSerializer.Serialize(payload, RestartWire.Json));
-
-    private static async Task<JsonElement> DataAsync(HttpResponseMessage response)
-    {
-        Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
-        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
-    }
 
     /// <summary>Runs one MCP tool as the host would: in a fresh scope, with the arguments as JSON.</summary>
     private static async Task<JsonElement> ToolAsync(ObmelorFactory factory, string name, object arguments)

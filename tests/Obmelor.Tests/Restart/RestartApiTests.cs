@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Obmelor.Shared.Enums;
 using Obmelor.Tests.Server;
+using static Obmelor.Tests.Server.ObmelorFactory;
 
 namespace Obmelor.Tests.Restart;
 
@@ -22,12 +23,6 @@ public class RestartApiTests
 
     private static object Window(int dayMask, int start, int duration) =>
         new { dayMask, startMinute = start, durationMinutes = duration };
-
-    private static async Task<JsonElement> DataAsync(HttpResponseMessage response)
-    {
-        Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
-        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
-    }
 
     [Theory]
     [MemberData(nameof(ObmelorFactory.Engines), MemberType = typeof(ObmelorFactory))]

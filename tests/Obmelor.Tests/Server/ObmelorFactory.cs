@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -143,6 +146,13 @@ public class ObmelorFactory : WebApplicationFactory<Program>
         var host = Services.GetRequiredService<IModuleHost>();
         await WaitUntilAsync(() => Task.FromResult(host.GetConnectedAgentIds().Contains(agentId)));
         return agent;
+    }
+
+    /// <summary>The <c>data</c> of an API answer; fails the test, with the body, unless it is a 200.</summary>
+    public static async Task<JsonElement> DataAsync(HttpResponseMessage response)
+    {
+        Assert.True(response.StatusCode == HttpStatusCode.OK, await response.Content.ReadAsStringAsync());
+        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
     }
 
     /// <summary>Polls <paramref name="condition"/> until it holds; throws after the timeout (default 10 s).</summary>
