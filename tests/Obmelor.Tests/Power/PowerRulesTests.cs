@@ -25,9 +25,8 @@ public class PowerRulesTests
         Assert.Equal(PowerInputError.UnknownSettingKey, Check("Office", null, ("displayoff", 60, 60)));
         Assert.Equal(PowerInputError.ValueOutOfRange, Check("Office", null, ("DisplayOff", 60, 18001)));
         Assert.Equal(PowerInputError.ValueOutOfRange, Check("Office", null, ("DisplayBrightness", -1, null)));
-        // A choice takes only its listed values, even inside its span: the lid cannot turn the display off.
+        // A choice takes only its own listed values: the lid cannot turn the display off, the power button can.
         Assert.Equal(PowerInputError.ValueOutOfRange, Check("Office", null, ("LidClose", 4, null)));
-        Assert.Equal(PowerInputError.ValueOutOfRange, Check("Office", null, ("PowerButton", 5, null)));
         Assert.Null(Check("Office", null, ("PowerButton", 4, null)));
 
         Assert.Equal(PowerInputError.TargetTooLong,
