@@ -1,7 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using Obmelor.Module.Abstractions;
-using Obmelor.Module.Power;
 using Obmelor.Shared.Enums;
 using Obmelor.Tests.Mcp;
 using Obmelor.Tests.Server;
@@ -25,20 +21,15 @@ public class PowerUiTests : IClassFixture<PowerUiTests.Factory>
     {
         var admin = await _factory.SignInAsync(UserRole.Admin);
         var agent = await _factory.ConnectAgentAsync(hostname: hostname);
-        var policyId = (await ObmelorFactory.DataAsync(await admin.PostAsJsonAsync("/api/power/policies", new
-        {
-            name = "Lid " + hostname,
-            enabled = true,
-            values = new Dictionary<string, object> { ["LidClose"] = new { ac = 1, dc = 1 } }
-        }))).GetProperty("id").GetInt64();
-        await ObmelorFactory.DataAsync(await admin.PostAsJsonAsync("/api/power/assignments",
-            new { policyId, targetKind = "Agent", targetKey = agent.Id.ToString() }));
-        await agent.SendAsync(new ModuleMessage("power", "status.result", Guid.NewGuid().ToString(), JsonSerializer.Serialize(new
+        var policyId = await PowerAgentTests.CreatePolicyAsync(admin, "Lid " + hostname,
+            new Dictionary<string, object> { ["LidClose"] = new { ac = 1, dc = 1 } });
+        await PowerAgentTests.AssignAsync(admin, policyId, "Agent", agent.Id.ToString());
+        await PowerAgentTests.SendAsync(agent, "status.result", new
         {
             hasBattery = true,
             settings = new[] { new { key = "LidClose", ac = 1, dc = 0, availability = "Available" } },
             error = ""
-        }, PowerWire.Json)));
+        });
         return (admin, agent, policyId);
     }
 
