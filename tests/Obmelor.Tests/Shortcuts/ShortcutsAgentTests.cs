@@ -158,12 +158,6 @@ public class ShortcutsAgentTests : IClassFixture<ShortcutsFactory>
             JsonDocument.Parse(answer.Text).RootElement.GetProperty("items")[0].GetProperty("path").GetString();
     }
 
-    private static ModuleMessage State(ShortcutsStateReport report) =>
-        new("shortcuts", "state", Guid.NewGuid().ToString(), JsonSerializer.Serialize(report, ShortcutsWire.Json));
-
-    private static Task<ShortcutAssignment> AssignAsync(HttpClient admin, long policyId, ShortcutTargetKind kind, string key) =>
-        OkAsync<ShortcutAssignment>(admin, HttpMethod.Post, "api/shortcuts/assignments", new ShortcutAssignmentRequest(policyId, kind, key));
-
     private async Task<ShortcutsEffectivePolicy> ResolveAsync(Guid agentId)
     {
         using var scope = _factory.Services.CreateScope();

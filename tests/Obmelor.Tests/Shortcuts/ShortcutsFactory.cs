@@ -1,6 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using Microsoft.Extensions.DependencyInjection;
+using Obmelor.Module.Abstractions;
 using Obmelor.Module.Shortcuts;
 using Obmelor.Shared.DTOs;
 using Obmelor.Shared.Shortcuts;
@@ -73,6 +73,13 @@ public class ShortcutsFactory : LabTagFactory
     public async Task<ShortcutPolicyRecord> CreatePolicyAsync(HttpClient client, string? name = null) =>
         await OkAsync<ShortcutPolicyRecord>(client, HttpMethod.Post, "api/shortcuts/policies",
             new ShortcutPolicyRequest { Name = name ?? "Policy " + Guid.NewGuid().ToString("N")[..8] });
+
+    public static Task<ShortcutAssignment> AssignAsync(HttpClient admin, long policyId, ShortcutTargetKind kind, string key) =>
+        OkAsync<ShortcutAssignment>(admin, HttpMethod.Post, "api/shortcuts/assignments", new ShortcutAssignmentRequest(policyId, kind, key));
+
+    /// <summary>The agent's "state" message carrying <paramref name="report"/>.</summary>
+    public static ModuleMessage State(ShortcutsStateReport report) =>
+        new("shortcuts", "state", Guid.NewGuid().ToString(), JsonSerializer.Serialize(report, ShortcutsWire.Json));
 
     /// <summary>
     /// Calls an MCP tool over <c>/mcp</c> as the client's user; returns the tool's text and whether

@@ -1,5 +1,3 @@
-using System.Text.Json;
-using Obmelor.Module.Abstractions;
 using Obmelor.Module.Shortcuts;
 using Obmelor.Shared.Shortcuts;
 using static Obmelor.Tests.Shortcuts.ShortcutsFactory;
@@ -21,14 +19,13 @@ public class ShortcutsUiTests : IClassFixture<ShortcutsFactory>
         var policy = await _factory.CreatePolicyAsync(admin, "Ui policy");
         var item = await OkAsync<ShortcutItemRecord>(admin, HttpMethod.Post, $"api/shortcuts/policies/{policy.Id}/items", WindowsItem("Word"));
         await using var agent = await _factory.ConnectAgentAsync(hostname: "ui-shortcuts");
-        await OkAsync<ShortcutAssignment>(admin, HttpMethod.Post, "api/shortcuts/assignments",
-            new ShortcutAssignmentRequest(policy.Id, ShortcutTargetKind.Agent, agent.Id.ToString()));
+        await AssignAsync(admin, policy.Id, ShortcutTargetKind.Agent, agent.Id.ToString());
         var key = ShortcutKeys.Of(policy.Id, item.Id);
-        await agent.SendAsync(new ModuleMessage("shortcuts", "state", "1", JsonSerializer.Serialize(new ShortcutsStateReport
+        await agent.SendAsync(State(new ShortcutsStateReport
         {
             PolicyId = policy.Id, AppliedRevision = policy.Revision + 1,
             Items = [new() { ItemKey = key, State = ShortcutItemState.Failed, Path = @"C:\Users\Public\Desktop\Word.lnk", Detail = "NoFolder" }],
-        }, ShortcutsWire.Json)));
+        }));
 
         var summary = await viewer.GetStringAsync("/policies");
         Assert.Contains("data-testid=\"shortcuts-policies-summary\"", summary);
