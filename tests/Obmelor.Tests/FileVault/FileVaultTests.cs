@@ -35,9 +35,9 @@ public class FileVaultTests : IClassFixture<FileVaultTests.SqliteFactory>
         return JsonDocument.Parse(ack.JsonPayload).RootElement.GetProperty("stored").GetBoolean();
     }
 
-    private async Task<JsonElement> EscrowInfoAsync(Guid agentId)
+    private static async Task<JsonElement> EscrowInfoAsync(ObmelorFactory factory, Guid agentId)
     {
-        using var viewer = await _factory.SignInAsync(UserRole.Viewer);
+        using var viewer = await factory.SignInAsync(UserRole.Viewer);
         var body = await viewer.GetFromJsonAsync<JsonElement>($"api/filevault/agents/{agentId}/escrow");
         return body.GetProperty("data");
     }
@@ -65,8 +65,7 @@ public class FileVaultTests : IClassFixture<FileVaultTests.SqliteFactory>
         Assert.Equal([stored], await db.QueryAsync<string>(
             "SELECT EncryptedRecoveryKey FROM Mod_filevault_RecoveryKeys WHERE AgentId = @AgentId", new { AgentId = mac.Id.ToString() }));
 
-        using var viewer = await factory.SignInAsync(UserRole.Viewer);
-        var info = (await viewer.GetFromJsonAsync<JsonElement>($"api/filevault/agents/{mac.Id}/escrow")).GetProperty("data");
+        var info = await EscrowInfoAsync(factory, mac.Id);
         Assert.True(info.GetProperty("hasKey").GetBoolean());
         Assert.NotEqual(JsonValueKind.Null, info.GetProperty("escrowedAt").ValueKind);
         Assert.DoesNotContain(Key, info.GetRawText());
@@ -75,7 +74,7 @@ public class FileVaultTests : IClassFixture<FileVaultTests.SqliteFactory>
     [Fact]
     public async Task EscrowOfAnUnknownAgent_ReadsAsNotEscrowed()
     {
-        var info = await EscrowInfoAsync(Guid.NewGuid());
+        var info = await EscrowInfoAsync(_factory, Guid.NewGuid());
 
         Assert.False(info.GetProperty("hasKey").GetBoolean());
     }
@@ -86,20 +85,20 @@ public class FileVaultTests : IClassFixture<FileVaultTests.SqliteFactory>
         await using var mac = await _factory.ConnectAgentAsync(hostname: "mac-errors", operatingSystem: "MacOs");
 
         await mac.SendAsync(Message("error.unsupported", new { }, "pending-" + Guid.NewGuid()));
-        Assert.Equal(JsonValueKind.Null, (await EscrowInfoAsync(mac.Id)).GetProperty("lastError").ValueKind);
+        Assert.Equal(JsonValueKind.Null, (await EscrowInfoAsync(_factory, mac.Id)).GetProperty("lastError").ValueKind);
 
         await mac.SendAsync(Message("rotate-result", new { error = "wrong\npassword" }));
-        Assert.Equal("wrong password", (await EscrowInfoAsync(mac.Id)).GetProperty("lastError").GetString());
+        Assert.Equal("wrong password", (await EscrowInfoAsync(_factory, mac.Id)).GetProperty("lastError").GetString());
 
         await mac.SendAsync(Message("error.handler", new { error = "handler crashed" }));
-        Assert.Equal("handler crashed", (await EscrowInfoAsync(mac.Id)).GetProperty("lastError").GetString());
+        Assert.Equal("handler crashed", (await EscrowInfoAsync(_factory, mac.Id)).GetProperty("lastError").GetString());
         await mac.SendAsync(Message("error.unsupported", new { }));
-        Assert.StartsWith("This agent does not support FileVault escrow", (await EscrowInfoAsync(mac.Id)).GetProperty("lastError").GetString());
+        Assert.StartsWith("This agent does not support FileVault escrow", (await EscrowInfoAsync(_factory, mac.Id)).GetProperty("lastError").GetString());
 
         Assert.Equal(3, (await AuditAsync(mac.Id, "filevault.key-rotation-failed")).Count());
         // A later escrow clears the error.
         Assert.True(await EscrowAsync(mac, Key));
-        Assert.Equal(JsonValueKind.Null, (await EscrowInfoAsync(mac.Id)).GetProperty("lastError").ValueKind);
+        Assert.Equal(JsonValueKind.Null, (await EscrowInfoAsync(_factory, mac.Id)).GetProperty("lastError").ValueKind);
     }
 
     [Fact]
