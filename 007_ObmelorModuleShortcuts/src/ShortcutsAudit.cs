@@ -17,8 +17,8 @@ internal static class ShortcutsAudit
     }
 
     /// <summary>
-    /// A settings change. A flip of the kill switch is its own event type, at Warning; a lease
-    /// change alone is filed as a settings change.
+    /// A settings change, filed as the enforcement event: at Warning when the kill switch flips,
+    /// at Information when only the lease changed.
     /// </summary>
     public static AuditEvent Settings(ShortcutsSettings before, ShortcutsSettings after, string user)
     {
@@ -26,7 +26,7 @@ internal static class ShortcutsAudit
         return new AuditEvent
         {
             Username = user, Success = true, Action = "Update", ResourceType = "ShortcutsSettings",
-            EventType = flipped ? ShortcutsAuditEvents.EnforcementToggled : ShortcutsAuditEvents.SettingsChanged,
+            EventType = ShortcutsAuditEvents.EnforcementToggled,
             Severity = flipped ? AuditSeverity.Warning : AuditSeverity.Information,
             OldValue = $"EnforcementEnabled={before.EnforcementEnabled}, LeaseDays={before.LeaseDays}",
             NewValue = $"EnforcementEnabled={after.EnforcementEnabled}, LeaseDays={after.LeaseDays}",

@@ -20,9 +20,6 @@ public sealed class ShortcutsAuditEvents : IModuleAuditEventTypes
     /// <summary>Enforcement was turned on or off.</summary>
     public const string EnforcementToggled = "shortcuts.enforcement-toggled";
 
-    /// <summary>The lease changed while enforcement stayed as it was.</summary>
-    public const string SettingsChanged = "shortcuts.settings-changed";
-
     /// <summary>An administrator asked for one Agent's live status.</summary>
     public const string StatusRequested = "shortcuts.status-requested";
 
@@ -43,7 +40,6 @@ public sealed class ShortcutsAuditEvents : IModuleAuditEventTypes
         new(IconUploaded, "Shortcuts.Audit.IconUploaded"),
         new(AssignmentChanged, "Shortcuts.Audit.AssignmentChanged"),
         new(EnforcementToggled, "Shortcuts.Audit.EnforcementToggled"),
-        new(SettingsChanged, "Shortcuts.Audit.SettingsChanged"),
         new(StatusRequested, "Shortcuts.Audit.StatusRequested"),
     ];
 }

@@ -27,9 +27,8 @@ public class ShortcutsAdminTests : IClassFixture<ShortcutsFactory>
         Assert.Equal((400, "The lease must be 1 to 365 days."), (status, answer.Message));
 
         var viewer = await _factory.SignInAsync("viewer");
-        // A lease change alone is a settings change, not an enforcement flip.
-        Assert.Contains("Shortcut lease changed from 14 to 30 days.", await viewer.GetStringAsync("/audit?type=shortcuts.settings-changed"));
-        Assert.DoesNotContain("Shortcut lease changed", await viewer.GetStringAsync("/audit?type=shortcuts.enforcement-toggled"));
+        // A lease change alone is filed with the settings' one event type, as a lease change.
+        Assert.Contains("Shortcut lease changed from 14 to 30 days.", await viewer.GetStringAsync("/audit?type=shortcuts.enforcement-toggled"));
         Assert.Equal(403, (await SendAsync<ShortcutsSettings>(viewer, HttpMethod.Put, "api/shortcuts/settings", new ShortcutsSettingsRequest(true, null))).Status);
     }
 
