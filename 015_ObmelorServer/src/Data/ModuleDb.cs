@@ -37,7 +37,7 @@ public sealed partial class ModuleDb : IModuleDb
         var provider = configuration["Database:Provider"] ?? "sqlite";
         var connectionString = configuration["Database:ConnectionString"];
         if (string.Equals(provider, "postgres", StringComparison.OrdinalIgnoreCase))
-            return new ModuleDb(true, connectionString ?? throw new InvalidOperationException("Database:ConnectionString is required for postgres."));
+            return new ModuleDb(true, !string.IsNullOrWhiteSpace(connectionString) ? connectionString : throw new InvalidOperationException("Database:ConnectionString is required for postgres."));
         if (!string.Equals(provider, "sqlite", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException($"Unknown Database:Provider '{provider}' (sqlite or postgres).");
 
