@@ -83,6 +83,25 @@ public class ShellTests : IClassFixture<ShellTests.Factory>
     }
 
     [Fact]
+    public async Task AgentPage_ShowsTheTabsOfModulesForTheAgentsOs_AndFallsBackFromAnotherOsTab()
+    {
+        await using var pc = await _factory.ConnectAgentAsync(hostname: "os-pc");
+        await using var mac = await _factory.ConnectAgentAsync(hostname: "os-mac", operatingSystem: "macOS");
+        var client = await _factory.SignInAsync(UserRole.Admin);
+
+        var pcPage = await client.GetStringAsync($"/agents/{pc.Id}");
+        Assert.Contains("?tab=bitlocker\"", pcPage);
+        Assert.DoesNotContain("?tab=filevault\"", pcPage);
+        var macPage = await client.GetStringAsync($"/agents/{mac.Id}?tab=bitlocker");
+        Assert.Contains("?tab=filevault\"", macPage);
+        Assert.Contains("?tab=restart\"", macPage);
+        Assert.DoesNotContain("?tab=bitlocker\"", macPage);
+        Assert.DoesNotContain("?tab=power\"", macPage);
+        Assert.DoesNotContain("?tab=bios\"", macPage);
+        Assert.Contains("class=\"active\" href=\"" + $"agents/{mac.Id}?tab=filevault", macPage);
+    }
+
+    [Fact]
     public async Task PoliciesPages_ShowTheRestartCard_Page_AndEditor()
     {
         var client = await _factory.SignInAsync(UserRole.Admin);
