@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.SignalR;
+using Obmelor.Audit.Abstractions;
 using Obmelor.Module.Abstractions;
 using Obmelor.Server.Events;
 
@@ -8,7 +9,8 @@ namespace Obmelor.Server.Agents;
 /// The agents' SignalR hub at <c>/hubs/agent</c>. An agent connects with the query parameters
 /// <c>agentId</c> (a GUID), <c>hostname</c>, <c>os</c> and optional comma-separated <c>tags</c>;
 /// it sends <see cref="ModuleMessage"/>s through <see cref="SendModuleMessage"/> and receives
-/// them as <see cref="ReceiveMethod"/>.
+/// them as <see cref="ReceiveMethod"/>. The first connection of an agent id is audited as its
+/// registration.
 /// </summary>
 public sealed class AgentHub : Hub
 {
@@ -20,12 +22,14 @@ public sealed class AgentHub : Hub
     private readonly AgentStore _agents;
     private readonly AgentConnections _connections;
     private readonly EventDispatcher _events;
+    private readonly IAuditProvider _audit;
 
-    public AgentHub(AgentStore agents, AgentConnections connections, EventDispatcher events)
+    public AgentHub(AgentStore agents, AgentConnections connections, EventDispatcher events, IAuditProvider audit)
     {
         _agents = agents;
         _connections = connections;
         _events = events;
+        _audit = audit;
     }
 
     public override async Task OnConnectedAsync()
@@ -39,7 +43,8 @@ public sealed class AgentHub : Hub
 
         var hostname = query["hostname"].ToString();
         var tags = query["tags"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        await _agents.UpsertAsync(agentId, hostname, query["os"].ToString(), tags, Context.ConnectionAborted);
+        if (await _agents.UpsertAsync(agentId, hostname, query["os"].ToString(), tags, Context.ConnectionAborted))
+            await _audit.LogAsync(AuditEvent.AgentRegistered(agentId, hostname), Context.ConnectionAborted);
 
         Context.Items[AgentIdKey] = agentId;
         _connections.Add(agentId, Context.ConnectionId);

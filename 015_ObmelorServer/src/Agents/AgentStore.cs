@@ -11,16 +11,19 @@ public sealed class AgentStore
 
     public AgentStore(ModuleDb db) => _db = db;
 
-    public Task UpsertAsync(Guid agentId, string hostname, string operatingSystem, IReadOnlyCollection<string> tags, CancellationToken ct)
+    /// <summary>Stores the agent's connection fields; true when the agent id was not stored before.</summary>
+    public async Task<bool> UpsertAsync(Guid agentId, string hostname, string operatingSystem, IReadOnlyCollection<string> tags, CancellationToken ct)
     {
         var now = DateTime.UtcNow.ToString("O");
-        return _db.ExecuteAsync("""
+        var known = await _db.QueryAsync<string>("SELECT Id FROM Agents WHERE Id = @Id", new { Id = agentId.ToString() }, ct);
+        await _db.ExecuteAsync("""
             INSERT INTO Agents (Id, Hostname, OperatingSystem, Tags, FirstSeen, LastSeen)
             VALUES (@Id, @Hostname, @OperatingSystem, @Tags, @Now, @Now)
             ON CONFLICT (Id) DO UPDATE SET Hostname = excluded.Hostname, OperatingSystem = excluded.OperatingSystem,
                 Tags = excluded.Tags, LastSeen = excluded.LastSeen
             """,
             new { Id = agentId.ToString(), Hostname = hostname, OperatingSystem = operatingSystem, Tags = string.Join(',', tags), Now = now }, ct);
+        return known.Count == 0;
     }
 
     /// <summary>

@@ -102,6 +102,25 @@ public class ShellTests : IClassFixture<ShellTests.Factory>
     }
 
     [Fact]
+    public async Task HostEvents_SignInsSignOutAndAFirstAgentConnection_ShowOnTheAuditPage()
+    {
+        var client = _factory.CreateAnonymousClient();
+        await client.PostAsync("/account/login", new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "operator", ["password"] = "wrong" }));
+        client = await _factory.SignInAsync(UserRole.Operator);
+        await client.PostAsync("/account/logout", null);
+        var id = Guid.NewGuid();
+        await (await _factory.ConnectAgentAsync(id, "registered-host")).DisposeAsync();
+        await using var again = await _factory.ConnectAgentAsync(id, "registered-host");
+
+        var audit = _factory.Services.GetRequiredService<IAuditProvider>();
+        Assert.Contains(await audit.QueryAsync(new AuditQueryFilter { EventType = "LoginFailure" }), e => e.Username == "operator" && e.IpAddress != null);
+        Assert.Contains(await audit.QueryAsync(new AuditQueryFilter { EventType = "LoginSuccess" }), e => e.Username == "operator");
+        Assert.Contains(await audit.QueryAsync(new AuditQueryFilter { EventType = "Logout" }), e => e.Username == "operator");
+        Assert.Single(await audit.QueryAsync(new AuditQueryFilter { EventType = "AgentRegistered" }), e => e.AgentId == id);
+        Assert.Contains("Agent &#x27;registered-host&#x27; registered", await (await _factory.SignInAsync(UserRole.Viewer)).GetStringAsync("/audit?type=AgentRegistered"));
+    }
+
+    [Fact]
     public async Task PoliciesPages_ShowTheRestartCard_Page_AndEditor()
     {
         var client = await _factory.SignInAsync(UserRole.Admin);
