@@ -18,15 +18,16 @@ public sealed class ResponsiveTable<TItem> : ComponentBase
 
     private readonly List<ResponsiveColumn<TItem>> _columns = [];
 
-    /// <summary>Set when a column registered during the last render, so the table draws again with it.</summary>
-    private bool _columnsChanged;
-
-    /// <summary>Called by each column when it renders; a column already known is ignored.</summary>
+    /// <summary>
+    /// Called by each column when it renders; a column already known is ignored. Columns register
+    /// after the table markup was built, so a new one queues another render of the table, which
+    /// runs in the same batch (also when prerendering).
+    /// </summary>
     internal void AddColumn(ResponsiveColumn<TItem> column)
     {
         if (_columns.Contains(column)) return;
         _columns.Add(column);
-        _columnsChanged = true;
+        StateHasChanged();
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -71,14 +72,5 @@ public sealed class ResponsiveTable<TItem> : ComponentBase
         }
         builder.CloseElement();
         builder.CloseElement();
-    }
-
-    protected override void OnAfterRender(bool firstRender)
-    {
-        // Columns register while the table's first render is under way, after the table markup
-        // was built, so one more render draws them.
-        if (!_columnsChanged) return;
-        _columnsChanged = false;
-        StateHasChanged();
     }
 }

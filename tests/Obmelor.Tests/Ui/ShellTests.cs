@@ -51,7 +51,7 @@ public class ShellTests : IClassFixture<ShellTests.Factory>
     }
 
     [Fact]
-    public async Task AgentsPage_ListsTheConnectedAgent_AndFiltersOnARestartField()
+    public async Task AgentsPage_ListsTheConnectedAgentInTheResponsiveTable_AndFiltersOnARestartField()
     {
         var hostname = "ui-" + Guid.NewGuid().ToString("N")[..8];
         await using var agent = await _factory.ConnectAgentAsync(hostname: hostname);
@@ -61,6 +61,7 @@ public class ShellTests : IClassFixture<ShellTests.Factory>
         var client = await _factory.SignInAsync(UserRole.User);
 
         var all = await client.GetStringAsync("/agents");
+        Assert.Contains("<table class=\"responsive-table\">", all);
         Assert.Contains($"href=\"agents/{agent.Id}\">{hostname}</a>", all);
         Assert.Contains("<td>Online</td>", all);
         Assert.Contains(hostname, await client.GetStringAsync("/agents?field=Module.restart.State&value=Pending"));
