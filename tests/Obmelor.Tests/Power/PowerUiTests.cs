@@ -51,7 +51,9 @@ public class PowerUiTests : IClassFixture<PowerUiTests.Factory>
         var editor = await admin.GetStringAsync($"/policies/power/editor/{policyId}");
         Assert.Contains("value=\"Lid ui-power\"", editor);
         Assert.Contains("data-setting=\"LidClose\" data-managed=\"true\"", editor);
-        Assert.Contains("data-testid=\"power-grid\"", await admin.GetStringAsync("/policies/power/new"));
+        var blank = await admin.GetStringAsync("/policies/power/new");
+        Assert.Contains("data-testid=\"power-grid\"", blank);
+        Assert.DoesNotContain("onchange=", blank);
 
         var tab = await admin.GetStringAsync($"/agents/{agent.Id}?tab=power");
         Assert.Contains("data-testid=\"power-agent-policy\">Lid ui-power</div>", tab);
