@@ -13,18 +13,20 @@ public class BitlockerUiAndToolTests : IClassFixture<LabTagFactory>
 
     public BitlockerUiAndToolTests(LabTagFactory factory) => _factory = factory;
 
-    [Fact]
-    public async Task Pages_ShowTheStoredVolumesKeysPolicies_AndTheSummaryCounts()
+    [Theory]
+    [MemberData(nameof(ObmelorFactory.Engines), MemberType = typeof(ObmelorFactory))]
+    public async Task Pages_ShowTheStoredVolumesKeysPolicies_AndTheSummaryCounts(string engine)
     {
-        await using var agent = await _factory.ConnectAgentAsync(hostname: "bl-ui");
-        await ReportAsync(_factory, agent, Os());
+        await using var factory = new ObmelorFactory(engine);
+        await using var agent = await factory.ConnectAgentAsync(hostname: "bl-ui");
+        await ReportAsync(factory, agent, Os());
         var protector = NewProtector();
         await agent.SendAsync(Escrow(false, ("C:", protector)));
-        var store = _factory.Services.GetRequiredService<IBitlockerPolicyStore>();
+        var store = factory.Services.GetRequiredService<IBitlockerPolicyStore>();
         await store.CreatePolicyAsync(new BitlockerPolicyRequest("UI policy", null, BitlockerEncryptionMethod.XtsAes256, BitlockerOsProtector.Tpm), "t");
-        var sync = _factory.Services.GetRequiredService<IBitlockerSyncStateStore>();
+        var sync = factory.Services.GetRequiredService<IBitlockerSyncStateStore>();
         await sync.UpsertAsync(new BitlockerSyncState(agent.Id, BitlockerSyncStatus.Drift, null, null, null, null, null));
-        var admin = await _factory.SignInAsync(UserRole.Admin);
+        var admin = await factory.SignInAsync(UserRole.Admin);
 
         var tab = await admin.GetStringAsync($"/agents/{agent.Id}?tab=bitlocker");
         Assert.Contains("XtsAes256", tab);
