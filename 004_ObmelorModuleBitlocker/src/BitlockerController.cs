@@ -143,7 +143,7 @@ public sealed class BitlockerController : ControllerBase
             if (!(await authorization.AuthorizeAsync(User, PermissionPolicy.For(BitlockerModule.DecryptPermission))).Succeeded)
                 return StatusCode(403, ApiResponse<BitlockerOverride>.Fail("A Decrypt override requires bitlocker.decrypt."));
             if (body.ConfirmHostname != agent.Hostname)
-                return BadRequest(ApiResponse<BitlockerOverride>.Fail("confirmHostname must be the agent's hostname to decrypt it."));
+                return BadRequest(ApiResponse<BitlockerOverride>.Fail(BitlockerOverrideRequest.WrongHostname));
         }
         return Ok(ApiResponse<BitlockerOverride>.Ok(await _policies.SetOverrideAsync(id, body.Mode, body.Reason, Username, ct)));
     }

@@ -15,4 +15,8 @@ public sealed record BitlockerOverrideRequest(
     BitlockerOverrideMode Mode,
     string? Reason,
     bool Confirm,
-    string? ConfirmHostname = null);
+    string? ConfirmHostname = null)
+{
+    /// <summary>The refusal of a Decrypt override whose typed hostname is not the agent's.</summary>
+    public const string WrongHostname = "confirmHostname must be the agent's hostname to decrypt it.";
+}

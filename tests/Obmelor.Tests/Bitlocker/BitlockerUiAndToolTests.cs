@@ -32,6 +32,7 @@ public class BitlockerUiAndToolTests : IClassFixture<LabTagFactory>
         Assert.Contains("XtsAes256", tab);
         Assert.Contains(protector, tab);
         Assert.Contains(">Reveal</button>", tab);
+        Assert.Contains("data-testid=\"bitlocker-confirm-hostname\"", tab);
         Assert.Contains("UI policy", await admin.GetStringAsync("/policies/bitlocker"));
 
         var policies = (await store.GetPoliciesAsync()).Count;
