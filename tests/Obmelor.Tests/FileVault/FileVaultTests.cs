@@ -6,6 +6,7 @@ using Obmelor.Audit.Abstractions;
 using Obmelor.Module.Abstractions;
 using Obmelor.Module.Bitlocker;
 using Obmelor.Module.Restart;
+using Obmelor.Server.Services;
 using Obmelor.Shared.Enums;
 using Obmelor.Tests.Mcp;
 using Obmelor.Tests.Server;
@@ -132,6 +133,9 @@ public class FileVaultTests : IClassFixture<FileVaultTests.SqliteFactory>
         var response = await operatorClient.PostAsJsonAsync(url, new { username = "admin", secret = "" });
 
         Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
+        // The tab's text for this outcome is REST's, which names the licence too.
+        Assert.Equal((await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString(),
+            _factory.Services.GetRequiredService<ILocalizationService>()["FileVault.Rotate.SendFailed"]);
         Assert.DoesNotContain(mac.Received, m => m.ModuleId == "filevault" && m.Type == "rotate");
         var audited = await AuditAsync(mac.Id, "filevault.key-rotation-requested");
         Assert.Contains(audited, e => !e.Success && e.Username == "operator" && e.ErrorMessage == "SendFailed" && !e.Description!.Contains(Key));
