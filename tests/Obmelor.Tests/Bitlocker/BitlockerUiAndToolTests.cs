@@ -1,7 +1,11 @@
+using Bunit;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Module.Bitlocker;
 using Obmelor.Shared.Enums;
 using Obmelor.Tests.Server;
+using Obmelor.Tests.Ui;
 using static Obmelor.Tests.Bitlocker.BitlockerTestData;
 
 namespace Obmelor.Tests.Bitlocker;
@@ -32,7 +36,6 @@ public class BitlockerUiAndToolTests : IClassFixture<LabTagFactory>
         Assert.Contains("XtsAes256", tab);
         Assert.Contains(protector, tab);
         Assert.Contains(">Reveal</button>", tab);
-        Assert.Contains("data-testid=\"bitlocker-confirm-hostname\"", tab);
         Assert.Contains("UI policy", await admin.GetStringAsync("/policies/bitlocker"));
 
         var policies = (await store.GetPoliciesAsync()).Count;
@@ -40,6 +43,35 @@ public class BitlockerUiAndToolTests : IClassFixture<LabTagFactory>
         var summary = await admin.GetStringAsync("/policies");
         Assert.Contains($"data-testid=\"summary-policies\">{policies}<", summary);
         Assert.Contains($"data-testid=\"summary-drift\">{drift}<", summary);
+    }
+
+    [Fact]
+    public async Task Tab_SetsDecrypt_OnlyWithTheAgentsHostnameTyped_AsRestRefuses()
+    {
+        await using var agent = await _factory.ConnectAgentAsync(hostname: "bl-decrypt");
+        await ReportAsync(_factory, agent, Os());
+        await using var scope = _factory.Services.CreateAsyncScope();
+        await using var context = new BunitContext();
+        context.Services.AddSingleton<AuthenticationStateProvider>(new SignedIn(UserRole.Admin));
+        context.Services.AddSingleton(scope.ServiceProvider.GetRequiredService<IAuthorizationService>());
+        context.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        var tab = context.Render<BitlockerAgentTab>(p => p.Add(t => t.AgentId, agent.Id));
+        var policies = _factory.Services.GetRequiredService<IBitlockerPolicyStore>();
+
+        tab.WaitForElement("select").Change(BitlockerOverrideMode.Decrypt.ToString());
+        tab.Find("[data-testid=bitlocker-confirm-hostname]").Change("pc-other");
+        await tab.Find(".bitlocker-override button").ClickAsync(new());
+        Assert.Contains(BitlockerOverrideRequest.WrongHostname, tab.Markup);
+        Assert.Null(await policies.GetOverrideAsync(agent.Id));
+
+        tab.Find("[data-testid=bitlocker-confirm-hostname]").Change("bl-decrypt");
+        await tab.Find(".bitlocker-override button").ClickAsync(new());
+        Assert.Equal(BitlockerOverrideMode.Decrypt, (await policies.GetOverrideAsync(agent.Id))?.Mode);
+    }
+
+    private sealed class SignedIn(UserRole role) : AuthenticationStateProvider
+    {
+        public override Task<AuthenticationState> GetAuthenticationStateAsync() => Task.FromResult(new AuthenticationState(ShellTests.Principal(role)));
     }
 
     [Fact]
