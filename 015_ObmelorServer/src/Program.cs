@@ -69,6 +69,11 @@ services.AddSingleton<IModuleAgentWatcher>(sp => sp.GetRequiredService<AgentUpda
 services.AddSingleton<IModuleCron, ModuleCron>();
 services.AddSingleton<IModuleHost, ModuleHost>();
 
+// The scheduler: named jobs, which a hosted service runs when their cron expression fires.
+services.AddSingleton<ScheduledJobStore>();
+services.AddSingleton<ScheduledJobWorker>();
+services.AddHostedService(sp => sp.GetRequiredService<ScheduledJobWorker>());
+
 // Sign-in stand-in: users from configuration, one policy "perm:<id>" per permission, held by
 // role rank.
 var permissions = new Dictionary<string, UserRole>(StringComparer.Ordinal)

@@ -33,6 +33,15 @@ public sealed class MigrationRunner
             CreatedBy TEXT NULL,
             CreatedAt TEXT NOT NULL
         );
+        CREATE TABLE IF NOT EXISTS ScheduledJobs (
+            Id TEXT NOT NULL PRIMARY KEY,
+            Name TEXT NOT NULL,
+            ActionType TEXT NOT NULL,
+            CronExpression TEXT NOT NULL,
+            Enabled INTEGER NOT NULL DEFAULT 1,
+            LastRunAt TEXT NULL,
+            LastResult TEXT NULL
+        );
         """;
 
     private readonly ModuleDb _db;
