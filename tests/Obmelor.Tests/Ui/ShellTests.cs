@@ -151,6 +151,6 @@ public class ShellTests : IClassFixture<ShellTests.Factory>
         Assert.Equal("No.Such.Key", text["No.Such.Key"]);
     }
 
-    private static ClaimsPrincipal Principal(UserRole role) => new(new ClaimsIdentity(
+    internal static ClaimsPrincipal Principal(UserRole role) => new(new ClaimsIdentity(
         [new Claim(ClaimTypes.Name, role.ToString().ToLowerInvariant()), new Claim(ClaimTypes.Role, role.ToString())], "Test"));
 }
