@@ -39,6 +39,7 @@ public sealed class MigrationRunner
             ActionType TEXT NOT NULL,
             CronExpression TEXT NOT NULL,
             Enabled INTEGER NOT NULL DEFAULT 1,
+            CreatedAt TEXT NOT NULL,
             LastRunAt TEXT NULL,
             LastResult TEXT NULL
         );

@@ -11,6 +11,7 @@ public sealed class ScheduledJob
     public string ActionType { get; set; } = string.Empty;
     public string CronExpression { get; set; } = string.Empty;
     public bool Enabled { get; set; }
+    public DateTime CreatedAt { get; set; }
     public DateTime? LastRunAt { get; set; }
     public string? LastResult { get; set; }
 }

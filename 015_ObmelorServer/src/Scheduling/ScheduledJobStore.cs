@@ -10,7 +10,7 @@ namespace Obmelor.Server.Scheduling;
 /// </summary>
 public sealed class ScheduledJobStore
 {
-    private const string Columns = "Id, Name, ActionType, CronExpression, Enabled, LastRunAt, LastResult";
+    private const string Columns = "Id, Name, ActionType, CronExpression, Enabled, CreatedAt, LastRunAt, LastResult";
 
     private readonly IModuleDb _db;
     private readonly IModuleCron _cron;
@@ -41,12 +41,12 @@ public sealed class ScheduledJobStore
             throw new ArgumentException(error);
         await _runner.AuthorizeAsync(user, actionType);
 
-        var job = new ScheduledJob { Id = Guid.NewGuid().ToString(), Name = name, ActionType = actionType, CronExpression = cronExpression, Enabled = true };
+        var job = new ScheduledJob { Id = Guid.NewGuid().ToString(), Name = name, ActionType = actionType, CronExpression = cronExpression, Enabled = true, CreatedAt = DateTime.Now };
         await _db.ExecuteAsync("""
-            INSERT INTO ScheduledJobs (Id, Name, ActionType, CronExpression, Enabled)
-            VALUES (@Id, @Name, @ActionType, @CronExpression, 1)
+            INSERT INTO ScheduledJobs (Id, Name, ActionType, CronExpression, Enabled, CreatedAt)
+            VALUES (@Id, @Name, @ActionType, @CronExpression, 1, @CreatedAt)
             """,
-            new { job.Id, job.Name, job.ActionType, job.CronExpression }, ct);
+            new { job.Id, job.Name, job.ActionType, job.CronExpression, CreatedAt = job.CreatedAt.ToString("O") }, ct);
         await _audit.LogAsync(AuditEvent.ScheduledJobChanged(job.Id, name, "Create", NameOf(user)), ct);
         return job;
     }

@@ -5,8 +5,9 @@ namespace Obmelor.Server.Scheduling;
 
 /// <summary>
 /// Runs the enabled scheduled jobs: about once a minute it runs each job whose cron expression
-/// fired, on the server's wall clock, since the last check, and stores the result. The first check
-/// covers only the time since the start; a time missed while the server was down is not run.
+/// fired, on the server's wall clock, since the last check and since the job was made, and stores
+/// the result. The first check covers only the time since the start; a time missed while the server
+/// was down is not run.
 /// </summary>
 public sealed class ScheduledJobWorker : BackgroundService
 {
@@ -26,14 +27,16 @@ public sealed class ScheduledJobWorker : BackgroundService
     }
 
     /// <summary>
-    /// Runs each enabled job with a firing after <paramref name="since"/> and up to
-    /// <paramref name="now"/>, with the job's name as <see cref="SchedulableActionContext.JobName"/>.
+    /// Runs each enabled job with a firing after <paramref name="since"/> (or after the job was made,
+    /// if later) and up to <paramref name="now"/>, with the job's name as
+    /// <see cref="SchedulableActionContext.JobName"/>.
     /// </summary>
     public async Task RunDueAsync(DateTime since, DateTime now, CancellationToken ct = default)
     {
         foreach (var job in await _jobs.ListAsync(ct))
         {
-            if (!job.Enabled || _cron.WallClockOccurrences(job.CronExpression, since.AddTicks(1), now, 1).Count == 0)
+            var from = (job.CreatedAt > since ? job.CreatedAt : since).AddTicks(1);
+            if (!job.Enabled || from >= now || _cron.WallClockOccurrences(job.CronExpression, from, now, 1).Count == 0)
                 continue;
             string result;
             try

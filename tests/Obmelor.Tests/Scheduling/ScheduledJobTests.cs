@@ -27,8 +27,10 @@ public class ScheduledJobTests
         Assert.Contains("<td>Nightly power</td>", page);
         Assert.Contains($"<td>{DateTime.Today.AddDays(DateTime.Now.Hour < 3 ? 0 : 1):yyyy/MM/dd} 03:00</td>", page);
 
-        // 03:00 lies in the first check only; unlicensed, the fleet pass touches no agent.
+        // The 03:00 before the job was made is not run; 03:00 lies in the first 2030 check only.
+        // Unlicensed, the fleet pass touches no agent.
         var worker = factory.Services.GetRequiredService<ScheduledJobWorker>();
+        await worker.RunDueAsync(job.CreatedAt.AddDays(-1), job.CreatedAt);
         await worker.RunDueAsync(new DateTime(2030, 1, 1, 2, 59, 30), new DateTime(2030, 1, 1, 3, 0, 30));
         await worker.RunDueAsync(new DateTime(2030, 1, 1, 3, 0, 30), new DateTime(2030, 1, 1, 3, 1, 30));
         page = await client.GetStringAsync("/scheduler");
