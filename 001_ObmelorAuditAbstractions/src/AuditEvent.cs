@@ -801,8 +801,11 @@ public class AuditEvent
             structuredMessage += $" user={EscapeSyslogLine(Username)}";
         }
 
-        // src is always written, even when the other optional keys are left out.
-        structuredMessage += $" src={hostName}";
+        // src is the client's address, written only when there is one.
+        if (!string.IsNullOrEmpty(IpAddress))
+        {
+            structuredMessage += $" src={EscapeSyslogLine(IpAddress)}";
+        }
 
         if (!string.IsNullOrEmpty(ResourceType))
         {

@@ -44,6 +44,7 @@ public class AuditEventTests
         // Facility 16 with Warning (syslog 4) gives priority 132.
         Assert.StartsWith("<132>", evt.ToRfc3164Format());
         Assert.Contains("[LoginFailure]", evt.ToRfc3164Format());
+        Assert.Contains("src=127.0.0.1", evt.ToRfc3164Format());
         Assert.EndsWith("outcome=failure", evt.ToRfc3164Format());
         Assert.StartsWith($"<132>1 {evt.FormattedTimestampUtc} ", evt.ToSyslogFormat());
         Assert.Contains($"[obmelor@0 eventType=\"LoginFailure\" eventId=\"{evt.Id}\"", evt.ToSyslogFormat());
