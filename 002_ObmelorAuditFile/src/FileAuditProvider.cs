@@ -107,14 +107,28 @@ public class FileAuditProvider : AuditProviderBase
                 return;
 
             // Group by date for organized file storage
-            var eventsByDate = events.GroupBy(e => e.Timestamp.Date);
+            var eventsByDate = events.GroupBy(e => e.Timestamp.Date).ToList();
+            var writtenGroups = 0;
 
-            foreach (var group in eventsByDate)
+            try
             {
-                var filePath = GetFilePath(group.Key);
-                var lines = group.Select(e => JsonSerializer.Serialize(e, _jsonOptions));
-                
-                await System.IO.File.AppendAllLinesAsync(filePath, lines, cancellationToken);
+                foreach (var group in eventsByDate)
+                {
+                    var filePath = GetFilePath(group.Key);
+                    var lines = group.Select(e => JsonSerializer.Serialize(e, _jsonOptions));
+                    
+                    await System.IO.File.AppendAllLinesAsync(filePath, lines, cancellationToken);
+                    writtenGroups++;
+                }
+            }
+            catch
+            {
+                // Put events that were not written back into the buffer for a later flush
+                foreach (var pending in eventsByDate.Skip(writtenGroups).SelectMany(g => g))
+                {
+                    _buffer.Enqueue(pending);
+                }
+                throw;
             }
         }
         finally

@@ -58,6 +58,13 @@ public class FileAuditProviderTests : IDisposable
         var read = (await reader.QueryAsync(new AuditQueryFilter())).ToList();
         Assert.Equal(["bob", "alice", "alice"], read.Select(e => e.Username));
         Assert.Equal(3, await reader.CountAsync(new AuditQueryFilter()));
+
+        // A write that fails keeps its events for the next flush.
+        Directory.Delete(_dir, recursive: true);
+        await Assert.ThrowsAsync<DirectoryNotFoundException>(() => reader.LogBatchAsync([AuditEvent.Logout("carol", "::1")]));
+        Directory.CreateDirectory(_dir);
+        await reader.FlushAsync();
+        Assert.Equal("carol", (await reader.QueryAsync(new AuditQueryFilter())).Single().Username);
     }
 
     [Theory]
