@@ -54,6 +54,7 @@ public class BiosAgentTab : ComponentBase, IAsyncDisposable
     private IAsyncDisposable? _watch;
     private Guid _watchedAgentId;
     private bool _watching;
+    private bool _disposed;
 
     [Inject] private AuthenticationStateProvider AuthState { get; set; } = null!;
     [Inject] private IAuthorizationService Authorization { get; set; } = null!;
@@ -85,20 +86,28 @@ public class BiosAgentTab : ComponentBase, IAsyncDisposable
         // Watchers are idempotent: parameters get set on every re-render, so each
         // subscription is opened only once.
         await WatchAsync();
+        if (_disposed)
+            await StopWatchingAsync();
         // The fleet watch is opened once per component instance and is not tied to AgentId, so it
         // survives a switch to another agent; LoadAsync always reads the current AgentId.
         if (_fleetWatch is null)
+        {
             _fleetWatch = await BiosLive.WatchFleetAsync(
                 Services, Logger,
                 async () =>
                 {
-                    // The callback comes from outside the render context, so the reload is
-                    // followed by InvokeAsync(StateHasChanged) to re-render on the component's
-                    // dispatcher.
-                    await LoadAsync();
-                    await InvokeAsync(StateHasChanged);
+                    // The callback comes from outside the render context, so the reload and the
+                    // re-render both run on the component's dispatcher.
+                    await InvokeAsync(async () =>
+                    {
+                        await LoadAsync();
+                        StateHasChanged();
+                    });
                 },
                 static u => u.AgentId == Guid.Empty);
+            if (_disposed)
+                await BiosLive.StopAsync(_fleetWatch, Logger);
+        }
     }
 
     // ---- rendering -----------------------------------------------
@@ -1152,7 +1161,7 @@ public class BiosAgentTab : ComponentBase, IAsyncDisposable
                 StringComparison.OrdinalIgnoreCase));
         // An empty _state (the "all" option) fails to parse, so no state filter applies; the
         // option values are enum names, so any listed option parses back.
-        if (Enum.TryParse<BiosSettingState>(_state, out var filter))
+        if (_compliance?.Baseline is not null && Enum.TryParse<BiosSettingState>(_state, out var filter))
             rows = rows.Where(r => r.State == filter);
 
         // The query is trimmed, so whitespace alone counts as no search.
@@ -1242,10 +1251,13 @@ public class BiosAgentTab : ComponentBase, IAsyncDisposable
         if (update.AgentId != AgentId
             || !string.Equals(update.ModuleId, "bios", StringComparison.OrdinalIgnoreCase))
             return;
-        // Runs off the render thread, so the state change is marshalled through InvokeAsync;
-        // calling StateHasChanged directly here could throw.
-        await LoadAsync();
-        await InvokeAsync(StateHasChanged);
+        // Runs off the render thread, so the reload and the state change are marshalled through
+        // InvokeAsync; calling StateHasChanged directly here could throw.
+        await InvokeAsync(async () =>
+        {
+            await LoadAsync();
+            StateHasChanged();
+        });
     }
 
     private async Task StopWatchingAsync()
@@ -1271,6 +1283,7 @@ public class BiosAgentTab : ComponentBase, IAsyncDisposable
     /// <summary>Stops the live updates when the tab is closed or switched away.</summary>
     public async ValueTask DisposeAsync()
     {
+        _disposed = true;
         await StopWatchingAsync();
         await BiosLive.StopAsync(_fleetWatch, Logger);
     }

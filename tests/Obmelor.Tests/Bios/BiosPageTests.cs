@@ -1,4 +1,6 @@
 using System.Net.Http.Json;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Module.Bios;
 using Obmelor.Shared.Enums;
 using Obmelor.Tests.Server;
@@ -48,5 +50,30 @@ public class BiosPageTests : IClassFixture<BiosPageTests.Factory>
 
         // Every text the pages show is in the module's string table: an unknown key would show as itself.
         Assert.All(new[] { policies, page, edit, create, compliance, tab }, html => Assert.DoesNotContain("Bios.", html));
+    }
+
+    [Fact]
+    public async Task AgentTab_StateFilter_AppliesOnlyWhileTheAgentHasABaseline()
+    {
+        var model = "ProBook " + Guid.NewGuid().ToString("N")[..8];
+        await using var managed = await _factory.ConnectAgentAsync(hostname: "filter-managed");
+        await managed.SendAsync(BiosServerTests.Report(model, secureBoot: "Disable"));
+        await using var unmanaged = await _factory.ConnectAgentAsync(hostname: "filter-unmanaged");
+        await unmanaged.SendAsync(BiosServerTests.Report("ZBook " + Guid.NewGuid().ToString("N")[..8]));
+        var editor = await _factory.SignInAsync(UserRole.Editor);
+        (await editor.PostAsJsonAsync("api/bios/baselines", new BiosBaselineRequest(
+            "Filter " + model, null, "HP", model, true, new Dictionary<string, string> { ["Secure Boot"] = "Enable" }))).EnsureSuccessStatusCode();
+        await using var scope = _factory.Services.CreateAsyncScope();
+        await using var context = new BunitContext();
+        context.AddAuthorization().SetAuthorized("viewer");
+        context.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+
+        var tab = context.Render<BiosAgentTab>(p => p.Add(t => t.AgentId, managed.Id));
+        tab.WaitForElement("[data-testid=bios-agent-state]").Change(nameof(BiosSettingState.Drifted));
+        Assert.DoesNotContain("Wake Delay", tab.Markup);
+
+        // The other agent has no baseline, so the filter is not offered and no longer hides its rows.
+        tab.Render(p => p.Add(t => t.AgentId, unmanaged.Id));
+        tab.WaitForAssertion(() => Assert.Contains("Wake Delay", tab.Markup));
     }
 }
