@@ -43,6 +43,7 @@ public partial class BiosCompliancePage : ComponentBase, IAsyncDisposable
     /// </summary>
     private (string Vendor, string Model)? _selected;
     private IAsyncDisposable? _watch;
+    private bool _disposed;
     private BiosComplianceState? _filter;
     /// <summary>
     /// Picks are agent ids, so they survive live reloads; Toggle clears them when the list changes.
@@ -156,11 +157,16 @@ public partial class BiosCompliancePage : ComponentBase, IAsyncDisposable
             Logger,
             async () =>
             {
-                await LoadAsync();
-                // The watch callback may fire off the renderer's dispatcher, so the re-render has
-                // to go through InvokeAsync.
-                await InvokeAsync(StateHasChanged);
+                // The watch callback may fire off the renderer's dispatcher, so the reload and the
+                // re-render have to go through InvokeAsync.
+                await InvokeAsync(async () =>
+                {
+                    await LoadAsync();
+                    StateHasChanged();
+                });
             });
+        // The page may have been disposed while the load or the watch setup was awaiting.
+        if (_disposed) await BiosLive.StopAsync(_watch, Logger);
     }
 
     /// <summary>
@@ -254,5 +260,9 @@ public partial class BiosCompliancePage : ComponentBase, IAsyncDisposable
     }
 
     /// <inheritdoc />
-    public async ValueTask DisposeAsync() => await BiosLive.StopAsync(_watch, Logger);
+    public async ValueTask DisposeAsync()
+    {
+        _disposed = true;
+        await BiosLive.StopAsync(_watch, Logger);
+    }
 }
