@@ -63,6 +63,7 @@ public class BiosPoliciesPage : ComponentBase, IAsyncDisposable
 
     // Held across renders, not disposed until the component is: IAsyncDisposable.DisposeAsync below.
     private IAsyncDisposable? _watch;
+    private bool _disposed;
 
     // The model whose settings sit in the detail card, or null while it is closed.
     private BiosModelSummary? _selected;
@@ -677,11 +678,20 @@ public class BiosPoliciesPage : ComponentBase, IAsyncDisposable
         // Every user's fleet figure is refreshed on check-in, not just the reporting agent's.
         _watch = await BiosLive.WatchFleetAsync(Services, Logger, async () =>
         {
-            await LoadAsync();
             // The check-in callback is not guaranteed to run on the renderer's context.
-            // InvokeAsync marshals the re-render back onto it.
-            await InvokeAsync(StateHasChanged);
+            // InvokeAsync marshals the reload and the re-render back onto it.
+            await InvokeAsync(async () =>
+            {
+                await LoadAsync();
+                StateHasChanged();
+            });
         });
+
+        // Disposal may already have run while the awaits above were pending.
+        if (_disposed)
+        {
+            await BiosLive.StopAsync(_watch, Logger);
+        }
     }
 
     private async Task LoadAsync()
@@ -813,10 +823,14 @@ public class BiosPoliciesPage : ComponentBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// _watch is null if disposal happens before OnInitializedAsync finishes registering the watch.
-    /// StopAsync receives that null as is.
+    /// _watch is null if disposal happens before OnInitializedAsync finishes registering the watch;
+    /// OnInitializedAsync then stops the watch itself once it is registered.
     /// </summary>
-    public async ValueTask DisposeAsync() => await BiosLive.StopAsync(_watch, Logger);
+    public async ValueTask DisposeAsync()
+    {
+        _disposed = true;
+        await BiosLive.StopAsync(_watch, Logger);
+    }
 
     /// <summary>The dropdown's option index of the model whose catalog is open, or -1 when none.</summary>
     private int SelectedIndex()
