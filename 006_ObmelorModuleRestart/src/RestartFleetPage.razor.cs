@@ -65,6 +65,7 @@ public class RestartFleetPage : ComponentBase, IAsyncDisposable
     private bool _loadFailed;
     private RestartFleetView? _fleet;
     private IAsyncDisposable? _watch;
+    private bool _disposed;
 
     /// <inheritdoc />
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -290,11 +291,20 @@ public class RestartFleetPage : ComponentBase, IAsyncDisposable
         // the fleet-wide channel and reloads on every event.
         _watch = await RestartLive.WatchFleetAsync(Services, Logger, async () =>
         {
-            await LoadAsync();
-            // StateHasChanged must run on the renderer's dispatcher, which a channel callback may
-            // not be on, so the re-render goes through InvokeAsync.
-            await InvokeAsync(StateHasChanged);
+            // StateHasChanged and the reload it shows must run on the renderer's dispatcher, which
+            // a channel callback may not be on, so both go through InvokeAsync.
+            await InvokeAsync(async () =>
+            {
+                await LoadAsync();
+                StateHasChanged();
+            });
         });
+
+        // The page may have been torn down while the load or subscribe was in flight.
+        if (_disposed)
+        {
+            await RestartLive.StopAsync(_watch, Logger);
+        }
     }
 
     private async Task LoadAsync()
@@ -352,5 +362,9 @@ public class RestartFleetPage : ComponentBase, IAsyncDisposable
     };
 
     /// <inheritdoc />
-    public ValueTask DisposeAsync() => RestartLive.StopAsync(_watch, Logger);
+    public ValueTask DisposeAsync()
+    {
+        _disposed = true;
+        return RestartLive.StopAsync(_watch, Logger);
+    }
 }
