@@ -15,6 +15,7 @@ public class RestartPoliciesSummary : ComponentBase, IAsyncDisposable
 
     private RestartFleetView? _fleet;
     private IAsyncDisposable? _watch;
+    private bool _disposed;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -69,16 +70,24 @@ public class RestartPoliciesSummary : ComponentBase, IAsyncDisposable
         // The first load must finish before the watch starts; each notification then reloads and
         // rerenders on the renderer's dispatcher through InvokeAsync.
         _fleet = await FleetService.GetAsync(CancellationToken.None);
-        _watch = await RestartLive.WatchFleetAsync(Services, Logger, async () =>
+        if (_disposed)
+            return;
+        _watch = await RestartLive.WatchFleetAsync(Services, Logger, () => InvokeAsync(async () =>
         {
             _fleet = await FleetService.GetAsync(CancellationToken.None);
-            await InvokeAsync(StateHasChanged);
-        });
+            StateHasChanged();
+        }));
+        if (_disposed)
+            await RestartLive.StopAsync(_watch, Logger);
     }
 
     /// <summary>
     /// Stops the fleet watch; _watch is still null if the component is disposed before
-    /// initialization finished.
+    /// initialization finished, which then stops the watch itself.
     /// </summary>
-    public ValueTask DisposeAsync() => RestartLive.StopAsync(_watch, Logger);
+    public ValueTask DisposeAsync()
+    {
+        _disposed = true;
+        return RestartLive.StopAsync(_watch, Logger);
+    }
 }
