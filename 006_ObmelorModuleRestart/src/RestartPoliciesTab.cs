@@ -76,6 +76,8 @@ public class RestartPoliciesTab : ComponentBase, IAsyncDisposable
     private bool _deleting;
     private RestartFleetView? _fleet;
     private IAsyncDisposable? _watch;
+    /// <summary>True once the page is disposed, so a watcher registered afterwards is stopped at once.</summary>
+    private bool _disposed;
 
     // ---- confirm dialog ------------------------------------------------------
     private string _confirmTitle = "";
@@ -105,11 +107,18 @@ public class RestartPoliciesTab : ComponentBase, IAsyncDisposable
             _watch = await RestartLive.WatchFleetAsync(Services, Logger,
                 async () =>
                 {
-                    await LoadFleetAsync();
                     // The callback can arrive off the renderer's synchronization context, so the
-                    // re-render is marshalled through `InvokeAsync`.
-                    await InvokeAsync(StateHasChanged);
+                    // reload and the re-render are marshalled through `InvokeAsync`.
+                    await InvokeAsync(async () =>
+                    {
+                        await LoadFleetAsync();
+                        StateHasChanged();
+                    });
                 });
+            if (_disposed)
+            {
+                await RestartLive.StopAsync(_watch, Logger);
+            }
         }
         catch (Exception ex)
         {
@@ -125,7 +134,11 @@ public class RestartPoliciesTab : ComponentBase, IAsyncDisposable
     /// <summary>
     /// Tears the live watcher down with the page.
     /// </summary>
-    public ValueTask DisposeAsync() => RestartLive.StopAsync(_watch, Logger);
+    public ValueTask DisposeAsync()
+    {
+        _disposed = true;
+        return RestartLive.StopAsync(_watch, Logger);
+    }
 
     /// <summary>
     /// A policy's name for the assignment that points at it, or the id when
