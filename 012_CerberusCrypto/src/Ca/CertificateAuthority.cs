@@ -54,7 +54,10 @@ public class CertificateAuthority
         using var rsa = RSA.Create(4096);
 
         // Create DN: CN=<commonName>, O=<organization>
-        var subjectDn = new X500DistinguishedName($"CN={commonName}, O={organization}");
+        var subjectDnBuilder = new X500DistinguishedNameBuilder();
+        subjectDnBuilder.AddCommonName(commonName);
+        subjectDnBuilder.AddOrganizationName(organization);
+        var subjectDn = subjectDnBuilder.Build();
 
         // Create CA certificate request
         var request = new CertificateRequest(
