@@ -32,6 +32,7 @@ public class FileVaultAgentTab : ComponentBase, IAsyncDisposable
     private string _reason = "";
     private string? _revealed;
     private IAsyncDisposable? _watch;
+    private bool _disposed;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -111,6 +112,9 @@ public class FileVaultAgentTab : ComponentBase, IAsyncDisposable
         // subscription holds when the page moves on to another agent.
         if (Services.GetService<IModuleAgentWatcher>() is { } watcher)
             _watch = await watcher.WatchFleetAsync(OnUpdateAsync);
+        // The tab may have been disposed while the checks or the subscribe were awaiting.
+        if (_disposed)
+            await DisposeAsync();
     }
 
     protected override async Task OnParametersSetAsync()
@@ -161,5 +165,9 @@ public class FileVaultAgentTab : ComponentBase, IAsyncDisposable
         finally { _busy = false; }
     }
 
-    public ValueTask DisposeAsync() => _watch?.DisposeAsync() ?? ValueTask.CompletedTask;
+    public ValueTask DisposeAsync()
+    {
+        _disposed = true;
+        return _watch?.DisposeAsync() ?? ValueTask.CompletedTask;
+    }
 }

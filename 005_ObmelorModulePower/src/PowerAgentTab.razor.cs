@@ -56,6 +56,7 @@ public class PowerAgentTab : ComponentBase, IAsyncDisposable
     private IAsyncDisposable? _watch;
     private Guid _watchedAgentId;
     private bool _watching;
+    private bool _disposed;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -377,6 +378,9 @@ public class PowerAgentTab : ComponentBase, IAsyncDisposable
         _loaded = false;
         await LoadAsync();
         await WatchAsync();
+        // The tab may have been disposed while the load or the subscribe was awaiting.
+        if (_disposed)
+            await StopWatchingAsync();
     }
 
     /// <summary>
@@ -423,10 +427,13 @@ public class PowerAgentTab : ComponentBase, IAsyncDisposable
             !string.Equals(update.ModuleId, "power", StringComparison.OrdinalIgnoreCase))
             return;
 
-        await LoadAsync();
-        // The callback can arrive off the renderer's synchronization context, so the re-render is
-        // marshalled through InvokeAsync rather than called directly.
-        await InvokeAsync(StateHasChanged);
+        // The callback can arrive off the renderer's synchronization context, so the reload and the
+        // re-render are marshalled through InvokeAsync rather than called directly.
+        await InvokeAsync(async () =>
+        {
+            await LoadAsync();
+            StateHasChanged();
+        });
     }
 
     private async Task StopWatchingAsync()
@@ -454,7 +461,11 @@ public class PowerAgentTab : ComponentBase, IAsyncDisposable
     /// Disposal goes through the same path as an agent switch, so a failing unsubscribe is logged,
     /// not thrown from component teardown.
     /// </summary>
-    public ValueTask DisposeAsync() => new(StopWatchingAsync());
+    public ValueTask DisposeAsync()
+    {
+        _disposed = true;
+        return new(StopWatchingAsync());
+    }
 
     private async Task LoadAsync()
     {

@@ -27,6 +27,7 @@ public partial class RestartAgentTab : ComponentBase, IAsyncDisposable
     private IAsyncDisposable? _watch;
     private Guid _watchedAgentId;
     private bool _watching;
+    private bool _disposed;
 
     [Parameter] public Guid AgentId { get; set; }
 
@@ -42,6 +43,9 @@ public partial class RestartAgentTab : ComponentBase, IAsyncDisposable
         _loaded = false;
         await LoadAsync();
         await WatchAsync();
+        // The tab may have been disposed while the load or the subscribe was awaiting.
+        if (_disposed)
+            await StopWatchingAsync();
     }
 
     private async Task LoadAsync()
@@ -88,10 +92,13 @@ public partial class RestartAgentTab : ComponentBase, IAsyncDisposable
             !string.Equals(update.ModuleId, "restart", System.StringComparison.OrdinalIgnoreCase))
             return;
 
-        await LoadAsync();
-        // The update can arrive outside the renderer's context, so the re-render is marshalled
-        // through InvokeAsync.
-        await InvokeAsync(StateHasChanged);
+        // The update can arrive outside the renderer's context, so the reload and the re-render
+        // are marshalled through InvokeAsync.
+        await InvokeAsync(async () =>
+        {
+            await LoadAsync();
+            StateHasChanged();
+        });
     }
 
     private async Task StopWatchingAsync()
@@ -108,7 +115,11 @@ public partial class RestartAgentTab : ComponentBase, IAsyncDisposable
         }
     }
 
-    public ValueTask DisposeAsync() => new(StopWatchingAsync());
+    public ValueTask DisposeAsync()
+    {
+        _disposed = true;
+        return new(StopWatchingAsync());
+    }
 
     // -- Rendering helpers -------------------------------------------------------
 

@@ -22,6 +22,7 @@ public partial class ShortcutsAgentTab : ComponentBase, IAsyncDisposable
     private bool _requesting;
     private IAsyncDisposable? _watch;
     private Guid _watchedAgentId;
+    private bool _disposed;
 
     [Parameter] public Guid AgentId { get; set; }
 
@@ -42,6 +43,8 @@ public partial class ShortcutsAgentTab : ComponentBase, IAsyncDisposable
         _canFullPath = await ShortcutsAccess.CanFullPathAsync(Authorization, AuthState);
         await LoadAsync();
         await WatchAsync();
+        if (_disposed)
+            await StopWatchingAsync();
     }
 
     private async Task LoadAsync()
@@ -102,8 +105,11 @@ public partial class ShortcutsAgentTab : ComponentBase, IAsyncDisposable
         {
             return;
         }
-        await LoadAsync();
-        await InvokeAsync(StateHasChanged);
+        await InvokeAsync(async () =>
+        {
+            await LoadAsync();
+            StateHasChanged();
+        });
     }
 
     private async Task StopWatchingAsync()
@@ -117,7 +123,11 @@ public partial class ShortcutsAgentTab : ComponentBase, IAsyncDisposable
         }
     }
 
-    public ValueTask DisposeAsync() => new(StopWatchingAsync());
+    public ValueTask DisposeAsync()
+    {
+        _disposed = true;
+        return new(StopWatchingAsync());
+    }
 
     private static string Time(DateTimeOffset at) => at.ToString("yyyy/MM/dd HH:mm:ss");
 }
