@@ -75,9 +75,10 @@ public class LicenseCertificateBuilder
         // exported, so the certificate is kept only for its public data.
         using var licenseKey = RSA.Create(2048);
 
-        // Names are inserted without escaping, so a comma or equals sign in them changes how the
-        // distinguished name parses.
-        var subject = new X500DistinguishedName($"CN={request.CustomerName}, O={request.CustomerOrganization}");
+        var subjectBuilder = new X500DistinguishedNameBuilder();
+        subjectBuilder.AddCommonName(request.CustomerName);
+        subjectBuilder.AddOrganizationName(request.CustomerOrganization);
+        var subject = subjectBuilder.Build();
         // The licence is self-described as signed with SHA-512 and PKCS#1 v1.5; the CA signs with
         // the same padding below.
         var req = new CertificateRequest(subject, licenseKey, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);

@@ -64,6 +64,13 @@ public class CertificateAuthorityTests
         Assert.Equal("CN=Cust, O=Cust Org", decoded.SubjectName);
         Assert.Equal(ca.Subject, decoded.IssuerName);
         Assert.Equal(expiry.ToUnixTimeSeconds(), decoded.NotAfter.ToUnixTimeSeconds());
+
+        // A comma or an equals sign in a name stands in the subject as given.
+        var named = Ca.GenerateCa("Test CA", "Obmelor, Tests", validityYears: 1, "pass");
+        using var namedCa = Ca.LoadCaForSigning(named.PublicCertificate, named.EncryptedPrivateKey, "pass");
+        using var namedLicence = Builder.GenerateLicenseCertificate(
+            Request(DateTimeOffset.UtcNow.AddMinutes(5), expiry) with { CustomerName = "Cust=1", CustomerOrganization = "Cust, Inc." }, namedCa);
+        Assert.Equal(("CN=Test CA, O=\"Obmelor, Tests\"", "CN=\"Cust=1\", O=\"Cust, Inc.\""), (namedCa.Subject, namedLicence.Subject));
     }
 
     [Fact]
