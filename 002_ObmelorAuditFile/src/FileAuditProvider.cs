@@ -89,7 +89,7 @@ public class FileAuditProvider : AuditProviderBase
         ThrowIfNotInitialized();
 
         // This check is made without the lock, and a concurrent flush may drain the queue first.
-        // Line 100 repeats the check after the lock is held.
+        // The count is checked again once the lock is held.
         if (_buffer.IsEmpty)
             return;
 
