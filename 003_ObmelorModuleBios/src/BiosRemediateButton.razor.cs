@@ -360,7 +360,7 @@ public class BiosRemediateButton : ComponentBase
             using var buffer = new MemoryStream();
             // Reads at most 16384 bytes; a larger file throws IOException, which is reported as
             // too large below.
-            await e.File.OpenReadStream(16384).CopyToAsync(buffer);
+            await e.File.OpenReadStream(BiosPasswordSecret.MaxHpFileBytes).CopyToAsync(buffer);
 
             // An empty file is refused rather than stored as an empty secret.
             if (buffer.Length == 0)
