@@ -89,7 +89,7 @@ public class FileAuditProvider : AuditProviderBase
         ThrowIfNotInitialized();
 
         // This check is made without the lock, and a concurrent flush may drain the queue first.
-        // Line 100 repeats the check after the lock is held.
+        // The count is checked again once the lock is held.
         if (_buffer.IsEmpty)
             return;
 
@@ -107,14 +107,28 @@ public class FileAuditProvider : AuditProviderBase
                 return;
 
             // Group by date for organized file storage
-            var eventsByDate = events.GroupBy(e => e.Timestamp.Date);
+            var eventsByDate = events.GroupBy(e => e.Timestamp.Date).ToList();
+            var writtenGroups = 0;
 
-            foreach (var group in eventsByDate)
+            try
             {
-                var filePath = GetFilePath(group.Key);
-                var lines = group.Select(e => JsonSerializer.Serialize(e, _jsonOptions));
-                
-                await System.IO.File.AppendAllLinesAsync(filePath, lines, cancellationToken);
+                foreach (var group in eventsByDate)
+                {
+                    var filePath = GetFilePath(group.Key);
+                    var lines = group.Select(e => JsonSerializer.Serialize(e, _jsonOptions));
+                    
+                    await System.IO.File.AppendAllLinesAsync(filePath, lines, cancellationToken);
+                    writtenGroups++;
+                }
+            }
+            catch
+            {
+                // Put events that were not written back into the buffer for a later flush
+                foreach (var pending in eventsByDate.Skip(writtenGroups).SelectMany(g => g))
+                {
+                    _buffer.Enqueue(pending);
+                }
+                throw;
             }
         }
         finally
