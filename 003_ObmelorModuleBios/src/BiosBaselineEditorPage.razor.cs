@@ -1084,6 +1084,7 @@ public class BiosBaselineEditorPage : ComponentBase
             return;
         }
         _formError = null;
+        _saving = true;
 
         // The manage grant is checked again at save time, not only on load.
         if (!await BiosAccess.CanManageAsync(Authorization, AuthState))
@@ -1092,10 +1093,10 @@ public class BiosBaselineEditorPage : ComponentBase
             // on this page.
             _canManage = false;
             Toasts.ShowError(Localizer["Bios.Baseline.Error.NotAuthorized"]);
+            _saving = false;
             return;
         }
 
-        _saving = true;
         try
         {
             var request = new BiosBaselineRequest(_name, _description, _vendor, _match, _enabled, _desired);

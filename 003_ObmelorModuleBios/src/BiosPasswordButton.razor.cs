@@ -321,9 +321,9 @@ public class BiosPasswordButton : ComponentBase
     }
 
     /// <summary>
-    /// Order matters: CanSend rejects double clicks and incomplete choices, then bios.password is
-    /// checked, and only then is _sending raised. A refused check closes the dialog without sending
-    /// anything.
+    /// Order matters: CanSend rejects double clicks and incomplete choices, then _sending is raised
+    /// before bios.password is checked, so a second click during the check is rejected too. A
+    /// refused check closes the dialog without sending anything.
     /// </summary>
     private async Task SendAsync()
     {
@@ -332,16 +332,17 @@ public class BiosPasswordButton : ComponentBase
             return;
         }
 
+        _sending = true;
         // Integrity and security, not secrecy: the button can be enabled
         // optimistically, but markup is not the gate.
         if (!await BiosAccess.HasAsync(Authorization, AuthState, "bios.password"))
         {
             Toasts.ShowError(Localizer["Bios.Baseline.Error.NotAuthorized"]);
             _open = false;
+            _sending = false;
             return;
         }
 
-        _sending = true;
         try
         {
             // The current-password select means three things. An empty value gives a null ID and

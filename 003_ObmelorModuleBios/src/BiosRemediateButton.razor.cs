@@ -403,16 +403,17 @@ public class BiosRemediateButton : ComponentBase
 
     private async Task RemediateAsync()
     {
-        // Guards against a second click while the first send is awaiting.
+        // Guards against a second click while the first check or send is awaiting.
         if (_sending) return;
+        _sending = true;
         if (!await BiosAccess.HasAsync(Authorization, AuthState, "bios.remediate"))
         {
             Toasts.ShowError(Localizer["Bios.Baseline.Error.NotAuthorized"]);
             _open = false;
+            _sending = false;
             return;
         }
 
-        _sending = true;
         try
         {
             // A value that does not parse, NoPasswordValue included, sends no credential.

@@ -200,6 +200,7 @@ public class PowerPolicyEditorPage : ComponentBase
             return;
         }
 
+        _saving = true;
         // The gate runs after local validation but before any store write, so a revoked visitor
         // never reaches the store.
         if (!await PowerAccess.CanManageAsync(Authorization, AuthState))
@@ -207,10 +208,10 @@ public class PowerPolicyEditorPage : ComponentBase
             // Revoked since the page loaded: show the gated line now.
             _allowed = false;
             Toasts.ShowError(Localizer["Power.Settings.Error.NotAuthorized"]);
+            _saving = false;
             return;
         }
 
-        _saving = true;
         try
         {
             if (PolicyId is { } policyId)

@@ -128,12 +128,19 @@ public class PowerSettingsTab : ComponentBase
     /// <summary>Runs one mutation single-flight; a failure toasts and every outcome reloads the page's data.</summary>
     private async Task MutateAsync(string what, Func<Task> action)
     {
-        if (_busy || !await StillCanManageAsync())
+        if (_busy)
         {
             return;
         }
 
+        // Raised before the check, so a second click while it is awaiting is turned away too.
         _busy = true;
+        if (!await StillCanManageAsync())
+        {
+            _busy = false;
+            return;
+        }
+
         try
         {
             await action();

@@ -432,12 +432,19 @@ public class RestartPoliciesTab : ComponentBase, IAsyncDisposable
         // The action is copied before any await. The role check can null the field, and the
         // dialog's cancel clears it, yet the delete that was confirmed still runs.
         var action = _confirmAction;
-        if (action is null || _deleting || !await StillCanManageAsync())
+        if (action is null || _deleting)
         {
             return;
         }
 
+        // Raised before the role check, so a second click while it is awaiting deletes nothing.
         _deleting = true;
+        if (!await StillCanManageAsync())
+        {
+            _deleting = false;
+            return;
+        }
+
         try
         {
             // A false result means the service found nothing to delete, which is reported as not

@@ -254,8 +254,8 @@ public partial class RestartPolicyEditorPage : ComponentBase
 
     private async Task SaveAsync()
     {
-        // This guards against a second click while a save is awaiting. The flag is set only after
-        // validation and the permission re-check, so the early returns leave it false.
+        // This guards against a second click while a save is awaiting. The flag is set after
+        // validation, so its early returns leave it false, and a refused permission re-check clears it.
         if (_saving) return;
         _formError = null;
 
@@ -281,15 +281,16 @@ public partial class RestartPolicyEditorPage : ComponentBase
                       ?? RestartPolicyRules.CheckSchedule(next.ScheduleCron, Cron, DateTime.Now);
         if (problem is not null) { _formError = Localizer[$"Restart.Error.{problem.Error}"] + (problem.Detail is { Length: > 0 } d ? " " + d : ""); return; }
 
+        _saving = true;
         // Re-verify at the moment of mutation.
         if (!await RestartAccess.CanManageAsync(Authorization, AuthState))
         {
             _allowed = false;
             Toasts.ShowError(Localizer["Restart.Error.NotAuthorized"]);
+            _saving = false;
             return;
         }
 
-        _saving = true;
         try
         {
             if (PolicyId is long id)

@@ -2,8 +2,10 @@ using System.Net.Http.Json;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Module.Bios;
+using Obmelor.Server.Components;
 using Obmelor.Shared.Enums;
 using Obmelor.Tests.Server;
+using Obmelor.Tests.Ui;
 
 namespace Obmelor.Tests.Bios;
 
@@ -75,5 +77,38 @@ public class BiosPageTests : IClassFixture<BiosPageTests.Factory>
         // The other agent has no baseline, so the filter is not offered and no longer hides its rows.
         tab.Render(p => p.Add(t => t.AgentId, unmanaged.Id));
         tab.WaitForAssertion(() => Assert.Contains("Wake Delay", tab.Markup));
+    }
+
+    [Fact]
+    public async Task ButtonsAndEditor_ClickedTwiceDuringThePermissionCheck_RunOnce()
+    {
+        var model = "ProBook " + Guid.NewGuid().ToString("N")[..8];
+        await using var agent = await _factory.ConnectAgentAsync(hostname: "confirm-twice");
+        await agent.SendAsync(BiosServerTests.Report(model, secureBoot: "Disable"));
+        var baseline = await (await (await _factory.SignInAsync(UserRole.Editor)).PostAsJsonAsync("api/bios/baselines", new BiosBaselineRequest(
+            "Twice " + model, null, "HP", model, true, new Dictionary<string, string> { ["Secure Boot"] = "Enable" })))
+            .Content.ReadFromJsonAsync<Shared.DTOs.ApiResponse<BiosBaseline>>(BiosWire.Json);
+        await using var scope = _factory.Services.CreateAsyncScope();
+        await using var context = new BunitContext();
+        var authorization = HeldAuthorization.AddTo(context, scope.ServiceProvider, UserRole.Operator);
+        var toasts = scope.ServiceProvider.GetRequiredService<ModuleToasts>();
+
+        var password = context.Render<BiosPasswordButton>(p => p.Add(b => b.Agents, [new BiosPasswordTarget(agent.Id, "confirm-twice")]));
+        await password.Find("[data-testid=bios-password]").ClickAsync(new());
+        password.Find("[data-testid=bios-password-mode]").Change(nameof(BiosPasswordMode.Remove));
+        await authorization.ClickTwiceAsync(() => password.Find("[data-testid=bios-password-ok]").ClickAsync(new()));
+        // Unlicensed, every send answers with a toast of its own: one send, one toast.
+        Assert.Single(toasts.Current);
+
+        var remediate = context.Render<BiosRemediateButton>(p => p.Add(b => b.Agent, new BiosAgentCompliance(
+            agent.Id, "confirm-twice", BiosComplianceState.Drifted, "HP", null, null, null, null, null, null, [])));
+        await remediate.Find("[data-testid=bios-remediate]").ClickAsync(new());
+        await authorization.ClickTwiceAsync(() => remediate.Find("[data-testid=bios-remediate-ok]").ClickAsync(new()));
+        Assert.Equal(2, toasts.Current.Count);
+
+        var editor = context.Render<BiosBaselineEditorPage>(p => p.Add(e => e.BaselineId, baseline!.Data!.Id));
+        editor.WaitForElement("[data-testid=bios-editor-save]");
+        await authorization.ClickTwiceAsync(() => editor.Find("[data-testid=bios-editor-save]").ClickAsync(new()));
+        Assert.Single(toasts.Current, t => !t.IsError);
     }
 }

@@ -1,6 +1,10 @@
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using Obmelor.Module.Power;
 using Obmelor.Shared.Enums;
 using Obmelor.Tests.Mcp;
 using Obmelor.Tests.Server;
+using Obmelor.Tests.Ui;
 
 namespace Obmelor.Tests.Power;
 
@@ -58,6 +62,30 @@ public class PowerUiTests : IClassFixture<PowerUiTests.Factory>
         var tab = await admin.GetStringAsync($"/agents/{agent.Id}?tab=power");
         Assert.Contains("data-testid=\"power-agent-policy\">Lid ui-power</div>", tab);
         Assert.Contains("data-testid=\"power-agent-drift\" data-state=\"Drift\">Drift</td>", tab);
+    }
+
+    [Fact]
+    public async Task EditorAndAssignmentForm_ClickedTwiceDuringThePermissionCheck_CreateOnce()
+    {
+        await using var scope = _factory.Services.CreateAsyncScope();
+        await using var context = new BunitContext();
+        var authorization = HeldAuthorization.AddTo(context, scope.ServiceProvider, UserRole.Admin);
+        var name = "Twice " + Guid.NewGuid().ToString("N")[..8];
+
+        var editor = context.Render<PowerPolicyEditorPage>();
+        editor.WaitForElement("[data-testid=power-policy-name]").Input(name);
+        await authorization.ClickTwiceAsync(() => editor.Find("[data-testid=power-policy-save]").ClickAsync(new()));
+
+        var store = scope.ServiceProvider.GetRequiredService<IPowerPolicyStore>();
+        var policy = Assert.Single(await store.GetPoliciesAsync(CancellationToken.None), p => p.Name == name);
+        Assert.Empty(editor.FindAll("[data-testid=power-policy-error]"));
+
+        var agentId = Guid.NewGuid().ToString();
+        var tab = context.Render<PowerSettingsTab>();
+        tab.WaitForElement("[data-testid=power-assignment-policy]").Change(policy.Id.ToString());
+        tab.Find("[data-testid=power-assignment-target]").Input(agentId);
+        await authorization.ClickTwiceAsync(() => tab.Find("[data-testid=power-assignment-add]").ClickAsync(new()));
+        Assert.Single(await store.GetAssignmentsAsync(CancellationToken.None), a => a.TargetKey == agentId);
     }
 
     [Fact]

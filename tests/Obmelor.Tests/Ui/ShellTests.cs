@@ -2,9 +2,12 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Claims;
 using System.Text.Json;
+using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Obmelor.Audit.Abstractions;
 using Obmelor.Module.Abstractions;
+using Obmelor.Module.Restart;
+using Obmelor.Server.Components;
 using Obmelor.Server.Scheduling;
 using Obmelor.Server.Services;
 using Obmelor.Shared.Enums;
@@ -135,6 +138,28 @@ public class ShellTests : IClassFixture<ShellTests.Factory>
         Assert.Contains("data-testid=\"restart-page\"", await client.GetStringAsync("/policies/restart"));
         Assert.Contains("data-testid=\"restart-editor-page\"", await client.GetStringAsync("/policies/restart/new"));
         Assert.Contains("value=\"Weekly window\"", await client.GetStringAsync($"/policies/restart/editor/{id}"));
+    }
+
+    [Fact]
+    public async Task RestartEditorAndDelete_ClickedTwiceDuringThePermissionCheck_RunOnce()
+    {
+        await using var scope = _factory.Services.CreateAsyncScope();
+        await using var context = new BunitContext();
+        var authorization = HeldAuthorization.AddTo(context, scope.ServiceProvider, UserRole.Admin);
+        var name = "Twice " + Guid.NewGuid().ToString("N")[..8];
+
+        var editor = context.Render<RestartPolicyNewPage>();
+        editor.WaitForElement("[data-testid=restart-form-name]").Change(name);
+        await authorization.ClickTwiceAsync(() => editor.Find("[data-testid=restart-form-save]").ClickAsync(new()));
+
+        var policy = Assert.Single(await scope.ServiceProvider.GetRequiredService<IRestartPolicyStore>().GetPoliciesAsync(), p => p.Name == name);
+        Assert.Empty(editor.FindAll("[data-testid=restart-form-error]"));
+
+        // A second delete would find nothing and toast NotFound after the first one's success.
+        var page = context.Render<RestartPoliciesTab>();
+        await page.WaitForElement($"[data-policy='{policy.Id}'] [data-testid=restart-policy-delete]").ClickAsync(new());
+        await authorization.ClickTwiceAsync(() => page.Find("[data-testid=restart-confirm-ok]").ClickAsync(new()));
+        Assert.DoesNotContain(scope.ServiceProvider.GetRequiredService<ModuleToasts>().Current, t => t.IsError);
     }
 
     [Fact]
